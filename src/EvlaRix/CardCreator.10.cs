@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace EvlaRix
+{
+    public partial class CardCreator : MonoBehaviour
+    {
+    }
+}

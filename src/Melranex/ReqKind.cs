@@ -1,0 +1,7 @@
+namespace Melranex
+{
+    /// <summary>
+    /// Main comes first, so default(ReqKind) and unset fields read as Main.
+    /// </summary>
+    public enum ReqKind { Main, Block, Choose, YesNo }
+}
