@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 namespace Melranex
 {
-    public enum ActionKind { Pass, Summon, Cast, BreakShield, UseAbility }
-
     public class GameAction
     {
         public ActionKind Kind;
@@ -21,8 +19,6 @@ namespace Melranex
         /// </summary>
         public static readonly GameAction Pass = new GameAction { Kind = ActionKind.Pass, Label = "パス" };
     }
-
-    public enum ReqKind { MainAction, Choose, YesNo, DefenseSelect, AttackTarget }
 
     public class Request
     {

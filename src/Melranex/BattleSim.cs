@@ -42,7 +42,7 @@ namespace Melranex
                 // StopTurn is given relative to the branch point and becomes an absolute turn
                 // here.
                 StopTurn += g.Turn;
-                if (r.Kind == ReqKind.Action)
+                if (r.Kind == ReqKind.Main)
                     return new Response { Action = Pick >= 0 && Pick < r.Actions.Count ? r.Actions[Pick] : GameAction.Pass };
                 return new Response { Picks = Pick >= 0 && Pick < r.Candidates.Count ? new List<object> { r.Candidates[Pick] } : new List<object>() };
             }

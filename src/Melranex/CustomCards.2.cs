@@ -307,9 +307,9 @@ namespace Melranex
             {
                 Id = Int(j, "id", FirstId),
                 Set = "OR",
-                Civ = Enum.TryParse(Str(j, "civ"), out Civ c) ? c : Civ.Hika,
+                Civ = Enum.TryParse(Str(j, "civ"), out Civ c) ? c : Civ.Light,
                 Civ2 = Enum.TryParse(Str(j, "civ2"), out Civ c2) ? (Civ?)c2 : null,
-                Type = Enum.TryParse(Str(j, "type"), out CardType t) ? t : CardType.Ryoku,
+                Type = Enum.TryParse(Str(j, "type"), out CardType t) ? t : CardType.Creature,
                 Cost = Int(j, "cost", 1),
                 Power = Int(j, "power", 1000),
                 Rarity = FixRarity(Str(j, "rarity", "C")),

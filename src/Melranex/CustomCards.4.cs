@@ -199,7 +199,7 @@ namespace Melranex
                             if (k.InBattle) g.Destroy(k, x);
                         break;
                     case "discard":
-                        g.RevealToGrave(x.Me, g.Choose(x.Me, "捨てる手札を" + c.X + "枚選んでください（コスト）", cands.Cast<object>(), c.X, c.X, "discardOwn").Cast<Card>().ToList(), k => { g.Log(x.Me.Name + " は手札の「" + k.DisplayName + "」を捨てた"); g.FireAbilities(AbilityTrigger.Discarded, k, x); });
+                        g.RevealToGrave(x.Me, g.Choose(x.Me, "捨てる手札を" + c.X + "枚選んでください（コスト）", cands.Cast<object>(), c.X, c.X, "discardOwn").Cast<Card>().ToList(), k => { g.Log(x.Me.Name + " は手札の「" + k.DisplayName + "」を捨てた"); g.FireAuto("discarded", k); });
                         break;
                     case "destroyField":
                         foreach (Card k in g.Choose(x.Me, "破壊する自分の場のカードを" + c.X + "枚選んでください（コスト）", cands.Cast<object>(), c.X, c.X, "destroyOwn").Cast<Card>().ToList())
@@ -227,7 +227,7 @@ namespace Melranex
             if (!ExOk(s.ExSelf, s.ExCost, s.ExName, src, c, s.NameHas)) return false;
             // While a static condition is being evaluated (staticCondDepth > 0), the printed power
             // is read instead of g.Power.
-            if (s.PowerMax > 0 && (staticCondDepth > 0 ? c.Def.Power : g.Power(c)) > s.PowerMax) return false;
+            if (s.PowerMax > 0 && (staticCondDepth > 0 ? c.Def.Power : g.Power(c, false)) > s.PowerMax) return false;
             if (!CostOk(s.CostMax, c.Def, src?.Owner)) return false;
             if (!CivOk(s.Civ, s.CivNot, c.Def)) return false;
             if (!RaceOk(s.Race, s.RaceNot, c.Def)) return false;
@@ -265,7 +265,7 @@ namespace Melranex
             if (a.Who == "mine" ? subject.Owner != src.Owner : subject.Owner == src.Owner) return false;
             if (subject.InBattle && !TapOk(a.WTap, subject)) return false;
             // On the battle zone the current power counts; elsewhere the printed power counts.
-            int pw = subject.InBattle ? g.Power(subject) : subject.Def.Power;
+            int pw = subject.InBattle ? g.Power(subject, false) : subject.Def.Power;
             if (a.WPowerMax > 0 && pw > a.WPowerMax) return false;
             if (!CostOk(a.WCostMax, subject.Def, src.Owner)) return false;
             if (!CivOk(a.WCiv, a.WCivNot, subject.Def)) return false;
@@ -357,7 +357,7 @@ namespace Melranex
             else put = Scripts.Pick(x, "場に出すブレイカーを" + (s.Count > 1 ? s.Count + "体まで" : "") + "選んでください（出さなくてもよい）", cands, 0, s.Count, "search"); // 出さない選択もできる
             // Zone and CantEnter are checked again because earlier summons in this loop can change
             // them.
-            foreach (Card k in put) if (k.Zone == Zone.Deck && !g.CantEnter(k)) g.Summon(me, k);
+            foreach (Card k in put) if (k.Zone == Zone.Deck && !g.CantEnter(k)) g.Summon(me, k, null, false);
             // Only cards still in the deck are moved. Summoned cards and cards that left the deck
             // during the pick stay where they are.
             var rest = top.Where(c => c.Zone == Zone.Deck && me.Deck.Contains(c)).ToList();

@@ -87,7 +87,7 @@ namespace Melranex
                 {
                     // Every card in battle is checked, not just the targets, and all that reach
                     // power 0 or less are destroyed together.
-                    var dead = g.AllBattle.Where(c => c.InBattle && g.Power(c) <= 0).ToList();
+                    var dead = g.AllBattle.Where(c => c.InBattle && g.Power(c, false) <= 0).ToList();
                     foreach (var c in dead) g.Log(c.DisplayName + " はパワーが0以下になった");
                     g.DestroyMany(dead, x);
                 }
@@ -297,7 +297,7 @@ namespace Melranex
             // 2 shields and 1 guard need 4.
             return dmg > 0 && dmg >= me.Shields.Count + 1 + guards;
         }
-        private static bool BeatableByMine(Game g, Player me, Card c) => me.Battle.Any(b => CanAttackSoon(g, b) && g.Power(b, true) > g.Power(c));
+        private static bool BeatableByMine(Game g, Player me, Card c) => me.Battle.Any(b => CanAttackSoon(g, b) && g.Power(b, true) > g.Power(c, false));
 
         public static double RemovalPriority(Game g, Player me, Card c)
         {

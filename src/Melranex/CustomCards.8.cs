@@ -160,6 +160,17 @@ namespace Melranex
             return null;
         }
 
+        /// <summary>
+        /// マスターを決める。preferred がデッキの中のブレイカーならそれ、でなければコストの高い（同じならパワーの高い）ブレイカー。無ければ 0。
+        /// </summary>
+        public static int PickMaster(IEnumerable<int> ids, int preferred = 0)
+        {
+            var defs = ids.Distinct().Where(id => CardDB.All.ContainsKey(id)).Select(id => CardDB.All[id]).Where(d => d.IsCreature).ToList();
+            if (defs.Any(d => d.Id == preferred)) return preferred;
+            var best = defs.OrderByDescending(d => d.Cost).ThenByDescending(d => d.Power).ThenBy(d => d.Id).FirstOrDefault();
+            return best != null ? best.Id : 0;
+        }
+
         public Dictionary<string, object> ToJson() => new Dictionary<string, object>
         {
             ["name"] = Name,

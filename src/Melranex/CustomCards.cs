@@ -14,44 +14,18 @@ namespace Melranex
     {
         public const int FirstId = 1001;
 
-        public static readonly string[] KeywordList;
-
-        /// <summary>キーワード名 → カードに出す補足テキスト(カッコ書き)。</summary>
-        public static readonly Dictionary<string, string> KeywordNote;
-
-        public static readonly (string, string)[] ActionNotes;
-        public static readonly string[] Rarities;
-        public static readonly string[] Finishes;
         public const string NoManaGainText = "霊力ゾーンに置かれたターンに霊力を生み出さない。";
 
-        public static readonly List<TriggerInfo> Triggers;
-
-        public static readonly List<EffectInfo> Effects;
-
-        public static readonly List<FlagInfo> FlagList;
-        public static readonly string[] HiddenFlags;
-
-        public static readonly List<StaticEffectInfo> StaticEffects;
-        public static readonly string[] PlayerTargets;
         public const int CostUpToMana = -1;
 
-        public static readonly List<AutoEventInfo> AutoEvents;
-
-        public static readonly List<CounterKind> CounterKinds;
-
-        public static readonly List<AutoEffectInfo> AutoEffects;
         public const string DelayedWords = "このターンのエンドフェイズ開始時、";
-        public static readonly (string, string)[] Masks;
         public const int HannyaPowerAttacker = 6000;
-        public static readonly (string, string, bool, bool)[] CondKinds;
-        public static readonly (string, string)[] PerKinds;
         /// <summary>
         /// Thread-static fields start at 0, null or false on every thread, whatever initial value
         /// is set.
         /// </summary>
         [ThreadStatic]
         private static int staticCondDepth;
-        public static readonly (string, string)[] CostKinds;
         [ThreadStatic]
         private static List<Card> presetTargets;
         [ThreadStatic]
@@ -307,7 +281,6 @@ namespace Melranex
 
         public const string BombPrefix = "スペカ宣言－";
         public static string BombKeyword(string name) => BombPrefix + @"「" + name.Trim() + @"」";
-        static readonly HashSet<string> RemovalKeys;
 
         /// <summary>今あるオリジナルカードIDの最大値 + 1。無ければ FirstId。</summary>
         public static int NextId() => Math.Max(FirstId, CardDB.All.Keys.Where(k => k >= FirstId).DefaultIfEmpty(0).Max() + 1);

@@ -14,7 +14,7 @@ namespace Melranex
         public Response Decide(Game g, Request r)
         {
             // An action window with no actions skips the pause, since there is nothing to choose.
-            if (r.Kind != RequestKind.ActionWindow || r.Actions.Count > 0)
+            if (r.Kind != ReqKind.Main || r.Actions.Count > 0)
             {
                 var sw = Stopwatch.StartNew();
                 int target = ms();

@@ -416,6 +416,47 @@ namespace Melranex
             { "白", "Light" }, { "青", "Water" }, { "黒", "Darkness" }, { "赤", "Fire" }, { "緑", "Nature" },
             { "Light", "Light" }, { "Water", "Water" }, { "Darkness", "Darkness" }, { "Fire", "Fire" }, { "Nature", "Nature" }
         };
+        // 対象の条件文（Filt の書き方: 「K」を持つ／色／種族／パワーN以下／コストN以下 を「で」でつなぎ「の」で終わる）を辞書へ
+        private static void ReadFilter(string f, Dictionary<string, object> st)
+        {
+            f = (f ?? "").Trim();
+            if (f.EndsWith("の")) f = f.Substring(0, f.Length - 1);
+            Match kw = Regex.Match(f, @"^((?:「[^」]+」か?)+)を(持つ|持たない)");
+            if (kw.Success)
+            {
+                st["kw"] = string.Join("／", Regex.Matches(kw.Groups[1].Value, "「([^」]+)」").Cast<Match>().Select(m => m.Groups[1].Value));
+                st["kwNot"] = kw.Groups[2].Value == "持たない";
+                f = f.Substring(kw.Length);
+            }
+            List<string> civs = new List<string>(), races = new List<string>();
+            bool civNot = false, raceNot = false;
+            foreach (string part in f.Split(new[] { 'で' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                Match pm = Regex.Match(part, @"^(パワー|コスト)(\d+)以下$");
+                if (pm.Success) st[pm.Groups[1].Value == "パワー" ? "powerMax" : "costMax"] = double.Parse(pm.Groups[2].Value);
+                else if (part == "コストが最大霊力以下") st["costMax"] = (double)CustomCards.CostUpToMana;
+                else
+                {
+                    bool not = part.EndsWith("以外");
+                    string body = not ? part.Substring(0, part.Length - 2) : part;
+                    if (body.EndsWith("色")) { civs.AddRange(body.Split(new[] { "色か" }, StringSplitOptions.RemoveEmptyEntries)); civNot = not; }
+                    else { races.AddRange(body.Split(new[] { 'か' }, StringSplitOptions.RemoveEmptyEntries)); raceNot = not; }
+                }
+            }
+            st["civ"] = string.Join(",", civs); st["civNot"] = civNot;
+            st["race"] = string.Join("／", races); st["raceNot"] = raceNot;
+            CleanCivRace(st, "civ", "civNot", "race", "raceNot");
+        }
+        // AI が読んだ 1 行を整える。文面どおりに読める文はその読みを採り、それ以外は AI の永続能力の色・種族を正規化する
+        public static Dictionary<string, object> FixLine(string line, Dictionary<string, object> ai)
+        {
+            Dictionary<string, object> quick = QuickLine(line);
+            if (quick != null) return quick;
+            if (ai != null && ai.TryGetValue("statics", out object sv) && sv is List<object> sts)
+                foreach (Dictionary<string, object> o in sts.OfType<Dictionary<string, object>>())
+                    CleanCivRace(o, "civ", "civNot", "race", "raceNot");
+            return ai;
+        }
         private static void CleanCivRace(Dictionary<string, object> o, string civKey, string notKey, string raceKey, string raceNotKey)
         {
             Dictionary<string, string> civMap = CivWord;
