@@ -190,7 +190,7 @@ namespace EvlaRix {
 			else
 				MenuItem("フリーデュエル", "FREE DUEL", "ストーリーの第1話か第2話をクリアすると遊べます", () => ShowNotice("ストーリーの第1話か第2話をクリアすると遊べます（第1話はマリサ・レイマ戦、第2話はアリス・アリス２戦）。「つづきから」で物語から始められます。"), new Color(.62f, .66f, .70f), "error");
 			MenuItem("ストーリー", "STORY", "幻想郷の物語をデュエルで進める", ShowStory, new Color(.98f, .50f, .66f));
-			MenuItem("デッキ構築", "DECK", "デッキを組む・編集する", () => ShowDecks(), new Color(1f, .68f, .22f));
+			MenuItem("デッキ構築", "DECK", "デッキを組む・編集する", () => ShowDeckList(), new Color(1f, .68f, .22f));
 			if (ShopOpen)
 				MenuItem("パック購入", "SHOP", "香霖堂でパックを買ってカードを集める", ShowShop, new Color(.38f, .80f, .50f));
 			else

@@ -896,6 +896,25 @@ namespace EvlaRix
             return new string(a).ToLowerInvariant();
         }
 
+        /// <summary>プールの絞り込み: 未入手の表示、検索語（名前・種族・文面。かなとカナ、大文字小文字は同じに扱う）と検索ポップアップの条件</summary>
+        private bool Pass(CardDef d)
+        {
+            if (!showUnowned && Owned(d) <= 0) return false;
+            if (!string.IsNullOrWhiteSpace(search))
+            {
+                string q = Kana(search.Trim());
+                if (!new[] { d.Name, d.Race }.Concat(d.Text).Any(t => Kana(t).Contains(q))) return false;
+            }
+            if (fCiv.Count > 0 && !fCiv.Any(d.HasCiv)) return false;
+            if (fType.Count > 0 && !fType.Contains(d.Type)) return false;
+            if (fCostMin > 0 && d.Cost < fCostMin || fCostMax > 0 && d.Cost > fCostMax) return false;
+            if ((fPowMin > 0 || fPowMax > 0) && (!d.IsCreature || fPowMin > 0 && d.Power < fPowMin || fPowMax > 0 && d.Power > fPowMax)) return false;
+            if (fRarity.Count > 0 && !fRarity.Contains(d.Rarity)) return false;
+            if (fKw.Count > 0 && !fKw.Any(d.Has)) return false;
+            if (fRace.Count > 0 && !fRace.Any(d.HasRace)) return false;
+            return true;
+        }
+
         private void UpdateUnownedBtn()
         {
             if (unownedText == null) return;

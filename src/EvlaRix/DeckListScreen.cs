@@ -258,6 +258,23 @@ namespace EvlaRix
             if (d.HasIllegal) { DeckEditor.MarkIllegal(box); dn.color = Color.white; }
         }
 
+        /// <summary>右のプレビュー: 選択中のデッキの名前・枚数・マスター・警告と、カード一覧（コスト順）</summary>
+        private void BuildPreview()
+        {
+            lastName = sel?.Name;
+            U.Clear(previewContent);
+            pendingPreview.Clear();
+            buttonsRow.gameObject.SetActive(sel != null);
+            if (sel == null) { headText.text = "デッキがありません"; infoText.text = ""; return; }
+            headText.text = sel.Name;
+            var master = sel.Master != 0 && CardDB.All.TryGetValue(sel.Master, out var m) ? m.Name : "自動";
+            var warn = sel.Validate();
+            infoText.text = $"{sel.Cards.Count}枚\u3000マスター：{master}" + (warn != null ? "\n⚠ " + warn : "");
+            infoText.color = warn != null ? WarnCol : DeckEditor.InkSub;
+            foreach (var def in sel.Cards.Where(CardDB.All.ContainsKey).Select(CardDB.Get).OrderBy(d => d.Cost).ThenBy(d => d.Id))
+                Thumb(previewContent, def, PreviewW, PreviewH, pendingPreview);
+        }
+
         private void UpdateRings()
         {
             // Rings whose object was destroyed are skipped.

@@ -16,6 +16,8 @@ namespace EvlaRix {
         /// <summary>ブラックレア（BR）の確率（%）</summary>
         public double BrRate = 5.0;
         public List<int> Cards = new List<int>();
+        /// <summary>収録カードの定義（CardDB に無い id は除く）。</summary>
+        public List<CardDef> Defs => Cards.Where(CardDB.All.ContainsKey).Select(CardDB.Get).ToList();
 
         public Dictionary<string, object> ToJson() {
             return new Dictionary<string, object> {

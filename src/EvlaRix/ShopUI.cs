@@ -275,13 +275,13 @@ namespace EvlaRix
                     img.material = mat; // 斜めシャイン
                 else
                 {
-                    var shine = MD.Raw(art, MD.Streak, new Color(1, 1, 1, 0.30f), "shine");
-                    shine.raycastTarget = false;
-                    shine.rectTransform.sizeDelta = new Vector2(size.x * 0.5f, size.y * 1.4f);
-                    shine.rectTransform.localRotation = Quaternion.Euler(0, 0, -20);
-                    var ps = art.gameObject.AddComponent<PackShine>();
-                    ps.Shine = shine.rectTransform;
-                    ps.Width = size.x;
+                    var streak = MD.Raw(art, MD.Streak, new Color(1, 1, 1, 0.30f), "shine");
+                    streak.raycastTarget = false;
+                    streak.rectTransform.sizeDelta = new Vector2(size.x * 0.5f, size.y * 1.4f);
+                    streak.rectTransform.localRotation = Quaternion.Euler(0, 0, -20);
+                    var shiner = art.gameObject.AddComponent<PackShine>();
+                    shiner.Shine = streak.rectTransform;
+                    shiner.Width = size.x;
                     art.gameObject.AddComponent<RectMask2D>(); // キラが枠を越えない
                 }
                 return art;
