@@ -41,7 +41,7 @@ namespace EvlaRix
         /// <summary>
         /// Three repairs per match, and none without a match.
         /// </summary>
-        bool CanRepair => match != null && match.Repairs < 3;
+        bool CanRepair => match != null && match.Repairs < NetMatch.MaxRepairs;
 
         void Fail(string why) { Problem = why; throw new GameAbortException(); }
 

@@ -237,7 +237,7 @@ namespace EvlaRix
             var ips = NetSession.LocalAddresses();
             addrText.text = ips.Count == 0
                 ? "（IP アドレスが分かりませんでした）"
-                : $"この PC の IP アドレス：<b>{string.Join("　／　", ips)}</b>　（ポート {7777}）";
+                : $"この PC の IP アドレス：<b>{string.Join("　／　", ips)}</b>　（ポート {NetSession.Port}）";
             status.text = "相手が入るのを待っています…";
             SFX.Play("decide", 0.8f);
         }
@@ -275,13 +275,20 @@ namespace EvlaRix
         {
             var d = decks[sel];
             return new Dictionary<string, object> {
-                {"t","hello"}, {"ver","1"}, {"cards",NetSession.CardsHash()},
+                {"t","hello"}, {"ver",NetSession.Version}, {"cards",NetSession.CardsHash()},
                 {"name", string.IsNullOrWhiteSpace(nameField.text) ? "プレイヤー" : nameField.text.Trim()},
                 {"deck", d.Cards.Cast<object>().ToList()}, {"master", d.Master}, {"avatar", MyAvatar()},
                 {"chooseMana", app.ChooseMana},
                 {"noIllegal", s != null && s.IsHost && noIllegal},   // 部屋を作る側が決める
             };
         }
+
+        /// <summary>相手の hello に載ってきたデッキ（"deck" のカード id と "master"）。数は double で届く。</summary>
+        static DeckList DeckOf(Dictionary<string, object> m) => new DeckList
+        {
+            Cards = ((List<object>)m["deck"]).Select(o => (int)(double)o).ToList(),
+            Master = m.TryGetValue("master", out object ms) && ms is double md ? (int)md : 0
+        };
 
         void Update()
         {
@@ -327,7 +334,7 @@ namespace EvlaRix
                 if (t == "hello")
                 {
                     // Must match the "ver" value sent in Hello.
-                    if (m["ver"] as string != "1") { Fail("相手とゲームのバージョンが違います"); return; }
+                    if (m["ver"] as string != NetSession.Version) { Fail("相手とゲームのバージョンが違います"); return; }
                     if (m["cards"] as string != NetSession.CardsHash()) { Fail("相手とカードのデータ（custom_cards.json）が違います"); return; }
                     // 部屋を作った側が「違法カードの制限」で禁じたカードが、どちらのデッキにも入っていないことを確かめる
                     if (s.IsHost && noIllegal && DeckOf(m).HasIllegal)
