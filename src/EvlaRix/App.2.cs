@@ -296,13 +296,13 @@ namespace EvlaRix {
 			var col = U.Rect("col", panel.transform);
 			U.Stretch(col, 30, 26, 30, 26);
 			U.VL(col.gameObject, 14, 0, TextAnchor.UpperCenter, true);
-			Slider("BGMの音量", () => Prefs.Music, v => Prefs.Music = v);
-			Slider("効果音の音量", () => Prefs.Voice, v => Prefs.Voice = v);
+			Slider("BGMの音量", () => BgmLevel * 10, v => { BgmLevel = Mathf.RoundToInt(v / 10f); ApplyVolumes(false); });
+			Slider("効果音の音量", () => SeLevel * 10, v => { SeLevel = Mathf.RoundToInt(v / 10f); ApplyVolumes(false); });
 			Pick("画面の大きさ", ScreenSizeName, () => CycleScreenSize());
 			// Each press advances one step and wraps. With 3 names, 2 goes to 0.
-			Pick("CPUの速さ", () => CpuNames[Cpu], () => Cpu = (Cpu + 1) % CpuNames.Length);
-			Pick("対戦の演出", () => LongNames[PrefLong], () => PrefLong = (PrefLong + 1) % LongNames.Length);
-			Pick("場のキャラの立ち絵", () => AvatarNames[Avatars.EffectMode], () => Avatars.EffectMode = (Avatars.EffectMode + 1) % AvatarNames.Length);
+			Pick("CPUの速さ", SpeedName, () => Speed = Speed > 450 ? 450 : 900);
+			Pick("対戦の演出", () => AnimOn ? "ON" : "OFF", () => AnimOn = !AnimOn);
+			Pick("場のキャラの立ち絵", () => ShowUnits ? "表示する" : "表示しない", () => ShowUnits = !ShowUnits);
 			Pick("ブレイクするシールド", () => ShieldPickNames[ShieldPickMode], () => ShieldPickMode = (ShieldPickMode + 1) % ShieldPickNames.Length);
 			U.LE(U.Rect("space", col).gameObject, -1, 20);
 			var row2 = U.Rect("row2", col);
@@ -311,8 +311,7 @@ namespace EvlaRix {
 			DeckEditor.SkyBtn(row2, "ルール説明", ShowRules, 220, 70, 26);
 			DeckEditor.SkyBtn(row2, "クレジット", ShowCredits, 220, 70, 26);
 			DeckEditor.SkyBtn(row2, "保存して戻る", () => {
-				SavePrefs.SetInt("effectMode", Avatars.EffectMode);
-				SavePrefs.Save();
+				SaveOptions();
 				ShowTitle();
 			}, 220, 70, 26, new Color(1f, .7f, .2f));
 			DeckEditor.SkyBtn(row2, "ゲーム終了", () => Application.Quit(), 220, 70, 26, new Color(.95f, .45f, .5f));
@@ -378,8 +377,31 @@ namespace EvlaRix {
 			GameScreen3D.FxCheckModeNext = mode;
 			StartGame(p1, p2, "002", "039");
 		}
+		// 開発メニュー（タイトルのバージョン表示から）：各デバッグ画面へ
 		public void ShowDebug() {
-			ShowTitle();
+			var p = NewScreen("debug", true);
+			DeckEditor.Background(p);
+			DeckEditor.TopBand(p, "開発メニュー", ShowTitle);
+			var panel = DeckEditor.GlassPanel(p, "debug");
+			U.Anchor(panel.rectTransform, .25f, .04f, .75f, .90f);
+			var col = U.Rect("col", panel.transform);
+			U.Stretch(col, 30, 16, 30, 16);
+			U.VL(col.gameObject, 6, 0, TextAnchor.UpperCenter, true);
+			Item("演出確認", () => StartFxCheck("normal"));
+			Item("演出確認（夜）", () => StartFxCheck("night"));
+			Item("演出確認（カットイン）", () => StartFxCheck("cutin"));
+			Item("カード作成", () => ShowCardCreator());
+			Item("カード画像作成", () => ShowCardMaker());
+			Item("ストーリー編集", () => ShowStoryEditor());
+			Item("ストーリーのデッキ編集", ShowStoryDeckEditor);
+			Item("デュエル中のセリフ編集", ShowDialogueEditor);
+			Item("チュートリアルのセリフ編集", () => ShowTutorialEditor());
+			Item("アドバイス編集", () => ShowAdviceEditor());
+			Item("パック編集", ShowPackEditor);
+			Item("CPUのプレイング調整", ShowAiTuneViewer);
+			Item("カードの評価値", ShowEvalViewer);
+			Item("タイトルへ戻る", ShowTitle);
+			void Item(string label, Action act) { U.LE(DeckEditor.SkyBtn(col, label, act, 520, 50, 22).gameObject, -1, 50); }
 		}
 		public void ShowAiTuneViewer() { NewScreen("aiTuneViewer", true).gameObject.AddComponent<AiTuneViewer>().Init(this); }
 		public void ShowEvalViewer() { NewScreen("evalViewer", true).gameObject.AddComponent<EvalViewer>().Init(this); }

@@ -278,6 +278,7 @@ namespace EvlaRix
             Use3D = SavePrefs.GetInt("use3d", 1) == 1;
             MyAvatar = SavePrefs.GetString("avatar", "auto");
             BgmOn = SavePrefs.GetInt("bgm", 1) == 1;
+            BGM.Enabled = BgmOn;
             BgmLevel = SavePrefs.GetInt("bgmlv", 5);
             SeLevel = SavePrefs.GetInt("selv", 6);
             // 音量は設定画面を開く前でも出す（保存値から直接反映）
@@ -322,11 +323,11 @@ namespace EvlaRix
         }
 
         /// <summary>保存された画面サイズを反映（モニターに収まらなければ収まる一番大きいサイズへ）</summary>
-        public void ApplyScreenSize()
+        public void ApplyScreenSize(bool fromPrefs = true)
         {
-            // The index is read again from saved prefs, not taken from the current field. An
-            // out-of-range saved value is clamped, and the default is 1.
-            ScreenSizeIndex = Mathf.Clamp(SavePrefs.GetInt("screenSize", 1), 0, ScreenSizes.Length - 1);
+            // The index is read again from saved prefs unless the options screen is trying a new
+            // size. An out-of-range saved value is clamped, and the default is 1.
+            if (fromPrefs) ScreenSizeIndex = Mathf.Clamp(SavePrefs.GetInt("screenSize", 1), 0, ScreenSizes.Length - 1);
             var size = ScreenSizes[ScreenSizeIndex];
             // Item3 marks a fullscreen entry. It always uses the monitor's current resolution.
             if (size.Item3)
@@ -349,6 +350,9 @@ namespace EvlaRix
             }
             Screen.SetResolution(w, h, FullScreenMode.Windowed);
         }
+
+        /// <summary>オプション：画面の大きさを次へ（保存は SaveOptions）</summary>
+        public void CycleScreenSize() { ScreenSizeIndex = (ScreenSizeIndex + 1) % ScreenSizes.Length; if (!AutoTest) ApplyScreenSize(false); }
 
         public string ScreenSizeName() => ScreenSizes[Mathf.Clamp(ScreenSizeIndex, 0, ScreenSizes.Length - 1)].Item4;
 
