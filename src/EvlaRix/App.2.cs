@@ -95,7 +95,7 @@ namespace EvlaRix {
 				SavePrefs.DeleteKey("save_started");
 				SavePrefs.DeleteKey("tut_deckedit");
 				SavePrefs.Save();
-				StartFromBeginning();
+				StartFirstChapter();
 				return;
 			}
 			NewGameConfirm = GameScreen3D.DuelStyleConfirm((RectTransform)current.transform, "完全にセーブデータを削除して最初から始めます。\nよろしいですか？", "全てのデッキを初期化して始めます。", "はじめから", () => {
@@ -113,7 +113,7 @@ namespace EvlaRix {
 				SavePrefs.DeleteKey("storyDeck");
 				SavePrefs.DeleteKey("tut_deckedit");
 				SavePrefs.Save();
-				StartFromBeginning();
+				StartFirstChapter();
 			}, null, 1);
 		}
 		// 現在のデッキファイルを、日時付きでバックアップする（全消去の前に、手作りデッキを守る安全網）
@@ -219,8 +219,8 @@ namespace EvlaRix {
 			// The bubble goes last so it draws above the panel and labels created after it.
 			menuBubble.transform.SetAsLastSibling();
 
-			string ChapterKey(string key) { return lastCh == null ? null : key + "_" + lastCh.Id; }
-			void ClickMenuHero() { MenuSay(menuBubble, "menuTap", ChapterKey("menuTap")); }
+			string ChapterKey(string key) { return lastCh == null ? null : key + ":" + lastCh.Id; }
+			void ClickMenuHero() { MenuSay(menuBubble, "menuClick", ChapterKey("menuClick")); }
 			void MenuItem(string title, string en, string sub, Action act, Color acc, string se = null) { MenuButton(col, title, en, sub, act, acc, se: se); }
 			void ShowNotice(string text) { if (notice != null) { notice.text = text; } }
 		}

@@ -249,7 +249,7 @@ namespace EvlaRix
                 // The special row is highlighted only while no picker is open.
                 bool selected = key == SpecialKey && adding == null;
                 // An effect id not in the list is shown raw.
-                string effectName = CharaSpecial.Effects.FirstOrDefault(x => x.id == sp.Effect).name ?? sp.Effect;
+                string effectName = CharaSpecial.Effects.FirstOrDefault(x => x.v == sp.Effect).label ?? sp.Effect;
                 Row(midList, (CharaSpecial.Edited(chara) ? "<color=#d05a00>[変更]</color>" : "") +
                     "<b>★ 特殊演出（対戦相手の時）</b>：演出 " + effectName + " ／ 専用BGM " + BGM.Name(sp.Bgm),
                     selected, () => { key = SpecialKey; adding = null; BuildMid(); BuildEdit(); });

@@ -164,6 +164,44 @@ public static class StoryData {
         _ => new Color(0.30f, 0.45f, 0.60f)
     };
 
+    // story.json（無ければ組み込みの章）と story_decks.json（無ければ既製デッキ）を読む。
+    // 保存した時に無かった組み込みの章は足し、builtins にあるのに消えている章は作者が消したものとして足さない
+    public static void Load(bool force = false)
+    {
+        TutorialTexts.FilePath = Path.Combine(Plat.JsonDir, "tutorial_text.json");
+        if (loaded && !force) return;
+        loaded = true;
+        Chapters.Clear(); known.Clear();
+        try
+        {
+            if (File.Exists(StoryPath))
+            {
+                var root = (Dictionary<string, object>)Json.Parse(File.ReadAllText(StoryPath));
+                Restore(Json.Write(root["chapters"]));
+                if (root.TryGetValue("builtins", out var b) && b is List<object> bl) known.UnionWith(bl.OfType<string>());
+            }
+        }
+        catch (System.Exception e) { Debug.LogWarning("story.json: " + e); Chapters.Clear(); known.Clear(); }
+        int at = 0;
+        foreach (var b in Builtins())
+        {
+            int i = Chapters.FindIndex(c => c.Id == b.Id);
+            if (i >= 0) { at = i + 1; continue; }
+            if (known.Contains(b.Id)) continue;
+            Chapters.Insert(at++, b);   // 前の組み込みの章の後ろに
+        }
+
+        Decks.Clear();
+        try
+        {
+            if (File.Exists(DecksPath))
+                foreach (Dictionary<string, object> d in (List<object>)Json.Parse(File.ReadAllText(DecksPath)))
+                    Decks.Add(DeckList.FromJson(d));
+        }
+        catch (System.Exception e) { Debug.LogWarning("story_decks.json: " + e); Decks.Clear(); }
+        if (Decks.Count == 0) Decks.AddRange(StoryDeckDefaults.All());
+    }
+
     public static void Save()
     {
         // Errors while building or writing are only logged, so the caller cannot tell whether

@@ -1369,6 +1369,17 @@ namespace EvlaRix
             GiftDeck(app, s.Value);
         }
 
+        // 台本（TutorialScript）のもらえるデッキを、カードごと持たせて保存したデッキに加える（同じ名前のデッキがあれば足さない）
+        public static void GiftDeck(App app, string tutorialId)
+        {
+            var tut = TutorialScript.Get(tutorialId);
+            if (tut == null) return;
+            Collection.Give(tut.GiftDeck);
+            if (app.Saved.Any(d => d.Name == tut.GiftName)) return;
+            app.Saved.Add(new DeckList { Name = tut.GiftName, Cards = tut.GiftDeck.ToList(), Master = tut.GiftMaster });
+            app.SaveDecks();
+        }
+
         void Update()
         {
             // ホイールで前の会話を見返す

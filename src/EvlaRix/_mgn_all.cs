@@ -346,7 +346,7 @@ namespace EvlaRix
     {
         public string Id = "", Title = "";
         /// <summary>章を始めるための条件。</summary>
-        public List<(string, int)> Missions;
+        public List<(string kind, int n)> Missions;
         public List<StoryStep> Steps = new List<StoryStep>();
     }
 }
