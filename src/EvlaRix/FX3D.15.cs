@@ -65,6 +65,15 @@ namespace EvlaRix
             }
             float nextStrike = 0f;
             float strikeFlash = 0f;
+            // One strike from above the view down to the spot the shield left, and a flash that
+            // the hold loop below fades.
+            void FlashEmptyShieldPile()
+            {
+                Vector2 to = UIPos(board.ShieldPos(c.Owner, c)) - center;
+                Vector2 from = new Vector2(to.x + (float)(rnd.NextDouble() * 2 - 1) * 300f, 560f);
+                bolts.Strikes.Add(BoltGraphic.Make(from, to, 4f, col, rnd, 0.3f));
+                strikeFlash = 1f;
+            }
             Image flash = U.Panel(root, new Color(1f, 1f, 1f, 0f), "flash");
             flash.raycastTarget = false;
             flash.rectTransform.sizeDelta = new Vector2(4000f, 3000f);

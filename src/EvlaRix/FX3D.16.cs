@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Melranex;
-using static EvlaRix.DevCommand;
-using static EvlaRix.Music;
 
 namespace EvlaRix
 {

@@ -25,6 +25,15 @@ Color.white,
 0.50f);
             var cardRt = card.rectTransform;
             Vector2 px = cardRt.sizeDelta;
+            // An empty centre-anchored layer beside the card (same parent) at sibling index idx.
+            RectTransform Bal(string name, int idx)
+            {
+                var t = U.Rect(name, cardRt.parent);
+                t.anchorMin = t.anchorMax = new Vector2(0.5f, 0.5f);
+                t.sizeDelta = Vector2.zero;
+                t.SetSiblingIndex(idx);
+                return t;
+            }
             // The back layer takes the card's sibling index and the front one takes the next
             // index, so the card draws between them.
             RectTransform tBack = Bal("decoBack",
@@ -252,6 +261,26 @@ cyc),
             for (int k = 0; k < 16; k++)
             {
                 knives.Add(RawUI(clock, KnifeTex, new Vector2(46, 184), new Color(1f, 1f, 1f, 0f)));
+            }
+            // The knives ring the watch, points inward. They close in from 1300 to 430 over the
+            // first 0.5 s and creep on until the stop at 1.68 s, where they hang. Once thrown,
+            // speed (1 and up) carries them on toward the centre. a scales their alpha.
+            void Knives(float t, float speed, bool thrown, float a)
+            {
+                float tt = Mathf.Min(t, 1.68f);
+                float r = Mathf.Lerp(1300f, 430f, EaseOut(Mathf.Clamp01(tt / 0.5f))) - 40f * tt;
+                if (thrown) r = Mathf.Max(0f, r - (speed - 1f) * 110f);
+                for (int i = 0; i < knives.Count; i++)
+                {
+                    float ang = i * (360f / knives.Count) + 11f;
+                    float rad = ang * Mathf.Deg2Rad;
+                    var kr = knives[i].rectTransform;
+                    kr.anchoredPosition = new Vector2(Mathf.Cos(rad), Mathf.Sin(rad)) * r;
+                    // The blade points up in the texture, so turning it by ang + 90 aims it at the
+                    // centre.
+                    kr.localRotation = Quaternion.Euler(0f, 0f, ang + 90f);
+                    knives[i].color = new Color(1f, 1f, 1f, Mathf.Clamp01(t / 0.3f) * a);
+                }
             }
             // Four ticks move the minute hand 30, 18, 9 and 3 degrees, each eased out over tDur,
             // taking it from -150 to -210.

@@ -18,7 +18,7 @@ namespace EvlaRix
             go.transform.SetParent(fxRoot, false);
             var mesh = new Mesh(); mesh.MarkDynamic();
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterials = new[] { bac(Assets3D.Back), bac(Assets3D.Back), bac(cardSide != null ? cardSide : Texture2D.whiteTexture) };
+            go.AddComponent<MeshRenderer>().sharedMaterials = new[] { UnlitOf(Assets3D.Back), UnlitOf(Assets3D.Back), UnlitOf(cardSide != null ? cardSide : Texture2D.whiteTexture) };
             //三角形ごと：骨の先取り + ローカル座標 + 面0=裏,1=表の素材    
             int nt = m.Tris.Count;
             var verts = new Vector3[nt * 3];
@@ -204,7 +204,7 @@ namespace EvlaRix
                 yield return new WaitForSeconds(dur * 0.06f);
             }
             //集めて光ってから、山に重なって消える
-            Fx.Particles(fxRoot, center, new Color(.75f, .55f, 1f), Assets3D.Star, 20, .6f, .2f, 2f, size: .6f, grav: 0f);
+            Fx.Particles(fxRoot, center, new Color(.75f, .55f, 1f), Assets3D.Star, 20, .6f, .6f, 2f, gravity: 0f);
             yield return Tween(dur * 0.12f, k =>
             {
                 for (int i = 0; i < n; i++) if (cards[i] != null)
@@ -232,7 +232,7 @@ namespace EvlaRix
             if (!master2) gs.PoolFlash(e.P, e.C);
             var ecol = SideCol(e.C.Owner);
             Fx.Particles(fxRoot, target + Vector3.up * .1f, ecol, Assets3D.Star,
-                24, 0.7f, 0.25f, 2.2f, size: .3f, grav: -0.3f, glow: true, soft: .5f);
+                24, 0.7f, .3f, 2.2f, gravity: -0.3f);
             StartCoroutine(Circle(target, ecol, 1.3f, .6f, 200f));
             Sparks(target + Vector3.up * .1f, Color.Lerp(ecol, Color.white, .4f), 12, 4f, -0.4f, true, .5f);
             StartCoroutine(Shock(target, Color.Lerp(ecol, Color.white, .5f)));

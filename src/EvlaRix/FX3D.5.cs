@@ -38,7 +38,7 @@ namespace EvlaRix
             var o = board.Obj(e.C);
             if (o == null) yield break;
             // The aura starts only if the card does not already have one.
-            if (!auras.ContainsKey(e.C)) StartAura(o);     // 突撃のあいだ機体にオーラを付ける
+            if (!auras.ContainsKey(e.C)) StartAura(o, gs.Tier(e.C));     // 突撃のあいだ機体にオーラを付ける
             // 出発点。ユニットが無ければカード位置の少し上
             Vector3 from = o.UnitHolder != null ? o.UnitHolder.position - o.UnitOffset
                 : o.TPos + Vector3.up * 0.1f;
@@ -89,7 +89,7 @@ namespace EvlaRix
             StartCoroutine(Shock(target, Color.Lerp(col, Color.white, 0.5f), 4.5f, 0.35f, false));
             StartCoroutine(Shock(target, new Color(1f, 0.9f, 0.6f), 2.5f, 0.25f, false));
             Fx.Particles(fxRoot, target, new Color(1f, 0.9f, 0.5f), Assets3D.Star, 50,
-                0.6f, 0.35f, 7f, spin: false, tintMul: 0.2f, glow: 0.6f, tint: col);
+                0.6f, 0.35f, 7f, color2: col);
             Fx.Particles(fxRoot, target, new Color(1f, 0.5f, 0.2f), Assets3D.Soft, 25,
                 0.5f, 0.9f, 3f, false, 0f, null, 0.3f, 0f);
             // 太い一本筋の斬撃
@@ -240,7 +240,7 @@ namespace EvlaRix
             root.localPosition = fromUI;
             var col = new Color(0.65f, 0.9f, 1f);
             var glow = RawUI(root, MD.Radial, new Vector2(170, 170), new Color(col.r, col.g, col.b, 0.85f));
-            var core = RawUI(root, Assets3D.Star, new Vector2(80, 80));
+            var core = RawUI(root, Assets3D.Star, new Vector2(80, 80), Color.white);
             SFX.Play("flip", 0.6f);
             // 放物線で飛ばし、残光を少しずつ置いていく
             var midp = (fromUI + to) / 2 + new Vector2(0, 160);
@@ -360,7 +360,7 @@ namespace EvlaRix
                 shards.Add((g.transform, v, Random.insideUnitSphere * 260, m, true));
             }
             Fx.Particles(fxRoot, pos + Vector3.up * 0.3f, new Color(0.85f, 0.95f, 1f), Assets3D.Star, 30,
-                0.9f, 0.22f, 2.5f, spin: false, tintMul: 0.5f, glow: 0.3f);
+                0.9f, 0.22f, 2.5f);
             // 飛び散らせ、薄れて消える
             float t0 = Time.time, life = 1f * Speed;
             while (Time.time - t0 < life)
@@ -422,7 +422,7 @@ namespace EvlaRix
             var center = ViewCenter() + new Vector2(0, 30);
             root.localPosition = center;
             var glow = RawUI(root, MD.Radial, new Vector2(760, 760), new Color(0.6f, 0.9f, 1f, 0));
-            var card = RawUI(root, Assets3D.CardFace(c.Def), new Vector2(330, 461));
+            var card = RawUI(root, Assets3D.CardFace(c.Def), new Vector2(330, 461), Color.white);
             card.material = Assets3D.FoilUI(c.Def);    // 素材差も見えるように
 
             // 浮かび出て、裏返りながら手前へ。ひかり。

@@ -54,8 +54,8 @@ namespace EvlaRix
             go.AddComponent<FollowCardObj>().O = o;
             Vector3 box = new Vector3(Board3D.CardSize.x * 0.95f, 0.05f, Board3D.CardSize.y * 0.95f);
             // core ground glow
-            Particles(go.transform, o.T.position, c, Assets3D.Soft, 0, 0.6f, 0.5f * Mathf.Sqrt(k), 1.1f, additive: true, speed: 40f * k, box: box, lifeMax: 0.2f, grav: -0.7f, colEnd: Color.Lerp(c, Color.white, 0.55f));
-            Particles(go.transform, o.T.position, Color.Lerp(c, Color.white, 0.6f), Assets3D.Star, 0, 0.7f, 0.17f, 1.6f, additive: true, speed: 12f * k, box: box, lifeMax: 0.2f, grav: -0.5f);
+            Particles(go.transform, o.T.position, c, Assets3D.Soft, 0, 0.6f, 0.5f * Mathf.Sqrt(k), 1.1f, additive: true, loop: true, rate: 40f * k, shapeBox: box, gravity: -0.7f, color2: Color.Lerp(c, Color.white, 0.55f));
+            Particles(go.transform, o.T.position, Color.Lerp(c, Color.white, 0.6f), Assets3D.Star, 0, 0.7f, 0.17f, 1.6f, additive: true, loop: true, rate: 12f * k, shapeBox: box, gravity: -0.5f);
             // sparkle column on hero
             if (tier >= 2)
             {

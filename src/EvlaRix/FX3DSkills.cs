@@ -119,6 +119,26 @@ namespace EvlaRix
             // The exit runs from outStart to total, so outStart must stay below total for the
             // fighters to leave.
             float outStart = result == 0 ? 1.92f : 3.10f; // when the thrown sides start leaving
+            // A blow where the two sides meet: a bolt across the seam between the fighters,
+            // width and branches as given, living life seconds, with a full flash.
+            void ArtBlow(float width, int branches, float life)
+            {
+                float sx = seam.rectTransform.anchoredPosition.x;
+                float y = (float)(rnd.NextDouble() * 2 - 1) * 220f;
+                var a = new Vector2(sx - 320f - (float)rnd.NextDouble() * 180f, y);
+                var b = new Vector2(sx + 320f + (float)rnd.NextDouble() * 180f, y + (float)(rnd.NextDouble() * 2 - 1) * 160f);
+                bolts.Strikes.Add(BoltGraphic.Make(a, b, width, rnd.NextDouble() < 0.5 ? boltBlue : boltViolet, rnd, life, branches));
+                strikeFlash = 1f;
+            }
+            // A thin bolt running the length of the seam (tilted 8°, so x = seam x - y·tan 8°).
+            void SeamBolt()
+            {
+                float sx = seam.rectTransform.anchoredPosition.x;
+                var a = new Vector2(sx - 560f * tanT, 560f);
+                var b = new Vector2(sx + 560f * tanT, -560f);
+                bolts.Strikes.Add(BoltGraphic.Make(a, b, 2.5f, rnd.NextDouble() < 0.5 ? boltBlue : boltViolet, rnd, 0.2f + (float)rnd.NextDouble() * 0.15f, 3));
+                strikeFlash = Mathf.Max(strikeFlash, 0.5f);
+            }
             while (true)
             {
                 // dt and t come from unscaled time, so the overlay still plays when Time.timeScale
