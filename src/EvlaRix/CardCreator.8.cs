@@ -7,7 +7,7 @@ using Melranex;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using U = EvlaRix.UIBuilder;
+using U = EvlaRix.U;
 
 namespace EvlaRix
 {

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 namespace EvlaRix {
-public static class Fx {
+public static partial class Fx {
     /// <summary>
     /// Lifetime, speed and size are each drawn from a range with the given value as the top; for
     /// example life 1 gives 0.55 to 1 s.

@@ -60,7 +60,7 @@ public partial class GameScreen3D : MonoBehaviour
 		}
 		graveMe = GraveBtn("graveMe", myPlate, true, () => me);
 		graveOpp = GraveBtn("graveOpp", oppPlate, false, () => cpu);
-		board.PoolScreen = PoolScreenOf;
+		board.PoolScreen = AvatarCenter;
 		// Any player other than me maps to the opponent's button.
 		board.GraveScreen = p => ScreenCenter(p == me ? (RectTransform)graveMe.transform : (RectTransform)graveOpp.transform);
 	}

@@ -1,7 +1,7 @@
 using System.Collections.Generic;using UnityEngine;using UnityEngine.UI;using UnityEngine.EventSystems;
 namespace EvlaRix{
 // UI theme: dark navy, hex grid, cyan neon. Most textures are procedural.
-public static class MD{
+public static partial class MD{
 public static readonly Color Navy=new Color(0.02f,0.05f,0.12f),Deep=new Color(.01f,.02f,.05f),Cyan=new Color(.35f,.85f,1f),CyanDim=new Color(.25f,.6f,.85f,.55f),Gold=new Color(1f,.84f,.45f),Glass=new Color(.04f,.09f,.18f,.88f),TextSub=new Color(.7f,.82f,.95f);
 public static readonly Color HLBlue=new Color(0,.75f,1),HLGold=new Color(1,.8f,.3f),HLYellow=new Color(1,.92f,.25f);
 /// <summary>
