@@ -156,6 +156,5 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip c, float volumeScale) { }
         public void Stop() { startDsp = double.NaN; pausedAt = -1; seek = 0; }
         public void Pause() { if (isPlaying) pausedAt = time; }
-        public void UnPause() { if (pausedAt >= 0) { var p = pausedAt; pausedAt = -1; startDsp = AudioSettings.dspTime - p / (pitch != 0 ? pitch : 1f); } }
     }
 }

@@ -33,8 +33,6 @@ namespace UnityEngine.EventSystems
     {
         protected readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public bool used { get; private set; }
-        public void Use() { used = true; }
     }
 
     public class PointerEventData : BaseEventData
@@ -53,7 +51,6 @@ namespace UnityEngine.EventSystems
         public bool eligibleForClick { get; set; }
         public int clickCount { get; set; }
         public Camera pressEventCamera => null;
-        public Camera enterEventCamera => null;
         public RaycastResult pointerCurrentRaycast { get; set; }
     }
 
@@ -64,7 +61,6 @@ namespace UnityEngine.EventSystems
         public int depth;
         public Vector3 worldPosition;
         public Vector2 screenPosition;
-        public bool isValid => gameObject != null;
     }
 
     public static class ExecuteEvents
@@ -80,7 +76,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IDragHandler> dragHandler { get; } = (h, e) => h.OnDrag((PointerEventData)e);
         public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, e) => h.OnEndDrag((PointerEventData)e);
         public static EventFunction<IDropHandler> dropHandler { get; } = (h, e) => h.OnDrop((PointerEventData)e);
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll((PointerEventData)e);
 
         static bool Handles<T>(GameObject go)
         {

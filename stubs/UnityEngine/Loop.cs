@@ -17,12 +17,9 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => (float)Engine.realtime;
-        public static double realtimeSinceStartupAsDouble => Engine.realtime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int captureFramerate { get; set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
     }
 
     public class YieldInstruction { }
@@ -34,7 +31,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -46,8 +42,8 @@ namespace UnityEngine
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        readonly float waitTime;
         float until = -1;
-        public float waitTime { get; set; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
         {
@@ -78,16 +74,7 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal Func<bool> doneCheck;
-        internal float progressValue;
         public bool isDone => doneCheck == null || doneCheck();
-        public float progress => isDone ? 1f : progressValue;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else Engine.WhenDone(this, value); }
-            remove { }
-        }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -116,8 +103,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> startQueue = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float at)> destroyQueue = new List<(Object, float)>();
-        static readonly List<(MonoBehaviour mb, string method, float at)> invokes = new List<(MonoBehaviour, string, float)>();
-        static readonly List<(AsyncOperation op, Action<AsyncOperation> cb)> doneWatch = new List<(AsyncOperation, Action<AsyncOperation>)>();
         internal static double realtime;
         internal static int realOpsInFlight;
         internal static bool quitRequested, quitDone;
@@ -213,14 +198,14 @@ namespace UnityEngine
         internal sealed class Messages
         {
             static readonly Dictionary<Type, Messages> cache = new Dictionary<Type, Messages>();
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnApplicationQuit;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit;
             public static Messages For(Type t)
             {
                 if (cache.TryGetValue(t, out var m)) return m;
                 m = new Messages
                 {
                     Awake = Find(t, "Awake"), OnEnable = Find(t, "OnEnable"), Start = Find(t, "Start"),
-                    Update = Find(t, "Update"), LateUpdate = Find(t, "LateUpdate"), FixedUpdate = Find(t, "FixedUpdate"),
+                    Update = Find(t, "Update"), LateUpdate = Find(t, "LateUpdate"),
                     OnDisable = Find(t, "OnDisable"), OnDestroy = Find(t, "OnDestroy"), OnApplicationQuit = Find(t, "OnApplicationQuit"),
                 };
                 cache[t] = m;
@@ -372,7 +357,7 @@ namespace UnityEngine
             var sg = src.gameObject;
             var g = new GameObject(sg.name);
             g.activeFlag = parent == null ? false : sg.activeFlag;
-            g.layer = sg.layer; g.tag = sg.tag;
+            g.layer = sg.layer;
             map[sg] = g;
             if (src is RectTransform) UpgradeToRect(g);
             var t = g.transform;
@@ -409,8 +394,7 @@ namespace UnityEngine
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsInitOnly) continue;
-                    if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                    if (!ownType && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (!ownType && !f.IsPublic) continue;
                     var ft = f.FieldType;
                     if (typeof(Delegate).IsAssignableFrom(ft) || typeof(Events.UnityEventBase).IsAssignableFrom(ft)) continue;
                     if (!ownType && !Serializable(ft)) continue;
@@ -537,13 +521,8 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
         }
 
-        internal static void Invoke(MonoBehaviour mb, string method, float time) => invokes.Add((mb, method, Time.time + time));
-        internal static void CancelInvoke(MonoBehaviour mb) => invokes.RemoveAll(i => i.mb == mb);
-        internal static void WhenDone(AsyncOperation op, Action<AsyncOperation> cb) => doneWatch.Add((op, cb));
 
         // ---- the frame ----
-
-        static readonly Type[] noTypes = Type.EmptyTypes;
 
         internal static void Frame()
         {
@@ -578,18 +557,9 @@ namespace UnityEngine
 
             behaviours.RemoveAll(b => b.destroyed);
             var all = behaviours.ToArray();
-            foreach (var mb in all) if (mb.live && mb.started && mb.msgs.FixedUpdate != null && !mb.destroyed) Call(mb, mb.msgs.FixedUpdate);
             foreach (var mb in all) if (mb.live && mb.started && mb.msgs.Update != null && !mb.destroyed) Call(mb, mb.msgs.Update);
 
-            foreach (var inv in invokes.ToArray())
-                if (Time.time >= inv.at)
-                {
-                    invokes.Remove(inv);
-                    if (!inv.mb.destroyed) Call(inv.mb, inv.mb.GetType().GetMethod(inv.method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, noTypes, null));
-                }
             RunCoroutines(false);
-            foreach (var (op, cb) in doneWatch.ToArray())
-                if (op.isDone) { doneWatch.Remove((op, cb)); try { cb(op); } catch (Exception e) { Debug.LogException(e); } }
 
             foreach (var mb in all) if (mb.live && mb.started && mb.msgs.LateUpdate != null && !mb.destroyed) Call(mb, mb.msgs.LateUpdate);
 
@@ -617,7 +587,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             foreach (var r in roots.ToArray()) if (!r.destroyed) DestroyNow(r.gameObject);
-            roots.Clear(); behaviours.Clear(); startQueue.Clear(); coroutines.Clear(); destroyQueue.Clear(); invokes.Clear(); doneWatch.Clear();
+            roots.Clear(); behaviours.Clear(); startQueue.Clear(); coroutines.Clear(); destroyQueue.Clear();
             quitRequested = quitDone = false;
             Time.timeScale = 1f;
             Input.Clear();

@@ -28,7 +28,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButtonDown(int button) => button >= 0 && button < 3 && btnDown[button];
         public static bool GetMouseButton(int button) => button >= 0 && button < 3 && btnHeld[button];
         public static bool GetMouseButtonUp(int button) => button >= 0 && button < 3 && btnUp[button];
@@ -101,7 +100,6 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public int refreshRate { get; set; }
     }
 
     public static class SleepTimeout
@@ -114,7 +112,7 @@ namespace UnityEngine
     {
         public static int width => 1920;
         public static int height => 1080;
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
         /// <summary>The stand-in's screen stays 1920x1080.</summary>
         public static void SetResolution(int width, int height, FullScreenMode mode) { }

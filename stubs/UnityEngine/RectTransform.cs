@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
         Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), aPos, size = new Vector2(100, 100), piv = new Vector2(0.5f, 0.5f);
 
         public Vector2 anchorMin { get => aMin; set => aMin = value; }
@@ -17,7 +15,6 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get => aPos; set => aPos = value; }
         public Vector2 sizeDelta { get => size; set => size = value; }
         public Vector2 pivot { get => piv; set => piv = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(aPos.x, aPos.y, lpos.z); set { aPos = value; lpos.z = value.z; } }
 
         public Vector2 offsetMin
         {
@@ -89,7 +86,7 @@ namespace UnityEngine
             set => lscale = value;
         }
 
-        public void GetLocalCorners(Vector3[] corners)
+        void LocalCorners(Vector3[] corners)
         {
             var r = rect;
             corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
@@ -98,18 +95,10 @@ namespace UnityEngine
 
         public void GetWorldCorners(Vector3[] corners)
         {
-            GetLocalCorners(corners);
+            LocalCorners(corners);
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float s)
-        {
-            var pr = ParentRect;
-            int i = (int)axis;
-            var sd = size;
-            sd[i] = s - pr.size[i] * (aMax[i] - aMin[i]);
-            size = sd;
-        }
     }
 
     public static class RectTransformUtility
@@ -168,7 +157,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     [Serializable]

@@ -112,6 +112,7 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public void SetFloat(string n, float f) => props[n] = f;
         public void SetVector(string n, Vector4 v) => props[n] = v;
+        public void SetTexture(string n, Texture t) => props[n] = t;
         public void Clear() => props.Clear();
     }
 
@@ -144,7 +145,6 @@ namespace UnityEngine
             foreach (var v in verts) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { }
 
         internal override Object CloneAsset()
         {
@@ -222,7 +222,6 @@ namespace UnityEngine
         public Gradient colorGradient { get; set; } = new Gradient();
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public void SetPosition(int index, Vector3 p) => points[index] = p;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
@@ -250,19 +249,6 @@ namespace UnityEngine
     {
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
-        /// <summary>Linear between keys.</summary>
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time)
-                {
-                    var a = keys[i - 1]; var b = keys[i];
-                    return Mathf.Lerp(a.value, b.value, b.time > a.time ? (t - a.time) / (b.time - a.time) : 1f);
-                }
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public struct GradientColorKey
@@ -398,7 +384,6 @@ namespace UnityEngine
 
         /// <summary>Playing until the last particle of a non-looping run has lived out.</summary>
         public bool isPlaying => playing && !paused && (loop || Time.time - playAt < duration + startLifetime.constantMax);
-        public bool isPaused => paused;
         public void Play() { if (!paused) playAt = Time.time; playing = true; paused = false; }
         public void Stop() { playing = false; paused = false; }
         public void Pause() { if (playing) paused = true; }

@@ -22,23 +22,16 @@ namespace UnityEngine
         /// <summary>True once Application.Quit has taken effect (OnApplicationQuit has run).</summary>
         public static bool HasQuit => Engine.quitDone;
 
-        /// <summary>Calls every static [RuntimeInitializeOnLoadMethod] method of the assembly, before-scene ones first.</summary>
+        /// <summary>Calls every static [RuntimeInitializeOnLoadMethod] method of the assembly.</summary>
         public static void Load(Assembly game)
         {
-            var methods = new List<(MethodInfo m, RuntimeInitializeLoadType t)>();
             foreach (var type in game.GetTypes())
                 foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    var a = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                    if (a != null && m.GetParameters().Length == 0) methods.Add((m, a.loadType));
+                    if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() == null || m.GetParameters().Length != 0) continue;
+                    try { m.Invoke(null, null); }
+                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
                 }
-            int Rank(RuntimeInitializeLoadType t) => t == RuntimeInitializeLoadType.SubsystemRegistration ? 0 : t == RuntimeInitializeLoadType.AfterAssembliesLoaded ? 1
-                : t == RuntimeInitializeLoadType.BeforeSplashScreen ? 2 : t == RuntimeInitializeLoadType.BeforeSceneLoad ? 3 : 4;
-            foreach (var (m, _) in methods.OrderBy(x => Rank(x.t)))
-            {
-                try { m.Invoke(null, null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            }
         }
 
         /// <summary>Runs n frames (each 1/60 s of game time).</summary>
@@ -114,7 +107,7 @@ namespace UnityEngine
             float a = 1f;
             for (var p = t; p != null; p = p.parentT)
                 foreach (var c in p.gameObject.comps)
-                    if (c is CanvasGroup g && g.enabled) { a *= g.alpha; if (g.ignoreParentGroups) return a; }
+                    if (c is CanvasGroup g && g.enabled) a *= g.alpha;
             return a;
         }
 

@@ -26,7 +26,6 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public Material material { get; set; } = new Material((Shader)null) { mainTexture = new Texture2D(256, 256) };
-        public bool dynamic => true;
 
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "Font");
@@ -64,11 +63,9 @@ namespace UnityEngine
         public float scaleFactor;
         public FontStyle fontStyle;
         public TextAnchor textAnchor;
-        public bool alignByGeometry;
         public bool resizeTextForBestFit;
         public int resizeTextMinSize;
         public int resizeTextMaxSize;
-        public bool updateBounds;
         public VerticalWrapMode verticalOverflow;
         public HorizontalWrapMode horizontalOverflow;
         public Vector2 generationExtents;
@@ -93,11 +90,8 @@ namespace UnityEngine
     public struct UIVertex
     {
         public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0, uv1, uv2, uv3;
-        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255), normal = Vector3.back, tangent = new Vector4(1, 0, 0, -1) };
+        public Vector4 uv0;
     }
 
     public sealed class TextGenerator
@@ -110,8 +104,6 @@ namespace UnityEngine
 
         public IList<UICharInfo> characters => chars;
         public IList<UILineInfo> lines => lineList;
-        public int characterCount => chars.Count;
-        public int lineCount => lineList.Count;
         public int fontSizeUsedForBestFit { get; private set; }
 
         /// <summary>Lays the text out in the extents; positions are relative to the pivot, in pixels (scaled).</summary>

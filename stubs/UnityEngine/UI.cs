@@ -24,8 +24,6 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
 
         public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
 
         /// <summary>The quad the engine would draw; game graphics override it (no mesh is drawn here).</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -43,7 +41,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -51,7 +48,6 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => sprite != null && sprite.texture != null ? sprite.texture : Texture2D.whiteTexture;
     }
@@ -80,10 +76,8 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
-        public bool alignByGeometry { get; set; }
 
         public float pixelsPerUnit { get { var c = canvas; return c != null ? c.scaleFactor : 1f; } }
-        public TextGenerator cachedTextGenerator => gen ?? (gen = new TextGenerator());
         public TextGenerator cachedTextGeneratorForLayout => genLayout ?? (genLayout = new TextGenerator());
         public override Texture mainTexture => font != null && font.material != null && font.material.mainTexture != null ? font.material.mainTexture : Texture2D.whiteTexture;
 
@@ -93,7 +87,7 @@ namespace UnityEngine.UI
             textAnchor = alignment, lineSpacing = lineSpacing, richText = supportRichText, scaleFactor = pixelsPerUnit,
             color = color, horizontalOverflow = horizontalOverflow, verticalOverflow = verticalOverflow,
             resizeTextForBestFit = resizeTextForBestFit, resizeTextMinSize = resizeTextMinSize, resizeTextMaxSize = resizeTextMaxSize,
-            alignByGeometry = alignByGeometry, updateBounds = false, generateOutOfBounds = false,
+            generateOutOfBounds = false,
         };
 
         public virtual float preferredWidth => cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit;
@@ -102,16 +96,9 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
-        public Color disabledColor { get; set; }
         public float fadeDuration { get; set; }
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f), fadeDuration = 0.1f,
-        };
     }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
@@ -119,7 +106,7 @@ namespace UnityEngine.UI
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public ColorBlock colors { get; set; } = new ColorBlock { highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f), fadeDuration = 0.1f };
         public Graphic targetGraphic { get; set; }
 
         /// <summary>Interactable, and no canvas group above says otherwise.</summary>
@@ -128,11 +115,7 @@ namespace UnityEngine.UI
             if (!interactable) return false;
             for (var t = transform; t != null; t = t.parentT)
                 foreach (var c in t.gameObject.comps)
-                    if (c is CanvasGroup g && g.enabled)
-                    {
-                        if (!g.interactable) return false;
-                        if (g.ignoreParentGroups) return true;
-                    }
+                    if (c is CanvasGroup g && g.enabled && !g.interactable) return false;
             return true;
         }
 
@@ -171,7 +154,6 @@ namespace UnityEngine.UI
         public float maxValue { get => m_Max; set { m_Max = value; Set(m_Value, true); } }
         public bool wholeNumbers { get => m_Whole; set { m_Whole = value; Set(m_Value, true); } }
         public float value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float v) => Set(v, false);
 
         void Set(float v, bool notify)
         {
@@ -190,7 +172,6 @@ namespace UnityEngine.UI
         float m_Value;
         public Direction direction { get; set; }
         public float size { get; set; } = 0.2f;
-        public int numberOfSteps { get; set; }
         public RectTransform handleRect { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
         public float value { get => m_Value; set { var v = Mathf.Clamp01(value); if (v == m_Value) return; m_Value = v; onValueChanged.Invoke(v); } }
@@ -198,7 +179,6 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
@@ -206,17 +186,10 @@ namespace UnityEngine.UI
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public Vector2 velocity { get; set; }
-        public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
         RectTransform View => viewport != null ? viewport : (RectTransform)transform;
@@ -251,10 +224,8 @@ namespace UnityEngine.UI
             onValueChanged.Invoke(normalizedPosition);
         }
 
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
         public Vector2 normalizedPosition { get => new Vector2(GetNormalized(0), GetNormalized(1)); set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); } }
-        public void StopMovement() { velocity = Vector2.zero; }
 
         void MoveBy(Vector2 d)
         {
@@ -289,7 +260,6 @@ namespace UnityEngine.UI
         public LineType lineType { get; set; }
         public bool readOnly { get; set; }
         public bool isFocused { get; private set; }
-        public bool multiLine => lineType != LineType.SingleLine;
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; Show(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; Show(); } }
 
@@ -337,8 +307,6 @@ namespace UnityEngine.UI
             onEndEdit.Invoke(m_Text);
         }
 
-        public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { isFocused = false; }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) isFocused = true; }
     }
 
@@ -454,7 +422,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
         public override void ModifyMesh(VertexHelper vh) { }
     }
 
@@ -466,9 +433,8 @@ namespace UnityEngine.UI
         readonly List<int> indices = new List<int>();
 
         public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { verts.Clear(); indices.Clear(); }
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, normal = Vector3.back, tangent = new Vector4(1, 0, 0, -1) });
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddVert(UIVertex v) => verts.Add(v);
         public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
         public void AddUIVertexTriangleStream(List<UIVertex> stream)
