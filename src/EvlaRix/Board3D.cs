@@ -695,6 +695,8 @@ public partial class Board3D : MonoBehaviour {
         if (i >= units) Place(g, c, pos, rot, SpellFieldScale, desired, glow);
         else {
           Place(g, c, pos, rot, 1f, desired, glow);
+          // Named by place, so a typed "click #myBattle1" reaches the card.
+          if (Objs.TryGetValue(c, out var no)) no.Root.name = (p == me ? "myBattle" : "oppBattle") + (i + 1);
           if (Objs.TryGetValue(c, out var fo) && fo.CostBadge != null && fo.CostBadge.gameObject.activeSelf) {
             fo.CostBadge.gameObject.SetActive(false);
             fo.CostShown = -1;
@@ -757,6 +759,7 @@ public partial class Board3D : MonoBehaviour {
         // Each shield gets a tiny height step by list order so overlapping shields draw in a
         // stable order.
         Place(g, c, ShieldSlotPos(p, shieldSlot[c]) + Vector3.up * (i * .0005f), rot, .72f, desired, glow);
+        if (Objs.TryGetValue(c, out var sho)) sho.Root.name = (p == me ? "myShield" : "oppShield") + (i + 1);
       }
       var pool = p.Mana.Where(m => !m.InMasterZone).ToList();
       int mn = pool.Count;
@@ -785,6 +788,7 @@ public partial class Board3D : MonoBehaviour {
       var o = kv.Value;
       var c = kv.Key;
       o.Leaving = true;
+      o.Root.name = "card";
       o.LeaveTime = Time.time;
       // A leaving card shows its back in shields, in the deck, and in the opponent's hand unless
       // revealed. Place uses the same rule without the deck case, because Place never positions

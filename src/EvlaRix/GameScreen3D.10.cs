@@ -76,8 +76,9 @@ namespace EvlaRix
             var bottom = U.Rect("bottom", band.transform);
             U.Anchor(bottom, 0f, 0f, 1f, SpotGap, 10f);
             U.HL(bottom.gameObject, 18f, 4, TextAnchor.MiddleCenter);
-            LBtn(bottom, yes, onYes, 3, 22, 220f, 56f);
-            LBtn(bottom, "キャンセル", () => SFX.Play("cancel"), 1, 20, 180f, 52f);
+            var scope = new ConfirmScope { screen = this, onYes = onYes };
+            LBtn(bottom, yes, scope.Yes, 3, 22, 220f, 56f);
+            LBtn(bottom, "キャンセル", () => { SFX.Play("cancel"); scope.Close(); }, 1, 20, 180f, 52f);
             var shadow = band.gameObject.AddComponent<Shadow>();
             shadow.effectColor = new Color(0f, 0.08f, 0.2f, 0.38f);
             shadow.effectDistance = new Vector2(0f, -11f);
@@ -131,6 +132,7 @@ namespace EvlaRix
             // the pointer is dropped.
             if (!FieldDropOK(screen, spot, hit)) { hit = null; msg = "離すと手札に戻ります"; return DropKind.Back; }
             var plays = mine.Where(a => a.Kind == ActionKind.Play).ToList();
+            var picked = hit; // the lambdas below can't capture the out parameter
 
             if (plays.Count > 0)
             {
@@ -139,7 +141,7 @@ namespace EvlaRix
                     // A base is only taken from a card under the pointer that matches one of the
                     // play targets. Otherwise a play with no target is built, and the base is
                     // chosen afterwards.
-                    var ev = hit != null ? plays.FirstOrDefault(a => object.ReferenceEquals(a.Target, hit)) : null;
+                    var ev = hit != null ? plays.FirstOrDefault(a => object.ReferenceEquals(a.Target, picked)) : null;
                     if (ev != null) { act = ev; msg = hit.DisplayName + " からラストワード"; return DropKind.Play; }
                     hit = null;
                     act = new GameAction { Kind = ActionKind.Play, Card = c, Label = "ラストワード" };
@@ -149,7 +151,7 @@ namespace EvlaRix
                 var tgts = plays.Where(a => a.Target is Card).ToList();
                 var untgt = plays.FirstOrDefault(a => a.Target == null);
                 var alt = plays.FirstOrDefault(a => object.ReferenceEquals(a.Target, Game.AltCostMark));
-                var on = hit != null ? tgts.FirstOrDefault(a => object.ReferenceEquals(a.Target, hit)) : null;
+                var on = hit != null ? tgts.FirstOrDefault(a => object.ReferenceEquals(a.Target, picked)) : null;
                 if (on != null) { act = on; msg = "スペカ宣言（" + hit.DisplayName + "を休息状態にしてタダで使う）"; return DropKind.Play; }
                 hit = null;
                 // Only when no normal or card-target play exists does the alternative cost become
@@ -346,7 +348,7 @@ namespace EvlaRix
             var alt = all.FirstOrDefault(a => ReferenceEquals(a.Target, Game.AltCostMark));
             // The dialog can call this later, so it checks again that a request is still shown
             // before asking for targets.
-            Action pick = () => { if (shownReq != null) AskTargets(c, normal, bombs, alt); };
+            Action pick = () => { if (shownReq != null) new PlayChoice { c = c, screen = this, normal = normal, bombs = bombs, alt = alt }.ChoosePayment(); };
             bool useless = false;
             // This runs under the game's lock. An exception is swallowed and leaves useless false,
             // so the spell goes ahead without a warning.

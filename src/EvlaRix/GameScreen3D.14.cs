@@ -346,30 +346,26 @@ namespace EvlaRix
         Rect? SpotRect(string f)
         {
             // 手札のうち条件に合うカードの範囲（条件なしなら手札全体）
-            Rect? HandRect(System.Func<Card, bool> pred)
-            {
-                var h = pred == null ? me.Hand.ToArray() : me.Hand.Where(pred).ToArray();
-                return h.Length > 0 ? board.CardsRect(h) : null;
-            }
+            Rect? HandRect(System.Func<Card, bool> pred) => new HandLookup { screen = this }.HandRect(pred);
             switch (f)
             {
                 // When there are no shield cards, the empty zone is used instead.
                 case "myShield": return board.CardsRect(me.Shields) ?? board.ZoneRect(me, "shield");
                 case "oppShield": return board.CardsRect(cpu.Shields) ?? board.ZoneRect(cpu, "shield");
-                case "myField": return Merge(board.ZoneRect(me, "field"), board.CardsRect(me.Battle));
-                case "oppField": return Merge(board.ZoneRect(cpu, "field"), board.CardsRect(cpu.Battle));
+                case "myField": return UnionRect(board.ZoneRect(me, "field"), board.CardsRect(me.Battle));
+                case "oppField": return UnionRect(board.ZoneRect(cpu, "field"), board.CardsRect(cpu.Battle));
                 case "myMaster": return board.ZoneRect(me, "master");
                 case "oppMaster": return board.ZoneRect(cpu, "master");
                 case "deck": return board.ZoneRect(me, "deck");
                 case "hand": return HandRect(null);
                 case "pool":
-                    return ScreenRectOf(myPlate);
-                case "chara": return myAv != null ? ScreenRectOf((RectTransform)myAv.transform) : (Rect?)null;
+                    return WorldRect(myPlate);
+                case "chara": return myAv != null ? WorldRect((RectTransform)myAv.transform) : (Rect?)null;
                 case "mainBtn":   // 中のボタンをまとめて囲む
                     {
                         Rect? ar = null;
                         if (mainBtn != null) foreach (var b in mainBtn.GetComponentsInChildren<Button>())
-                                ar = Merge(ar, ScreenRectOf((RectTransform)b.transform));
+                                ar = UnionRect(ar, WorldRect((RectTransform)b.transform));
                         // ボタンが無ければ、自分のマスタの上あたりを指す
                         if (ar == null)
                         {

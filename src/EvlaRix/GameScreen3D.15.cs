@@ -84,6 +84,7 @@ namespace EvlaRix
             foreach (var h in holes) { xs.Add(h.xMin); xs.Add(h.xMax); ys.Add(h.yMin); ys.Add(h.yMax); }
             xs = xs.Distinct().OrderBy(v => v).ToList();
             ys = ys.Distinct().OrderBy(v => v).ToList();
+            var spots = new SpotPool { screen = this, xs = xs };
             // The area is split into a grid along every bound and hole edge, and each cell's
             // midpoint is tested against the holes. Adjacent open cells in a band merge into one
             // dark rect. One hole in the middle gives 4 x and 4 y edges and 3 bands, which yield 4
@@ -101,7 +102,7 @@ namespace EvlaRix
                     if (open && run < 0) run = i;
                     if (!open && run >= 0)
                     {
-                        Put(Dark(spotDark, ref di, "dark", dark2),
+                        Put(spots.Take(spotDark, ref di, "dark", dark2),
                             xs[run], ys[j], xs[i], ys[j + 1], dark2);
                         run = -1;
                     }
@@ -113,10 +114,10 @@ namespace EvlaRix
             {
                 // Four 5-unit strips frame each hole. Top and bottom reach 5 past each side so the
                 // corners are filled.
-                Put(Dark(spotEdge, ref ei, "edge", edge), h.xMin - 5, h.yMax, h.xMax + 5, h.yMax + 5, edge);
-                Put(Dark(spotEdge, ref ei, "edge", edge), h.xMin - 5, h.yMin - 5, h.xMax + 5, h.yMin, edge);
-                Put(Dark(spotEdge, ref ei, "edge", edge), h.xMin - 5, h.yMin, h.xMin, h.yMax, edge);
-                Put(Dark(spotEdge, ref ei, "edge", edge), h.xMax, h.yMin, h.xMax + 5, h.yMax, edge);
+                Put(spots.Take(spotEdge, ref ei, "edge", edge), h.xMin - 5, h.yMax, h.xMax + 5, h.yMax + 5, edge);
+                Put(spots.Take(spotEdge, ref ei, "edge", edge), h.xMin - 5, h.yMin - 5, h.xMax + 5, h.yMin, edge);
+                Put(spots.Take(spotEdge, ref ei, "edge", edge), h.xMin - 5, h.yMin, h.xMin, h.yMax, edge);
+                Put(spots.Take(spotEdge, ref ei, "edge", edge), h.xMax, h.yMin, h.xMax + 5, h.yMax, edge);
             }
             // Pooled images past those used this frame are hidden, not destroyed.
             for (int i = di; i < spotDark.Count; i++) spotDark[i].gameObject.SetActive(false);

@@ -44,13 +44,10 @@ namespace EvlaRix
         readonly Dictionary<Card, RectTransform> prayLabels = new Dictionary<Card, RectTransform>();
         readonly Dictionary<Player, Text> clockLabels = new Dictionary<Player, Text>();
         readonly Dictionary<Card, RectTransform> selMarks = new Dictionary<Card, RectTransform>();
-        readonly List<(string, Action, Color?, int, float, float, bool)> btnSpecs = new List<(string, Action, Color?, int, float, float, bool)>();
+        readonly List<(string text, Action act, Color? col, int size, float w, float h, bool small)> btnSpecs = new List<(string text, Action act, Color? col, int size, float w, float h, bool small)>();
         readonly List<Text> logRows = new List<Text>();
         int menuClosedFrame = -1;
-        readonly Dictionary<Player, List<(int, int, float)>> recovers = new Dictionary<Player, List<(int, int, float)>>();
-        readonly object recoverLock = new object();
-        readonly Dictionary<Player, int> recoverPending = new Dictionary<Player, int>();
-        readonly HashSet<Player> masterFlying = new HashSet<Player>();
+        readonly Dictionary<Player, List<(int mana, int civ, float t)>> recovers = new Dictionary<Player, List<(int mana, int civ, float t)>>();
         readonly Dictionary<Player, List<Card>> orbOrder = new Dictionary<Player, List<Card>>();
         readonly HashSet<Player> shownMaster = new HashSet<Player>();
         readonly Dictionary<Card, float> heldCharge = new Dictionary<Card, float>();

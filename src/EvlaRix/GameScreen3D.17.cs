@@ -9,8 +9,6 @@ namespace EvlaRix
 {
     public partial class GameScreen3D : MonoBehaviour
     {
-        enum DropKind { None, Back, Mana, Play, Invalid }
-
         /// <summary>金枠の四隅飾り（L字の棒2本＋宝玉）</summary>
         sealed partial class CornerDeco
         {
@@ -201,7 +199,7 @@ namespace EvlaRix
                     // Views without a CardRefUI, and views that are hidden, are never counted.
                     if (cr == null || !t.gameObject.activeInHierarchy) continue;
                     if (pick == null || pick(cr.Card))
-                        r = UnionRect(r, RectOf((RectTransform)t));
+                        r = UnionRect(r, WorldRect((RectTransform)t));
                 }
                 return r;
             }

@@ -181,7 +181,7 @@ namespace EvlaRix
                     // The local copy gives each delayed call its own card, because the loop
                     // variable is shared by every lambda. Starts are staggered 0.25 s apart, so
                     // the third card starts at 0.5 s.
-                    StartCoroutine(Later(0.25f * i, () => FxThen(c, k => new GameEvent { Kind = Ev.Gap, C = k }, 1.2f, k => g.MoveTo(k, Zone.Gap))));
+                    StartCoroutine(Later(0.25f * i, () => FxThen(c, k => new GameEvent { Kind = Ev.Leave, C = k, Text = "gap" }, 1.2f, k => g.MoveTo(k, Zone.Exile))));
                 }
             else if (kind == "手札に戻る")
                 foreach (IGrouping<Player, Card> gp in list.GroupBy(c => c.Owner).ToList())
@@ -194,7 +194,7 @@ namespace EvlaRix
                 {
                     Card c = list[i];
                     // Same stagger at 0.15 s per card.
-                    StartCoroutine(Later(0.15f * i, () => FxThen(c, k => new GameEvent { Kind = Ev.Graze, C = k, P = k.Owner }, 1.0f, k => g.MoveTo(k, Zone.Grave))));
+                    StartCoroutine(Later(0.15f * i, () => FxThen(c, k => new GameEvent { Kind = Ev.Leave, C = k, P = k.Owner, Text = "graze" }, 1.0f, k => g.MoveTo(k, Zone.Grave))));
                 }
         }
         IEnumerator DbgDestroy(List<Card> list)
@@ -258,30 +258,30 @@ namespace EvlaRix
 
         void CutInButtons(Action<string, Action> B)
         {
-            B("アクション（自分）", () => CutInFire(me, d => d.Type == CardType.Spell, null));
-            B("アクション（相手）", () => CutInFire(cpu, d => d.Type == CardType.Spell, null));
-            B("EXの召喚（自分）", () => CutInFire(me, d => d.Type == CardType.Evolution, null));
-            B("EXの召喚（相手）", () => CutInFire(cpu, d => d.Type == CardType.Evolution, null));
-            B("スペカ宣言（自分）", () => CutInFire(me, d => d.Type == CardType.Spell, "bomb"));
-            B("スペカ宣言（相手）", () => CutInFire(cpu, d => d.Type == CardType.Spell, "bomb"));
-            B("食らいボム（自分）", () => CutInFire(me, d => d.IsCreature && d.Has("食らいボム"), "trigger"));
+            B("アクション（自分）", () => TestPlayCard(me, d => d.Type == CardType.Spell, null));
+            B("アクション（相手）", () => TestPlayCard(cpu, d => d.Type == CardType.Spell, null));
+            B("EXの召喚（自分）", () => TestPlayCard(me, d => d.Type == CardType.Evolution, null));
+            B("EXの召喚（相手）", () => TestPlayCard(cpu, d => d.Type == CardType.Evolution, null));
+            B("スペカ宣言（自分）", () => TestPlayCard(me, d => d.Type == CardType.Spell, "bomb"));
+            B("スペカ宣言（相手）", () => TestPlayCard(cpu, d => d.Type == CardType.Spell, "bomb"));
+            B("食らいボム（自分）", () => TestPlayCard(me, d => d.IsCreature && d.Has("食らいボム"), "trigger"));
             B("食らいボム（相手）", () =>
             {
-                Card c = FindCard(cpu, d => d.IsCreature && d.Has("食らいボム"));
+                Card c = TestCard(cpu, d => d.IsCreature && d.Has("食らいボム"));
                 if (c != null) fx.TestPlay(new GameEvent { Kind = Ev.Trigger, C = c, P = cpu });
             });
             B("効果発動（自分）", () =>
             {
-                Card c = Pick(me) ?? FindCard(me, d => d.IsCreature);
+                Card c = Pick(me) ?? TestCard(me, d => d.IsCreature);
                 if (c != null) fx.TestPlay(new GameEvent { Kind = Ev.Activate, C = c, P = me, Text = "効果を発動した" });
             });
             B("効果発動（相手）", () =>
             {
-                Card c = Pick(cpu) ?? FindCard(cpu, d => d.IsCreature);
+                Card c = Pick(cpu) ?? TestCard(cpu, d => d.IsCreature);
                 if (c != null) fx.TestPlay(new GameEvent { Kind = Ev.Activate, C = c, P = cpu, Text = "効果を発動した" });
             });
-            B("セリフ（自分）", () => fx.CutInLine(me, RandomLine(me), true));
-            B("セリフ（相手）", () => fx.CutInLine(cpu, RandomLine(cpu), true));
+            B("セリフ（自分）", () => fx.CutInLine(me, AttackShout(me), true));
+            B("セリフ（相手）", () => fx.CutInLine(cpu, AttackShout(cpu), true));
             B("とどめ（自分）", () => fx.TestPlay(new GameEvent { Kind = Ev.Finish, P = me }));
             B("とどめ（相手）", () => fx.TestPlay(new GameEvent { Kind = Ev.Finish, P = cpu }));
             B("場を並べ直す", () => Edit(() =>

@@ -408,7 +408,7 @@ void EdgeTexts() {
 		}
 
 		/// <summary>攻撃できる行動を含む応答かどうか</summary>
-		bool IsAttackStep(Request r) => r != null && r.Kind == RequestKind.Inspect && r.Actions.Any(a => a.Kind == ActionKind.Attack);
-		bool IsMainStep(Request r) => r != null && r.Kind == RequestKind.Inspect && !IsAttackStep(r);
+		bool IsAttackStep(Request r) => r != null && r.Kind == ReqKind.Main && r.Actions.Any(a => a.Kind == ActionKind.Attack);
+		bool IsMainStep(Request r) => r != null && r.Kind == ReqKind.Main && !IsAttackStep(r);
 	}
 }

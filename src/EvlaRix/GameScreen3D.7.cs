@@ -194,10 +194,11 @@ namespace EvlaRix
                 or.anchoredPosition = new Vector2(14f + gi % cols * cellW, 38 - gi / cols * 24);
             }
 
-            Filigree(plate, new Vector2(0, 0), -3, -3); // 左下
-            Filigree(plate, new Vector2(1, 0), 3, -3); // 右下
-            Filigree(plate, new Vector2(0, 1), -3, 3); // 左上
-            Filigree(plate, new Vector2(1, 1), 3, 3); // 右上
+            var deco = new CornerDeco { plate = plate, gold = gold };
+            deco.AddCorner(new Vector2(0, 0), -3, -3); // 左下
+            deco.AddCorner(new Vector2(1, 0), 3, -3); // 右下
+            deco.AddCorner(new Vector2(0, 1), -3, 3); // 左上
+            deco.AddCorner(new Vector2(1, 1), 3, 3); // 右上
 
             // 下ふちのライン
             var line = U.Panel(plate, new Color(gold.r, gold.g, gold.b, 0.8f), "line");
@@ -260,14 +261,14 @@ namespace EvlaRix
                     hcCard.Hold = HandHold;
                     pv.gameObject.AddComponent<CardRefUI>().Card = c;
                     Card cc = c;
-                    hcCard.OnHover = () => { if (!detailPinned) ShowDetail(cc); };
+                    hcCard.OnHover = () => { if (!detailPinned) ShowDetail(cc, null); };
                     hcCard.NoHover = () => AskingBomb != null;
                     hcCard.OnClickL = () => OnCardClick(cc);
                     hcCard.OnClickR = () =>
                     {
                         if (AskingBomb != null) return;
                         detailPinned = !detailPinned;
-                        ShowDetail(cc);
+                        ShowDetail(cc, null);
                     };
                     hcCard.OnDropAt = (Vector2 pos) => { EndDragPreview(); DropHandCard(cc, pos); };
                     hcCard.OnDragAt = (Vector2 pos) => DragPreview(cc, pos);
@@ -281,6 +282,7 @@ namespace EvlaRix
                 }
                 hcCard.BasePos = heldS.Contains(c) ? HandLayout(i, n, out float rr) : HandLayout(vi++, vCount, out rr);
                 hcCard.BaseRot = rr;
+                hcCard.name = "hand" + (i + 1);   // 左から hand1, hand2…（打ち込みの click #hand1 で選べる）
                 // Cards shown within the last 3 s snap straight to their layout pose without
                 // animating.
                 if (JustShown.TryRemove(c, out float jt) && Time.time - jt < 3f)
@@ -296,9 +298,9 @@ namespace EvlaRix
                 CardView.SetCostBadge(go.GetComponent<Image>(), g, c, w, h);
                 // The Find check keeps reused cards from getting a second master tag.
                 if (c.FromMaster && go.transform.Find("masterTag") == null) MasterTagUI(go.transform, w, h);
-                // A card counts as playable only for a Req request that is not an attack step and
+                // A card counts as playable only for a Main request that is not an attack step and
                 // that offers a Play action for this card.
-                bool playable = shownReq != null && shownReq.Kind == SelectKind.Req && !IsAttackStep(shownReq) &&
+                bool playable = shownReq != null && shownReq.Kind == ReqKind.Main && !IsAttackStep(shownReq) &&
                                 shownReq.Actions.Any(x => x.Card == c && x.Kind == ActionKind.Play);
                 bool hl = TutWants(c);
                 CardAura.Set(go, playable || hl, hl ? MD.HLGold : MD.HLBlue);

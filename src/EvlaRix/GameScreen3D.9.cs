@@ -145,7 +145,7 @@ namespace EvlaRix
             var r = shownReq;
             // Each right click undoes one layer, innermost first, and returns true only when
             // something was undone.
-            if (popupOpen) { popupOpen = false; Clear(overlay); dirty = true; return true; }
+            if (popupOpen) { popupOpen = false; U.Clear(overlay); dirty = true; return true; }
             if (atkCard != null)
             {
                 // Two steps: first drops the chosen target but keeps the placed attacker, the next
@@ -365,16 +365,16 @@ namespace EvlaRix
             Anchor(head.rectTransform, 0, 0.5f, 1, 1, 4);
             head.transform.SetAsFirstSibling();
             // 頭光: 上端の細い白線
-            var gloss = Panel(r, new Color(1, 1, 1, 0.75f), "richGloss"); gloss.raycastTarget = false; Free(gloss);
+            var gloss = U.Panel(r, new Color(1, 1, 1, 0.75f), "richGloss"); gloss.raycastTarget = false; Free(gloss);
             var gm = gloss.rectTransform;
             gm.anchorMin = new Vector2(0, 1); gm.anchorMax = new Vector2(1, 1); gm.pivot = new Vector2(0.5f, 1);
             // Full width less 15 on each side, 2 high, 4 below the top edge.
             gm.sizeDelta = new Vector2(-30, 2); gm.anchoredPosition = new Vector2(0, -4);
             gloss.transform.SetSiblingIndex(2);
             // 内周の金線(リング画像)
-            var inner = Panel(r, new Color(gold.r, gold.g, gold.b, SpotDark), "richInner"); inner.raycastTarget = false; Free(inner);
+            var inner = U.Panel(r, new Color(gold.r, gold.g, gold.b, SpotDark), "richInner"); inner.raycastTarget = false; Free(inner);
             inner.sprite = DeckEditor.RingSprite; inner.type = Image.Type.Sliced;
-            Stretch(inner.rectTransform, 6, 6, 6, 6);
+            U.Stretch(inner.rectTransform, 6, 6, 6, 6);
             inner.transform.SetSiblingIndex(3);
             if (orb)
             {

@@ -54,7 +54,7 @@ public partial class GameScreen3D
 		{
 			Image view = CardView.Build(content, g, c, null, 150, 210, true);
 			Card cc = c;
-			Hover.On(view.gameObject).OnEnter = () => ShowDetail(cc);
+			Hover.On(view.gameObject).OnEnter = () => ShowDetail(cc, null);
 		}
 	}
 
@@ -189,8 +189,8 @@ public partial class GameScreen3D
 			int chapter = StoryData.Chapters.FindIndex(c => c.Id == StoryMissions.CurrentChapter);
 			// If the chapter id is not found, no mission lines are added.
 			if (chapter >= 0)
-				foreach (var (mission, reward, done) in StoryMissions.Settle(StoryMissions.CurrentChapter, chapter, Stats, !app.AutoTest, illegal))
-					prize += "\n<color=#a06a00>" + (done ? "★" : "☆") + " " + mission.Label + (reward > 0 ? $"\u3000＋{reward}円" : "") + "</color>";
+				foreach (var (mission, reward, first) in StoryMissions.Settle(StoryMissions.CurrentChapter, chapter, Stats, !app.AutoTest, illegal))
+					prize += "\n<color=#a06a00>" + (first ? "★" : "☆") + " " + mission.Label + (reward > 0 ? $"\u3000＋{reward}円" : "") + "</color>";
 		}
 		Text result = U.Label(box.transform, $"<size=46><b>{head}</b></size>\n\nターン数：{g.Turn}{prize}", 20, Ink, TextAnchor.MiddleCenter, true, 12);
 		U.Anchor(result.rectTransform, 0f, 0.3f, 1f, 1f, 10f);

@@ -269,7 +269,7 @@ namespace EvlaRix
             // passed over.
             introSkip = fxCheck;
             dirty = true;
-            yield return bap(0.3f);
+            yield return WaitSkippable(0.3f);
             yield return TalkPair(me, "start", "startVs:" + VsId(cpuAvId), cpu, "start", "startVs:" + VsId(myAvId),
                                   () => introSkip, p => Av(p).Show(Expr.Fight, 2f, true, false, false));
             if (introSkip) { HideTalk(); }
@@ -284,13 +284,13 @@ namespace EvlaRix
             {
                 HideTalk();
                 StartCoroutine(fx.MasterReveal(myM, cpuM, 1.4f));
-                yield return bap(1.1f);
+                yield return WaitSkippable(1.1f);
                 if (cpuM != null && app.AutoTest) { StartCoroutine(AutoShot("09_master_say")); }
-                yield return bap(1f);
+                yield return WaitSkippable(1f);
             }
             HideTalk();
             if (fx != null) { fx.DuelStart(myAvId, cpuAvId); }
-            yield return bap(fx != null && fx.Enabled ? 2.35f : 1.3f);
+            yield return WaitSkippable(fx != null && fx.Enabled ? 2.35f : 1.3f);
             introRunning = false;
             dirty = true;
             // IntroDone is set under the same lock and PulseAll wakes any thread in Monitor.Wait

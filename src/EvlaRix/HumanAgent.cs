@@ -30,7 +30,7 @@ namespace EvlaRix
         public Response Decide(Game g, Request r)
         {
             // 行動できることが何もないときは自動でパスする。
-            if (r.Kind == ReqKind.Action && AutoPass && r.Actions.Count == 0) return new Response { Action = GameAction.Pass };
+            if (r.Kind == ReqKind.Main && AutoPass && r.Actions.Count == 0) return new Response { Action = GameAction.Pass };
 
             // 候補がひとつしかない必須の選択は待たずにそれを選ぶ。
             Response res;
@@ -63,10 +63,10 @@ namespace EvlaRix
             // 選択・ブロック・攻撃の後は、選んだ対象を公開して少し待つ。
             if (r.Kind == ReqKind.Choose && r.Tag != "reveal" && res.Picks?.Count > 0
                 || r.Kind == ReqKind.Block && res.Picks?.Count > 0
-                || r.Kind == ReqKind.Action && res.Action?.Kind == ActionKind.Attack)
+                || r.Kind == ReqKind.Main && res.Action?.Kind == ActionKind.Attack)
             {
                 // For an attack the action's target is shown; otherwise the last pick is shown.
-                LastPick = r.Kind == ReqKind.Action ? res.Action.Target : res.Picks[res.Picks.Count - 1];
+                LastPick = r.Kind == ReqKind.Main ? res.Action.Target : res.Picks[res.Picks.Count - 1];
                 PickSeq++;
                 g.Version++;
                 var sw = Stopwatch.StartNew();

@@ -38,6 +38,10 @@ namespace Melranex
         /// A master card counts as in the master zone only while it sits in Mana.
         /// </summary>
         public bool InMasterZone => IsMaster && Zone == Zone.Mana;
+        /// <summary>
+        /// A mana card left tapped. Paying raises Player.ManaUsed and taps no mana card.
+        /// </summary>
+        public bool Spent => Zone == Zone.Mana && Tapped;
         public string Mask = "";
         /// <summary>"freeze" の間はタップ状態として扱い、解除時にタップ状態を残す。</summary>
         private string frozen = "";
