@@ -354,7 +354,7 @@ namespace EvlaRix
                     // the deck first, then any card. It stops early if the deck is empty.
                     for (int i = ms; i < 9; i++)
                     {
-                        var c = me.Deck.LastOrDefault(x => x.Def.Type != CardType.Unit) ?? me.Deck.LastOrDefault();
+                        var c = me.Deck.LastOrDefault(x => !x.Def.IsCreature) ?? me.Deck.LastOrDefault();
                         if (c == null) break;
                         g.MoveTo(c, Zone.Mana);
                     }
@@ -395,27 +395,35 @@ namespace EvlaRix
             else
             {
                 // 効果ごとの演出
-                B("召喚（自分）", () => FxFire(r.Open("me")));
-                B("召喚（相手）", () => FxFire(r.Close("me"), r.Open("opp")));
-                B("破壊", () => FxFire(r.Close("me")));
-                B("スキマ送り", () => FxFire(r.Recreate("me", "play", "opp")));
-                B("手札に戻る", () => FxFire(r.Recreate("me", "play", "hand")));
-                B("グレイズ", () => FxFire(r.Fx("graze", "opp", "play", 0)));
-                B("EXを重ねる（相手）", () => FxFire(r.BurnHit("me", "ex-charge")));
-                B("EXを重ねる（自分）", () => FxFire(r.BurnHit("opp", "ex-charge")));
-                B("シールドブレイク（相手）", () => FxFire(r.Close("opp", "t-card")));
-                B("シールドブレイク（自分）", () => FxFire(r.Close("me", "not-your-turn-card")));
-                B("氷結／解凍", () => FxFire(r.Fx("flag", "me", "choice", 5), r.Fx("flag", "opp", "coin", 3)));
-                B("時間停止／解除", () => FxFire(r.Fx("flag", "me", "choice", 6), r.Fx("flag", "opp", "coin", 4)));
-                B("カリスマ", () => FxFire(r.Open("me")));
-                B("霊力チャージ", () => FxFire(r.Fx("ramze-charge", "me", "base", 0)));
-                B("シャッフル（自分）", () => FxFire(r.Recreate("me", "all")));
-                B("シャッフル（相手）", () => FxFire(r.Recreate("opp", "all")));
-                B("効果発動", () => FxFire(r.Fx("reveal", "me", "play-effect", 0)));
-                B("カードを引く", () => FxFire(r.Open("opp", "deck")));
-                B("催眠（相手を操る）", () => FxFire(r.Open("opp"), r.Fx("hypno", "me", "opp", 0)));
-                B("催眠（自分が操られる）", () => FxFire(r.Open("me"), r.Fx("hypno", "me", "me", 0)));
-                B("場を並べ直す", () => FxFire(r.Recreate("me", "play")));
+                B("召喚（自分）", () => FxSummon(me, null));
+                B("召喚（相手）", () => FxSummon(cpu, null));
+                B("破壊", () => StartDbgPick("破壊"));
+                B("スキマ送り", () => StartDbgPick("スキマ送り"));
+                B("手札に戻る", () => StartDbgPick("手札に戻る"));
+                B("グレイズ", () => StartDbgPick("グレイズ"));
+                B("EXを重ねる（相手）", () => StackEx(cpu));
+                B("EXを重ねる（自分）", () => StackEx(me));
+                B("シールドブレイク（相手）", () => ShieldToHand(cpu));
+                B("シールドブレイク（自分）", () => ShieldToHand(me));
+                B("氷結／解凍", () => FxStatus(cpu, "freeze", "フリーズした", "解けた"));
+                B("時間停止／解除", () => FxStatus(cpu, "timestop", "時間が止まった", "時間停止が解除された"));
+                B("カリスマ", () => FxSummon(me, d => d.Has("カリスマ")));
+                B("霊力チャージ", () => FxCharge(me));
+                B("シャッフル（自分）", () => fx.TestPlay(new GameEvent { Kind = Ev.Shuffle, P = me }));
+                B("シャッフル（相手）", () => fx.TestPlay(new GameEvent { Kind = Ev.Shuffle, P = cpu }));
+                B("効果発動", () =>
+                {
+                    Card c = Pick(me) ?? TestCard(me, d => d.IsCreature);
+                    if (c != null) fx.TestPlay(new GameEvent { Kind = Ev.Activate, C = c, P = me, Text = "効果を発動した" });
+                });
+                B("カードを引く", () => FxDraw(me));
+                B("催眠（相手を操る）", () => Hypno(cpu));
+                B("催眠（自分が操られる）", () => Hypno(me));
+                B("場を並べ直す", () => Edit(() =>
+                {
+                    FillField(me, 3); FillField(cpu, 3);
+                    foreach (Card c in g.AllBattle) c.Frozen = "";
+                }));
             }
             panel.transform.SetAsLastSibling(); // 場面の最前面
         }
