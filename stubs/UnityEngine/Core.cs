@@ -211,7 +211,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         // Lifecycle state kept by Engine.
-        internal bool awoken, live, started, startQueued;
+        internal bool awoken, live, started, startQueued, hasCoroutines;
         internal Engine.Messages msgs;
 
 

@@ -440,6 +440,7 @@ namespace UnityEngine
                 return null;
             }
             var co = new Coroutine(mb, routine);
+            mb.hasCoroutines = true;
             coroutines.Add(co);
             Step(co);
             return co;
@@ -452,6 +453,8 @@ namespace UnityEngine
 
         internal static void StopAllCoroutines(MonoBehaviour mb)
         {
+            if (!mb.hasCoroutines) return;
+            mb.hasCoroutines = false;
             foreach (var co in coroutines) if (co.owner == mb) co.Stop();
         }
 

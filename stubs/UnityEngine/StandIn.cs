@@ -159,19 +159,41 @@ namespace UnityEngine
 
         /// <summary>
         /// The active raycast-target UI object whose own or child text is the label (exact first, else containing it),
-        /// the topmost (last in hierarchy order among canvases); or by GameObject name for "#NAME".
+        /// the topmost (last in hierarchy order among canvases) that no later full-screen raycast target covers;
+        /// or by GameObject name for "#NAME". covered names what hides the label when only hidden ones match.
         /// </summary>
-        static GameObject Find(string label, out bool ui)
+        static GameObject Find(string label, out bool ui, out string covered)
         {
             ui = true;
+            covered = null;
             var targets = EventSystem.RaycastTargets();
             // Topmost last: by the canvas's sorting order, then hierarchy order.
             targets.Sort((a, b) => a.order != b.order ? a.order.CompareTo(b.order) : a.index.CompareTo(b.index));
+            var full = new List<(int at, Graphic g)>();
+            for (int i = 0; i < targets.Count; i++)
+            {
+                var r = EventSystem.ScreenRect(targets[i].g.rectTransform);
+                if (r.xMin <= 1 && r.yMin <= 1 && r.xMax >= UnityEngine.Screen.width - 1 && r.yMax >= UnityEngine.Screen.height - 1) full.Add((i, targets[i].g));
+            }
+            // The topmost match that no later full-screen target (other than its own parents) covers.
+            GameObject Pick(Func<GameObject, bool> match, out string cover)
+            {
+                cover = null;
+                for (int i = targets.Count - 1; i >= 0; i--)
+                {
+                    var go = targets[i].g.gameObject;
+                    if (!match(go)) continue;
+                    var over = full.LastOrDefault(f => f.at > i && !go.transform.IsChildOf(f.g.transform)).g;
+                    if (over == null) return go;
+                    cover = cover ?? over.gameObject.name;
+                }
+                return null;
+            }
             if (label.StartsWith("#"))
             {
                 string n = label.Substring(1);
-                var hit = targets.LastOrDefault(x => x.g.gameObject.name == n).g;
-                if (hit != null) return hit.gameObject;
+                var hit = Pick(g => g.name == n, out covered);
+                if (hit != null || covered != null) return hit;
                 // A UI object by name that takes no raycast itself (its children do), else any object by name.
                 GameObject any = null;
                 foreach (var o in Object.FindObjectsOfType<Transform>())
@@ -186,10 +208,11 @@ namespace UnityEngine
                 var f = g.GetComponentInParent<InputField>();
                 return f != null && f.gameObject == g && match(Flat(f.text));
             }
-            var exact = targets.LastOrDefault(x => Has(x.g.gameObject, s => s == label || s == Flat(label))).g;
-            if (exact != null) return exact.gameObject;
-            var part = targets.LastOrDefault(x => Has(x.g.gameObject, s => s.Contains(label))).g;
-            return part != null ? part.gameObject : null;
+            var exact = Pick(g => Has(g, s => s == label || s == Flat(label)), out covered);
+            if (exact != null) return exact;
+            var part = Pick(g => Has(g, s => s.Contains(label)), out var coveredPart);
+            covered = covered ?? coveredPart;
+            return part;
         }
 
         static Vector2 ScreenPoint(GameObject go, bool ui)
@@ -201,13 +224,15 @@ namespace UnityEngine
             return cam != null ? (Vector2)cam.WorldToScreenPoint(go.transform.position) : new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f);
         }
 
-        static string NotFound(string label) => "nothing to click named \"" + label + "\" (try: screen)";
+        static string NotFound(string label, string covered) => covered != null
+            ? "\"" + label + "\" is covered by " + covered + " and can't be clicked now"
+            : "nothing to click named \"" + label + "\" (try: screen)";
 
         static string Click(string label, int button)
         {
             if (label.Length == 0) return "click needs a label, e.g. click OK, or click #ObjectName";
-            var go = Find(label, out bool ui);
-            if (go == null) return NotFound(label);
+            var go = Find(label, out bool ui, out var covered);
+            if (go == null) return NotFound(label, covered);
             Physics.clicked = go;
             var field = go.GetComponentInParent<InputField>();
             if (field != null) lastInput = field;
@@ -220,10 +245,10 @@ namespace UnityEngine
         {
             var parts = Regex.Matches(arg, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
             if (parts.Count != 2) return "drag needs two labels: drag FROM TO (quote a label with spaces)";
-            var from = Find(parts[0], out bool uiFrom);
-            if (from == null) return NotFound(parts[0]);
-            var to = Find(parts[1], out bool uiTo);
-            if (to == null) return NotFound(parts[1]);
+            var from = Find(parts[0], out bool uiFrom, out var c1);
+            if (from == null) return NotFound(parts[0], c1);
+            var to = Find(parts[1], out bool uiTo, out var c2);
+            if (to == null) return NotFound(parts[1], c2);
             Physics.clicked = from;
             CommandPointer.Drag(from, ScreenPoint(from, uiFrom), uiFrom, to, ScreenPoint(to, uiTo), uiTo, 10);
             return "";
