@@ -34,10 +34,10 @@ namespace EvlaRix
                     if (e.N >= 7000 && e.C != null) Av(e.C.Owner).Show(Expr.Fight, 1.6f, true, false, false);
                     break;
                 case Ev.DmgPlayer:
-                    // Two or more damage, or a "direct" hit, gives the bigger Poyo reaction for
-                    // 2.2s instead of Hit for 1.6s.
+                    // Two or more damage, or a "direct" hit, gives the bigger Shock reaction for
+                    // 2.2s instead of Hurt for 1.6s.
                     bool big = e.N >= 2 || e.Text == "direct";
-                    Av(e.P).Show(big ? Expr.Poyo : Expr.Hit, big ? 2.2f : 1.6f, false, true, true);
+                    Av(e.P).Show(big ? Expr.Shock : Expr.Hurt, big ? 2.2f : 1.6f, false, true, true);
                     Av(g.Opp(e.P)).Show(Expr.Joy, 1.5f, true, false, false); break;
                 case Ev.Trigger:
                     Av(e.P).Show(Expr.Joy, 1.4f, true, false, false);
