@@ -28,8 +28,6 @@ namespace EvlaRix
         /// <summary>遊べるキャラクターを先に、立ち絵のある characters.json の全員。</summary>
         public static readonly List<Info> All = new List<Info>();
 
-        /// <summary>オプションの「場のキャラの立ち絵」の番号（App.AvatarNames の添字）。</summary>
-        public static int EffectMode;
 
         static readonly Dictionary<string, Texture2D> pictures = new Dictionary<string, Texture2D>();
         static Texture2D blank;
