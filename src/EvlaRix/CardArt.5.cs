@@ -50,7 +50,7 @@ namespace EvlaRix
         /// (radius r/2), and the lobes win over the left/right split. With r=100 the dots have
         /// radius 12 and sit 50 above and below the centre.
         /// </summary>
-        private static Color YinYangCol(float dx, float dy, float r, Color c1, Color c2)
+        internal static Color YinYangCol(float dx, float dy, float r, Color c1, Color c2)
         {
             float half = r / 2f;
             float dot = r * 0.12f;

@@ -119,7 +119,7 @@ namespace EvlaRix
         public static bool HasCardImage(int id) => FindImage(CardsDir, id) != null;
 
         /// <summary>幅targetWまで縮める。元から小さければ写しを作って返す</summary>
-        static Texture2D Downscale(Texture2D src, int targetW)
+        internal static Texture2D Downscale(Texture2D src, int targetW)
         {
             if (src.width <= targetW)
             {
