@@ -145,7 +145,7 @@ namespace EvlaRix {
             // A start time of zero or less, or past the clip length, plays from the beginning.
             if (startAt > 0f && startAt < c.length) h.time = startAt;   // Playの前に置く
             h.Play();
-            if (PvAudio.On) PvAudio.Start(h, c, Path.Combine(Dir, file + ".wav"), 0f, h.time);
+            if (PvAudio.On) PvAudio.Start(h, c, Path.Combine(Dir, file + ".wav"), 0f, h.time, false);
             // The source is removed 0.2s after the remaining audio would end. For example, a 3s
             // clip started at 1s is removed after 2.2s of real time.
             loader.StartCoroutine(DestroyAfter(h, c.length - h.time + 0.2f));
