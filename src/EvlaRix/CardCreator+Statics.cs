@@ -33,7 +33,7 @@ namespace EvlaRix
             };
             // Choosing a player target clears the creature target flags and forces a player effect
             // if the current one isn't one.
-            BuildWhen(body, () => (w.Player != "", null),
+            BuildWhen(body, () => (w.Player != "", w.Player),
                       who => { w.Player = who; w.Self = w.OppAll = w.MyAll = false; if (!CustomCards.StaticEffect(w.Effect).ForPlayer) w.Effect = "noSummon"; re(); },
                       "その時だれに効く能力です");
             var tr = Row();
@@ -44,8 +44,8 @@ namespace EvlaRix
             if (w.IsPlayer)
             {
                 var fr = Row();
-                foreach (var ff in CustomCards.FTypes)
-                    AddTrigger(fr, w.FType == ff, CustomCards.FTypeName(ff)).onClick.AddListener(() => { w.FType = ff; re(); });
+                foreach (var ff in new[] { "any", "creature", "spell" })
+                    AddTrigger(fr, w.FType == ff, CustomCards.FTypeWord(ff)).onClick.AddListener(() => { w.FType = ff; re(); });
                 BuildFilter(body, () => w.PowerMax, x => w.PowerMax = x, () => w.CostMax, x => w.CostMax = x,
                             () => w.Civ, x => w.Civ = x, () => w.Race, x => w.Race = x, () => w.CivNot, x => w.CivNot = x,
                             () => w.RaceNot, x => w.RaceNot = x,
@@ -62,11 +62,11 @@ namespace EvlaRix
                             CardKind.Creature, true, true, reveal: false, allowCost: false, allowPower: false);
                 Note("のとき");
                 var cr = Row();
-                foreach (var kk in CustomCards.StaticConds)
+                foreach (var kk in CustomCards.CondKinds)
                     AddTrigger(cr, kk.Item1 == (w.Cond ?? ""), kk.Item2).onClick.AddListener(() => { w.Cond = kk.Item1; re(); });
                 // A null Cond counts as "". With no match, the default tuple's Item3 is false, so
                 // no count row is shown.
-                var cond = CustomCards.StaticConds.FirstOrDefault(k => k.Item1 == (w.Cond ?? ""));
+                var cond = CustomCards.CondKinds.FirstOrDefault(k => k.Item1 == (w.Cond ?? ""));
                 if (cond.Item3)
                 {
                     var xr = Row();
@@ -76,7 +76,7 @@ namespace EvlaRix
                 BuildPerTurn(body, () => w.Per, x => w.Per = x, () => w.PerX, x => w.PerX = x);
             }
             Note("の効果");
-            foreach (var ee in Melranex.CustomCards.Statics.Where(e => e.ForPlayer == w.IsPlayer))
+            foreach (var ee in Melranex.CustomCards.StaticEffects.Where(e => e.ForPlayer == w.IsPlayer))
                 AddTrigger(Row(), w.Effect == ee.Key, ee.Label).onClick.AddListener(() =>
                 {
                     w.Effect = ee.Key;
@@ -91,7 +91,7 @@ namespace EvlaRix
                 // direction. For example, N=1000 with Step 1000 going down gives -1000, not 0. The
                 // result is then clamped to the effect's Min..Max.
                 void Step(int dir) { int v = w.N + dir * se.Step; if (v == 0) v += dir * se.Step; w.N = Math.Max(se.Min, Math.Min(se.Max, v)); re(); }
-                RMinusPlus(or, w.N, se.Unit, () => Step(-1), () => Step(1));
+                RMinusPlus(or, w.N, "", () => Step(-1), () => Step(1));
             }
             // The add/apply button does nothing while the chosen effect's kind doesn't match the
             // target kind (player vs creature), and the popup stays open.

@@ -17,7 +17,7 @@ namespace EvlaRix
             var saved = formScroll.content.anchoredPosition.y;
             // The scroll offset is read before the content is cleared. Clearing shrinks the
             // content and would change the value.
-            U.Clear(formContent);
+            U.Clear(formContent); rowsIn = formContent;
             var d = cur; var s = d.Custom;
             bool isSpell = d.Type == CardType.Spell;
             // A spell with any Endure above 0, 99 included, is an enduring spell. Only a spell
@@ -97,7 +97,7 @@ namespace EvlaRix
                     // The height allows 20 for each breakdown line whose value is at least 1 in
                     // size, plus two lines and 4 of padding. For example, 3 such lines give 20 * 5
                     // + 4 = 104.
-                    U.LE(rt.gameObject, -1, 20 * (r.Lines.Count(x => Math.Abs(x.v) >= 1) + 2) + 4);
+                    U.LE(rt.gameObject, -1, 20 * (r.Lines.Count(x => Math.Abs(x.Amount) >= 1) + 2) + 4);
                 }
                 else
                 {
@@ -358,7 +358,7 @@ namespace EvlaRix
                     if (s.AltCondSel == null) s.AltCondSel = new Sel { Mode = "all", Owner = "me" };
                     U.LE(U.Label(formContent, "　C でプレイできる条件（任意・永続能力と同じ条件）", 15, new Color(1, .85f, .5f)).gameObject, -1, 26);
                     // 条件を選ぶ列（選んだものに合わせて、いくつ・どれ（F）を聞く）
-                    var condKinds = CustomCards.CondKinds.Where(k => k.kw != "prevDone" && k.kw != "perMana" && k.kw != "battleVs").ToList();
+                    var condKinds = CustomCards.CondKinds.Where(k => k.Key != "prevDone" && k.Key != "perMana" && k.Key != "battleVs").ToList();
                     var altCondRow = U.Rect("altConds", formContent);
                     // The height is rows * 52 + 6, where 52 is the 46 cell height plus 6 spacing.
                     // (Count + 2) / 3 rounds up, so 7 kinds give 3 rows and a height of 162.
@@ -368,10 +368,10 @@ namespace EvlaRix
                     {
                         var kk = k;
                         // A null condition matches the entry whose kw is empty.
-                        Tog(altCondRow, k.label, (s.AltCond ?? "") == k.kw, () => { s.AltCond = kk.kw; Changed(true); }, 400, null, 15);
+                        Tog(altCondRow, k.Label, (s.AltCond ?? "") == k.Key, () => { s.AltCond = kk.Key; Changed(true); }, 400, null, 15);
                     }
-                    var ck = CustomCards.CondKinds.FirstOrDefault(k => k.kw == (s.AltCond ?? ""));
-                    if (ck.count)
+                    var ck = CustomCards.CondKinds.FirstOrDefault(k => k.Key == (s.AltCond ?? ""));
+                    if (ck.HasX)
                     {
                         var cr = Row();
                         Lbl(cr, "　X", 120, 19);
@@ -380,7 +380,7 @@ namespace EvlaRix
                         Lbl(cr, $"<size=26><b>{s.AltCondX}枚</b></size>", 120, 20, TextAnchor.MiddleCenter);
                         U.Btn(cr, "＋", () => { s.AltCondX = Math.Min(40, s.AltCondX + 1); Changed(true); }, null, 22, 56, 44);
                     }
-                    if (ck.target)
+                    if (ck.HasPlayer)
                     {
                         var cs = s.AltCondSel;
                         // パワー・コスト・色・種族・状態などを選ぶ。

@@ -20,7 +20,7 @@ namespace EvlaRix
             // are still unset. Spells keep whatever power they had.
             if (t != CardType.Spell && cur.Power <= 0) cur.Power = 3000;
             if (t != CardType.Spell && string.IsNullOrEmpty(cur.Race)) cur.Race = "人里";
-            Changed(rebuild: true);
+            Changed(rebuildForm: true);
         }
         void Section(string s)
         {
@@ -97,7 +97,7 @@ namespace EvlaRix
                     // does nothing instead of clearing the card text.
                     if (lines.Count == 0) return;
                     cur.Custom.TextOverride = string.Join("\n", lines);
-                    Changed(rebuild: true);
+                    Changed(rebuildForm: true);
                     Status("AI提案文章をカードの文にしました");
                 }, new Color(0.38f, 0.28f, 0.55f), 17, 300, 46);
             Lbl(r, "書いた文と意味が違う所があれば、下の設定を直してください（提案文章もすぐ変わります）", 620, 14);
@@ -117,17 +117,17 @@ namespace EvlaRix
             if (string.IsNullOrWhiteSpace(text)) { Status("カードテキストを書いてください"); return; }
             aiBusy = true;
             Status("ローカルAIが読み取っています…（はじめての時は少し時間がかかります）");
-            BuildForm(keepScroll: false);
+            BuildForm(resetScroll: true);
             var isSpell = cur.Type == CardType.Spell;
             StartCoroutine(LocalAI.Parse(text, isSpell, (res, err) => {
                 aiBusy = false;
-                if (err != null) { Status("<color=#ff8060>" + err + "</color>"); BuildForm(keepScroll: false); return; }
+                if (err != null) { Status("<color=#ff8060>" + err + "</color>"); BuildForm(resetScroll: true); return; }
                 try
                 {
                     LocalAI.Apply(cur, res, text);
                     // This records which card the current suggestion belongs to.
                     aiShownFor = cur.Id;               // 今の提案を出しているカードの印
-                    Changed(rebuild: true);
+                    Changed(rebuildForm: true);
                     // The reported total adds statics, autos, flags and keywords after Apply has
                     // run.
                     var count = cur.Custom.Statics.Count + cur.Custom.Autos.Count
@@ -137,7 +137,7 @@ namespace EvlaRix
                 catch (Exception e)
                 {
                     Status("<color=#ff8060>反映できませんでした：" + e.Message + "</color>");
-                    BuildForm(keepScroll: false);
+                    BuildForm(resetScroll: true);
                 }
             }, msg => Status(msg)));
         }
@@ -220,7 +220,7 @@ namespace EvlaRix
             s.anchorMin = Vector2.zero; s.anchorMax = Vector2.one;
             // The top inset of 66 keeps the scroll area below the title and close button.
             s.offsetMin = new Vector2(10, 10); s.offsetMax = new Vector2(-10, -66);
-            popupTitle = title; popupScroll = scroll;
+            popupTitle = title; popupScroll = scroll; rowsIn = body;
             // A position of 0 is the default, so only a positive offset needs restoring.
             if (keep > 0) StartCoroutine(RestoreScroll(scroll, keep));
             return boxRt;
@@ -294,13 +294,12 @@ namespace EvlaRix
                     var s4 = this.cur.Custom;
                     // The title becomes the character's first title, or empty if it has none.
                     s4.Sub = c2.Titles.FirstOrDefault() ?? "";
-                    s4.Main = c2.Name;
-                    s4.Ruby = c2.Ruby;
+                    s4.Main = c2.NameWithRuby;
                     // Passing null re-derives the query from the name that was just set.
                     this.BuildNamePopup(null);
                     this.Status("名前を「" + c2.Name + "」にしました。「ルビを振る」で漢字ごとによみを確かめられます");
                 }, new Color(0.30f, 0.55f, 0.40f), 16, 330, 42);
-                U.Btn(ar, "ネットで調べる", () => Application.OpenURL(Characters.Search(c2.Name, c2.Work)), new Color(0.45f, 0.40f, 0.60f), 16, 180, 42);
+                U.Btn(ar, "ネットで調べる", () => Application.OpenURL("https://www.google.com/search?q=" + Uri.EscapeDataString(c2.Name + " " + Characters.WorkName(c2.Work))), new Color(0.45f, 0.40f, 0.60f), 16, 180, 42);
                 U.LE(U.Panel(body, new Color(1f, 1f, 1f, 0.15f), "sep").gameObject, -1, 2);
             }
         }
@@ -312,7 +311,7 @@ namespace EvlaRix
         public void TestSetName(string sub, string main)
         {
             cur.Custom.Sub = sub; cur.Custom.Main = main;
-            Changed(rebuild: true);
+            Changed(rebuildForm: true);
         }
 
         /// <summary>今入っている文に合わせて、漢字ごとに読みの入力欄を作る（片方だけ、両方、どちらも無し）。</summary>
@@ -407,14 +406,14 @@ namespace EvlaRix
                     var v = sb.ToString();
                     if (sub) cur.Custom.Sub = v; else cur.Custom.Main = v;
                 }
-                BuildForm(keepScroll: false);
+                BuildForm(resetScroll: true);
                 Status("ルビを振りました。上欄の形を確かめてください");
             }, On, 20, 220, 52);
             U.Btn(actions, "ルビを全部外す", () => {
                 var s2 = this.cur.Custom;
                 s2.Sub = Ruby.Strip(s2.Sub);
                 s2.Main = Ruby.Strip(s2.Main);
-                BuildForm(keepScroll: false);
+                BuildForm(resetScroll: true);
             }, new Color(0.55f, 0.30f, 0.35f), 18, 200, 52);
 
             guess = Characters.Of(this.cur);
@@ -426,7 +425,7 @@ namespace EvlaRix
 
             if (guess != null && !string.IsNullOrEmpty(guess.Ruby))
                 U.Btn(actions, "名前を「" + guess.Name + "」のルビにする",
-                    () => { cur.Custom.Main = guess.Ruby; BuildForm(keepScroll: false); Status("名前をルビにしました"); },
+                    () => { cur.Custom.Main = guess.Ruby; BuildForm(resetScroll: true); Status("名前をルビにしました"); },
                     new Color(0.30f, 0.55f, 0.40f), 17, 330, 52);
         }
 
@@ -485,7 +484,7 @@ namespace EvlaRix
             {
                 var t2 = t;
                 Tog(body, t.Label, a.Trigger == t.Key, () => {
-                    a.Trigger = t2.Key; ClosePopup(); Changed(rebuild: true);
+                    a.Trigger = t2.Key; ClosePopup(); Changed(rebuildForm: true);
                 }, 200, default, 20);
             }
         }
@@ -521,7 +520,7 @@ namespace EvlaRix
                             cur.Custom.Abilities.Add(new CustomAbility { Trigger = t0, Effect = e2.Key, N = e2.Def });
                         }
                         else { a.Effect = e2.Key; a.N = e2.Def; }
-                        Changed(rebuild: true);
+                        Changed(rebuildForm: true);
                     }, 400, default, 17);
                     // The hover text shows the effect worded with its default value.
                     Hover.On(bb.gameObject).OnEnter = () => Status(e2.Format(e2.Def));

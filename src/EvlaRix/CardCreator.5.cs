@@ -10,10 +10,10 @@ namespace EvlaRix
         // ========================================================
         // 永続能力の追加・編集
         // ========================================================
-        private void BuildStaticEditor(Melranex.StaticAbility w, int idx)
+        private void BuildStaticEditorFull(Melranex.StaticAbility w, int idx)
         {
             // Rows receive this as the redraw callback after each change.
-            Action re = ReToggle;
+            Action re = ReToggle = () => BuildStaticEditorFull(w, idx);
             // idx >= 0 means an existing ability is being edited, and a negative idx means a new
             // one is being added.
             Popup(idx >= 0 ? "永続能力を編集" : "永続能力を追加", 1300, 900, out var body);
@@ -22,11 +22,10 @@ namespace EvlaRix
             // ① 対象
             HdrFit("① 対象（ブレイカーは複数選べます）");
             var tg = P1(); Lbl(tg, "ブレイカー", 130, 16, TextAnchor.MiddleLeft);
-            // Choosing any breaker target turns AnyAll off, and the same holds for the next two
-            // toggles.
-            Tog(tg, "自身", w.Self, () => { w.Self = !w.Self; if (w.Self) w.AnyAll = false; ReToggle(); }, 180, null, 18);
-            Tog(tg, "相手ブレイカー全部", w.OppAll, () => { w.OppAll = !w.OppAll; if (w.OppAll) w.AnyAll = false; ReToggle(); }, 220, null, 18);
-            Tog(tg, "自分ブレイカー全部", w.MyAll, () => { w.MyAll = !w.MyAll; if (w.MyAll) w.AnyAll = false; ReToggle(); }, 220, null, 18);
+            // The breaker targets toggle on their own, so several can be chosen together.
+            Tog(tg, "自身", w.Self, () => { w.Self = !w.Self; ReToggle(); }, 180, null, 18);
+            Tog(tg, "相手ブレイカー全部", w.OppAll, () => { w.OppAll = !w.OppAll; ReToggle(); }, 220, null, 18);
+            Tog(tg, "自分ブレイカー全部", w.MyAll, () => { w.MyAll = !w.MyAll; ReToggle(); }, 220, null, 18);
             var tp = P1(); Lbl(tp, "プレイヤー", 130, 16, TextAnchor.MiddleLeft);
             foreach (var pp in Melranex.CustomCards.PlayerTargets)
             {
@@ -37,7 +36,7 @@ namespace EvlaRix
                     // clears every breaker target, so player and breaker targets never stay
                     // selected together.
                     if (w.Player == p) { w.Player = ""; }
-                    else { w.Player = p; w.Self = false; w.AnyAll = false; w.OppAll = false; w.MyAll = false; }
+                    else { w.Player = p; w.Self = false; w.OppAll = false; w.MyAll = false; }
                     ReToggle();
                 }, 180, new Color(0.30f, 0.25f, 0.45f), 18);
             }
@@ -91,9 +90,9 @@ namespace EvlaRix
             }
             var Kc = Melranex.CustomCards.CondKinds.FirstOrDefault(k => k.Key == w.Cond);
             // The condition X stays at 1 or more.
-            if (Kc.X) { var cr = P1(); Lbl(cr, "　X", 120, 19, TextAnchor.MiddleLeft); U.Btn(cr, "－", () => { w.CondX = Math.Max(1, w.CondX - 1); ReToggle(); }, null, 22, 56, 44);
+            if (Kc.HasX) { var cr = P1(); Lbl(cr, "　X", 120, 19, TextAnchor.MiddleLeft); U.Btn(cr, "－", () => { w.CondX = Math.Max(1, w.CondX - 1); ReToggle(); }, null, 22, 56, 44);
                 Lbl(cr, $"<size=26><b>{w.CondX}枚</b></size>", 120, 20); U.Btn(cr, "＋", () => { w.CondX++; ReToggle(); }, null, 22, 56, 44); }
-            if (Kc.Sel)
+            if (Kc.HasPlayer)
             {
                 var ss = w.CondSel;
                 HdrFit("　F（どのブレイカーか・すべて任意）");
@@ -105,12 +104,12 @@ namespace EvlaRix
             if (w.PerSel == null) w.PerSel = new Melranex.Sel { Mode = "all", Owner = "me" };
             // CondX is shared: the condition's X and the per-multiplier X edit the same field.
             // allowRandom is false, so "random" and "battle" are not offered here.
-            PerRows(body, re, () => w.PerMode, v => w.PerMode = v, () => w.CondX, v => w.CondX = v, w.PerSel, "（X の値に掛ける。X の無い効果は1回分以上で効く）", false);
+            PerRows(body, re, () => w.Per, v => w.Per = v, () => w.CondX, v => w.CondX = v, w.PerSel, "（X の値に掛ける。X の無い効果は1回分以上で効く）", false);
 
             // 結果の効果
             HdrFit("② 効果"); var pg = U.Rect("effects", body);
             // Hand-cost effects are offered only when the target is not AnyAll.
-            var ses = EvlaRix.Melranex.CustomCards.StaticEffects.Where(e => e.Factory == "" || e.Factory == "anyAll" || e.Factory == "Powers" || (e.Factory == "HandCost" && !w.AnyAll) || e.Factory == "Correction").ToList();
+            var ses = Melranex.CustomCards.StaticEffects.Where(e => !(e.Key == "costDown" || e.Key == "summonCostDown") || !w.AnyAll).ToList();
             U.LE(pg.gameObject, -1f, (ses.Count + 2) / 3 * 58 + 6);
             U.Grid(pg.gameObject, new Vector2(400, 52), new Vector2(8, 6), 2);
             foreach (var e in ses)
@@ -120,13 +119,13 @@ namespace EvlaRix
                     var pre = w.Effect == e.Key ? "" : e.Key; w.Effect = pre;
                     // Clearing PerMode also hides the multiplier rows, because PerRows stops when
                     // no kind is chosen.
-                    if (pre == "costDown" || pre == "noPlay" || pre == "noSpell") { w.PerMode = ""; w.PerSel = null; }   // これらの効果は倍率を持たない
+                    if (pre == "costDown" || pre == "noPlay" || pre == "noSpell") { w.Per = ""; w.PerSel = null; }   // これらの効果は倍率を持たない
                     ReToggle();
                 }, 400, null, 17);
             }
 
             // 数値
-            var se = EvlaRix.Melranex.CustomCards.StaticEffect(w.Effect);
+            var se = Melranex.CustomCards.StaticEffect(w.Effect);
             if (se.HasN)
             {
                 var nr = P1();
@@ -145,7 +144,7 @@ namespace EvlaRix
             // プレビュー
             HdrFit("できあがるテキスト");
             bool valid = w.Self || w.AnyAll || w.IsPlayer;
-            U.LE(U.Label(body, valid ? EvlaRix.Melranex.CustomCards.StaticText(w) : "<color=#ff8060>対象を1つ以上選んでください</color>", 21, Color.white, TextAnchor.MiddleLeft, true, 13).gameObject, -1f, 64);
+            U.LE(U.Label(body, valid ? Melranex.CustomCards.StaticText(w) : "<color=#ff8060>対象を1つ以上選んでください</color>", 21, Color.white, TextAnchor.MiddleLeft, true, 13).gameObject, -1f, 64);
             var done = P1();
             U.Btn(done, idx >= 0 ? "決定" : "追加する", () => ClosePopup(), new Color(0.60f, 0.40f, 0.12f), 22, 220, 54);
             U.Btn(done, "キャンセル", () => ClosePopup(), null, 20, 180, 54);
@@ -190,7 +189,7 @@ namespace EvlaRix
         private void PerRows(UnityEngine.RectTransform body, Action re, Func<string> per, Action<string> setPer, Func<int> px, Action<int> setX, Melranex.Sel ps, string note, bool allowRandom = true)
         {
             U.LE(U.Label(body, "　倍率（任意・「〜X枚につき、」）", 21, new Color(1f, 0.85f, 0.5f), TextAnchor.LowerLeft, false, 8).gameObject, -1f, 36);
-            var sPer = EvlaRix.Melranex.CustomCards.PerKinds.Where(p => (p.Key != "random" && p.Key != "battle") || allowRandom).ToArray();
+            var sPer = Melranex.CustomCards.PerKinds.Where(p => (p.Key != "random" && p.Key != "battle") || allowRandom).ToArray();
             var pg = U.Rect("pers", body);
             U.LE(pg.gameObject, -1f, (sPer.Length + 2) / 3 * 52 + 6);
             U.Grid(pg.gameObject, new Vector2(400, 46), new Vector2(8, 6), 2);
@@ -222,13 +221,13 @@ namespace EvlaRix
             // "hand" takes an owner but no card filter.
             if (cur == "hand") { return; }
             Hdr(cur == "mana" ? "　F（どの霊玉か・すべて任意）" : cur == "grave" ? "　F（どのカードか・すべて任意）" : "　F（どのブレイカーか・すべて任意）", 17);
-            // Mana has no power row, so a dummy getter and setter fill that slot. The grave filter
-            // uses minimums (PowerMin/CostMin), and the others use maximums.
+            // Mana has no power row, so a dummy getter and setter fill that slot. Every filter
+            // uses maximums (PowerMax/CostMax).
             if (cur == "mana")
                 FilterRows(body, re, false, true, () => 0, _ => { }, () => ps.CostMax, v => ps.CostMax = v, () => ps.Civ, v => ps.Civ = v, () => ps.Race, v => ps.Race = v, () => ps.CivNot, v => ps.CivNot = v, () => ps.RaceNot, v => ps.RaceNot = v, () => ps.Tap, v => ps.Tap = v, null, null,
                     null, KwOf(() => ps.Kw, v => ps.Kw = v, () => ps.KwNot, v => ps.KwNot = v));
             else if (cur == "grave")
-                FilterRows(body, re, ps.Type != "spell", ps.Type != "spell", () => ps.PowerMin, v => ps.PowerMin = v, () => ps.CostMin, v => ps.CostMin = v, () => ps.Civ, v => ps.Civ = v, () => ps.Race, v => ps.Race = v, () => ps.CivNot, v => ps.CivNot = v, () => ps.RaceNot, v => ps.RaceNot = v, null, null, null, null,
+                FilterRows(body, re, ps.Type != "spell", ps.Type != "spell", () => ps.PowerMax, v => ps.PowerMax = v, () => ps.CostMax, v => ps.CostMax = v, () => ps.Civ, v => ps.Civ = v, () => ps.Race, v => ps.Race = v, () => ps.CivNot, v => ps.CivNot = v, () => ps.RaceNot, v => ps.RaceNot = v, null, null, null, null,
                     null, KwOf(() => ps.Kw, v => ps.Kw = v, () => ps.KwNot, v => ps.KwNot = v));
             else
                 FilterRows(body, re, true, true, () => ps.PowerMax, v => ps.PowerMax = v, () => ps.CostMax, v => ps.CostMax = v, () => ps.Civ, v => ps.Civ = v, () => ps.Race, v => ps.Race = v, () => ps.CivNot, v => ps.CivNot = v, () => ps.RaceNot, v => ps.RaceNot = v, () => ps.Tap, v => ps.Tap = v, () => ps.NotSameName, v => ps.NotSameName = v,
@@ -267,11 +266,11 @@ namespace EvlaRix
                     FilterRows(body, re, false, false, () => 0, _ => { }, () => 0, _ => { }, () => c.Civ, v => c.Civ = v, () => "", _ => { }, () => c.CivNot, v => c.CivNot = v, null, null, null, null, null, null,
                         null, null);
                 else if (c.Kind != "mill" && c.Kind != "destroySelf")
-                    FilterRows(body, re, c.Kind == "destroy" || c.Type == "creature", true, () => c.PowerMin, v => c.PowerMin = v, () => c.CostMin, v => c.CostMin = v, () => c.Civ, v => c.Civ = v, () => c.Race, v => c.Race = v, () => c.CivNot, v => c.CivNot = v, () => c.RaceNot, v => c.RaceNot = v,
-                        c.Kind == "destroy" ? () => c.Their : (Func<string>)null, v => c.Their = v,
+                    FilterRows(body, re, c.Kind == "destroy" || c.Type == "creature", true, () => c.PowerMax, v => c.PowerMax = v, () => c.CostMax, v => c.CostMax = v, () => c.Civ, v => c.Civ = v, () => c.Race, v => c.Race = v, () => c.CivNot, v => c.CivNot = v, () => c.RaceNot, v => c.RaceNot = v,
+                        c.Kind == "destroy" ? () => c.Tap : (Func<string>)null, v => c.Tap = v,
                         null, null, null,
                         KwOf(() => c.Kw, v => c.Kw = v, () => c.KwNot, v => c.KwNot = v));
-                if (c.Kind == "destroy" || c.Kind == "destroyField") CounterRow(body, re, () => c.CounterName, v => c.CounterName = v, () => c.CounterMin, v => c.CounterMin = v);
+                if (c.Kind == "destroy" || c.Kind == "destroyField") CounterRow(body, re, () => c.Counter, v => c.Counter = v, () => c.CounterMin, v => c.CounterMin = v);
             }
             var ar = NP(); Lbl(ar, "コストを追加：", 140, 16, TextAnchor.MiddleLeft);
             foreach (var (kind, klabel) in Melranex.CustomCards.CostKinds)

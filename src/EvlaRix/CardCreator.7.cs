@@ -102,17 +102,17 @@ namespace EvlaRix
                 {
                     U.LE(U.Label(body, "　フィルター（任意）", 17, new Color(0.85f, 0.85f, 0.9f), TextAnchor.LowerLeft, false, 8).gameObject, -1f, 28f);
                     FilterRows(body, re, true, true,
-                        () => w.Cost, (int v) => w.Cost = v,
-                        () => w.CostMax, (int v) => w.CostMax = v,
-                        () => w.Same, (string v) => w.Same = v,
-                        () => w.Races, (string v) => w.Races = v,
-                        () => w.Multi, (bool v) => w.Multi = v,
-                        () => w.Timing, (bool v) => w.Timing = v,
-                        () => w.MultiMode, (string v) => w.MultiMode = v,
-                        () => w.MineOnly, (bool v) => w.MineOnly = v,
+                        () => w.WPowerMax, (int v) => w.WPowerMax = v,
+                        () => w.WCostMax, (int v) => w.WCostMax = v,
+                        () => w.WCiv, (string v) => w.WCiv = v,
+                        () => w.WRace, (string v) => w.WRace = v,
+                        () => w.WCivNot, (bool v) => w.WCivNot = v,
+                        () => w.WRaceNot, (bool v) => w.WRaceNot = v,
+                        () => w.WTap, (string v) => w.WTap = v,
+                        () => w.WNotSameName, (bool v) => w.WNotSameName = v,
                         null,
-                        KwOf(() => w.Keyword, (string v) => w.Keyword = v,
-                            () => w.Immune, (bool v) => w.Immune = v));
+                        KwOf(() => w.WKw, (string v) => w.WKw = v,
+                            () => w.WKwNot, (bool v) => w.WKwNot = v));
                 }
                 // B：何をした
                 Heading(body, "　B：何をした");
@@ -181,17 +181,17 @@ namespace EvlaRix
                 Sel cs = w.CondSel;
                 U.LE(U.Label(body, "　F（どのブレイカーか・すべて任意）", 17, new Color(0.85f, 0.85f, 0.9f), TextAnchor.LowerLeft, false, 8).gameObject, -1f, 28f);
                 FilterRows(body, re, true, true,
-                    () => cs.Cost, (int v) => cs.Cost = v,
+                    () => cs.PowerMax, (int v) => cs.PowerMax = v,
                     () => cs.CostMax, (int v) => cs.CostMax = v,
-                    () => cs.Same, (string v) => cs.Same = v,
-                    () => cs.Races, (string v) => cs.Races = v,
-                    () => cs.Multi, (bool v) => cs.Multi = v,
-                    () => cs.Timing, (bool v) => cs.Timing = v,
-                    () => cs.MultiMode, (string v) => cs.MultiMode = v,
-                    () => cs.MineOnly, (bool v) => cs.MineOnly = v,
+                    () => cs.Civ, (string v) => cs.Civ = v,
+                    () => cs.Race, (string v) => cs.Race = v,
+                    () => cs.CivNot, (bool v) => cs.CivNot = v,
+                    () => cs.RaceNot, (bool v) => cs.RaceNot = v,
+                    () => cs.Tap, (string v) => cs.Tap = v,
+                    () => cs.NotSameName, (bool v) => cs.NotSameName = v,
                     ExOf(cs, w.Cond == "mineHas" && !spell),
-                    KwOf(() => cs.Keyword, (string v) => cs.Keyword = v,
-                        () => cs.Immune, (bool v) => cs.Immune = v));
+                    KwOf(() => cs.Kw, (string v) => cs.Kw = v,
+                        () => cs.KwNot, (bool v) => cs.KwNot = v));
             }
             // PerSel is created on demand with all and me, so PerRows always has a Sel to bind to.
             if (w.PerSel == null)
@@ -202,9 +202,9 @@ namespace EvlaRix
                     Owner = "me"
                 };
             }
-            PerRows(body, re, () => w.PerKind, (v) =>
+            PerRows(body, re, () => w.Per, (v) =>
             {
-                w.PerKind = v;
+                w.Per = v;
             }, () => w.PerX, (v) =>
             {
                 w.PerX = v;
@@ -316,22 +316,20 @@ namespace EvlaRix
                         }, null, 22, 50f, 44f);
                     }
                     FilterRows(body, re, true, true,
-                        () => s.Cost, (int v) => s.Cost = v,
+                        () => s.PowerMax, (int v) => s.PowerMax = v,
                         () => s.CostMax, (int v) => s.CostMax = v,
-                        () => s.Same, (string v) => s.Same = v,
-                        () => s.Races, (string v) => s.Races = v,
-                        () => s.Multi, (bool v) => s.Multi = v,
-                        () => s.Timing, (bool v) => s.Timing = v,
-                        () => s.MultiMode, (string v) => s.MultiMode = v,
-                        () => s.MineOnly, (bool v) => s.MineOnly = v,
-                        (s.Mode == "self" || s.Mode == "subject") ? null : (Func<string>)(() => s.Exclude), (string v) => s.Exclude = v,
-                        (s.Mode == "self" || s.Mode == "subject") ? null : (Func<bool>)(() => s.Space4), (bool v) => s.Space4 = v,
+                        () => s.Civ, (string v) => s.Civ = v,
+                        () => s.Race, (string v) => s.Race = v,
+                        () => s.CivNot, (bool v) => s.CivNot = v,
+                        () => s.RaceNot, (bool v) => s.RaceNot = v,
+                        () => s.Tap, (string v) => s.Tap = v,
+                        () => s.NotSameName, (bool v) => s.NotSameName = v,
                         (s.Mode == "self" || s.Mode == "subject") ? null : ExOf(s, !spell && s.Owner != "opp"),
-                        KwOf(() => s.Keyword, (string v) => s.Keyword = v,
-                            () => s.Immune, (bool v) => s.Immune = v));
+                        KwOf(() => s.Kw, (string v) => s.Kw = v,
+                            () => s.KwNot, (bool v) => s.KwNot = v));
                     if (s.Mode != "self" && s.Mode != "subject")
                     {
-                        CounterRow(body, re, () => s.Ctr, (string v) => s.Ctr = v, () => s.CtrMin, (int v) => s.CtrMin = v);
+                        CounterRow(body, re, () => s.Counter, (string v) => s.Counter = v, () => s.CounterMin, (int v) => s.CounterMin = v);
                     }
                 }
             }
@@ -391,19 +389,17 @@ namespace EvlaRix
                     // spells, the first two flags are false.
                     string ft = ef2.FixedType ?? s.Type;
                     FilterRows(body, re, ft != "spell", ft != "spell",
-                        () => s.Cost, (int v) => s.Cost = v,
+                        () => s.PowerMax, (int v) => s.PowerMax = v,
                         () => s.CostMax, (int v) => s.CostMax = v,
-                        () => s.Same, (string v) => s.Same = v,
-                        () => s.Races, (string v) => s.Races = v,
-                        () => s.Multi, (bool v) => s.Multi = v,
-                        () => s.Timing, (bool v) => s.Timing = v,
-                        () => s.MultiMode, (string v) => s.MultiMode = v,
-                        () => s.MineOnly, (bool v) => s.MineOnly = v,
-                        null, null,
-                        () => s.Jitan, (bool v) => s.Jitan = v,
+                        () => s.Civ, (string v) => s.Civ = v,
+                        () => s.Race, (string v) => s.Race = v,
+                        () => s.CivNot, (bool v) => s.CivNot = v,
+                        () => s.RaceNot, (bool v) => s.RaceNot = v,
+                        () => s.Tap, (string v) => s.Tap = v,
+                        () => s.NotSameName, (bool v) => s.NotSameName = v,
                         ExOf(s, false),
-                        KwOf(() => s.Keyword, (string v) => s.Keyword = v,
-                            () => s.Immune, (bool v) => s.Immune = v));
+                        KwOf(() => s.Kw, (string v) => s.Kw = v,
+                            () => s.KwNot, (bool v) => s.KwNot = v));
                 }
             }
             if (ef2.HasX)
@@ -511,7 +507,7 @@ namespace EvlaRix
                 if (ef2.Key == "spellLock")
                 {
                     // The spellLock filter edits the same w.Sel fields that the target rows use.
-                    FilterRows(body, re, false, false, () => s.Cost, (int v) => s.Cost = v, () => s.CostMax, (int v) => s.CostMax = v, () => s.Same, (string v) => s.Same = v, () => s.Races, (string v) => s.Races = v, () => s.Multi, (bool v) => s.Multi = v, null, null, null, null, null, null, null, KwOf(() => s.Keyword, (string v) => s.Keyword = v, () => s.Immune, (bool v) => s.Immune = v));
+                    FilterRows(body, re, false, false, () => s.PowerMax, (int v) => s.PowerMax = v, () => s.CostMax, (int v) => s.CostMax = v, () => s.Civ, (string v) => s.Civ = v, () => s.Race, (string v) => s.Race = v, () => s.CivNot, (bool v) => s.CivNot = v, null, null, null, null, null, null, null, KwOf(() => s.Kw, (string v) => s.Kw = v, () => s.KwNot, (bool v) => s.KwNot = v));
                 }
             }
             // ForOpp is reset when the effect cannot be performed by the opponent, so a flag left

@@ -96,7 +96,7 @@ namespace EvlaRix
             foreach (var nm in names)
             {
                 string name = nm;
-                Tog(box, nm, cur.Custom.BombName == nm, () => { cur.Custom.BombName = name; ClosePopup(); Changed(true); }, 220, fs: 17);
+                Tog(box, nm, cur.Custom.BombName == nm, () => { cur.Custom.BombName = name; ClosePopup(); Changed(true); }, 220, size: 17);
             }
         }
 

@@ -329,7 +329,7 @@ namespace EvlaRix
 		{
 			// The 0/1/2 values here are shared with TypeName and the type filter, so all three
 			// must stay in step.
-			return d.Type == CardType.Breaker ? 0 : (d.Type == CardType.Evolution ? 1 : 2);
+			return d.Type == CardType.Creature ? 0 : (d.Type == CardType.Evolution ? 1 : 2);
 		}
 		static string TypeName(int t)
 		{
