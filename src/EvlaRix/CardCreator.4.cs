@@ -396,12 +396,13 @@ namespace EvlaRix
                         var gloss = inp != null ? inp.text.Trim() : "";
                         // A character with no reading is written as it is.
                         if (gloss.Length == 0) { sb.Append(ch); continue; }
-                        sb.Append("{").Append(ch).Append("|").Append(gloss).Append("}");
+                        sb.Append("｜").Append(ch);
                         // Following characters with no reading join the group until a space or the
-                        // next reading. For example, 十 with いざよい and blank 六, 夜 gives {十|いざよい}六夜.
+                        // next reading. For example, 十 with いざよい and blank 六, 夜 gives ｜十六夜《いざよい》.
                         while (i + 1 < cells.Count && cells[i + 1].Item1 != ' '
                                && (cells[i + 1].Item2 == null || cells[i + 1].Item2.text.Trim().Length == 0))
                         { sb.Append(cells[i + 1].Item1); i++; }
+                        sb.Append("《").Append(gloss).Append("》");
                     }
                     var v = sb.ToString();
                     if (sub) cur.Custom.Sub = v; else cur.Custom.Main = v;
