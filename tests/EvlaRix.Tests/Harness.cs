@@ -1,0 +1,54 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvlaRix.Tests
+{
+    /// <summary>Runs the game as a user does: the player program with typed commands on standard input,
+    /// on a fresh copy of the shipped data (so nothing is written into the repo).</summary>
+    public static class Harness
+    {
+        static string Out => AppContext.BaseDirectory;
+
+        /// <summary>A new game folder: GameDir/EvlaRix_Data holds a copy of the shipped data; saves go to GameDir/save.</summary>
+        public static string NewGameDir()
+        {
+            string game = Path.Combine(Path.GetTempPath(), "evlarix-test-" + Guid.NewGuid().ToString("N"));
+            Copy(Path.Combine(Out, "EvlaRix_Data"), Path.Combine(game, "EvlaRix_Data"));
+            Directory.CreateDirectory(Path.Combine(game, "persistent"));
+            return game;
+        }
+
+        static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
+            foreach (var d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+        }
+
+        public record Run(int Exit, string Out, string Err);
+
+        /// <summary>Starts the player on that game folder with the flags, feeds the commands, waits for it to quit.</summary>
+        public static Run Player(string game, string commands, params string[] flags)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            psi.ArgumentList.Add(Path.Combine(Out, "EvlaRix.dll"));
+            foreach (var f in flags) psi.ArgumentList.Add(f);
+            psi.Environment["UNITY_DATA_PATH"] = Path.Combine(game, "EvlaRix_Data");
+            psi.Environment["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(game, "persistent");
+            psi.StandardInputEncoding = System.Text.Encoding.UTF8;
+            psi.StandardOutputEncoding = System.Text.Encoding.UTF8;
+            using var p = Process.Start(psi);
+            var err = p.StandardError.ReadToEndAsync();
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            p.StandardInput.Write(commands.Replace("\r", "") + "\n");
+            p.StandardInput.Close();
+            if (!p.WaitForExit(240_000)) { p.Kill(true); throw new TimeoutException("player did not quit:\n" + stdout.Result + err.Result); }
+            return new Run(p.ExitCode, stdout.Result, err.Result);
+        }
+    }
+}
