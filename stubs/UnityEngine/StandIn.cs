@@ -146,8 +146,8 @@ namespace UnityEngine
                     var text = go.GetComponent<Text>();
                     if (text != null && !done.Contains(text) && Visible(text))
                     {
-                        var s = Shown(text).Trim();
-                        if (s.Length > 0) sb.Append(pad).Append(s.Replace("\n", "\n" + pad)).Append('\n');
+                        foreach (var l in Shown(text).Split('\n'))
+                            if (l.Trim().Length > 0) sb.Append(pad).Append(l.Trim()).Append('\n');
                     }
                 });
             return sb.ToString().TrimEnd('\n');
