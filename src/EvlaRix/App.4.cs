@@ -394,7 +394,7 @@ namespace EvlaRix
         {
             // Both players use the same deck. The game starts at turn 5 in the attack phase with
             // player 0 active.
-            var g = new Game("A", new AiAgent(1, null), deck, "B", new AiAgent(2, null), deck, 7, true);
+            var g = new Game("A", new AiAgent(1, null), deck.Cards, "B", new AiAgent(2, null), deck.Cards, 7, true);
             g.Turn = 5; g.Phase = Phase.Attack;
             g.Active = g.Players[0];
             return g;
