@@ -162,14 +162,16 @@ namespace UnityEngine
                 if (!c.destroyed && type.IsInstanceOfType(c)) { into.Add((T)(object)c); if (!all) return; }
         }
 
-        internal static void CollectChildren<T>(Transform t, Type type, List<T> into, bool includeInactive, bool firstOnly)
+        /// <summary>The object searched from is always searched (as Unity documents); below it, inactive children
+        /// (activeSelf off) are skipped with their subtrees unless includeInactive. From a root this is activeInHierarchy.</summary>
+        internal static void CollectChildren<T>(Transform t, Type type, List<T> into, bool includeInactive, bool firstOnly, bool top = true)
         {
-            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+            if (!includeInactive && !top && !t.gameObject.activeSelf) return;
             Collect(t.gameObject, type, into, false, true);
             if (firstOnly && into.Count > 0) return;
             for (int i = 0; i < t.children.Count; i++)
             {
-                CollectChildren(t.children[i], type, into, includeInactive, firstOnly);
+                CollectChildren(t.children[i], type, into, includeInactive, firstOnly, false);
                 if (firstOnly && into.Count > 0) return;
             }
         }
@@ -178,7 +180,7 @@ namespace UnityEngine
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
             var l = new List<Component>();
-            foreach (var r in roots.ToArray()) CollectChildren(r, typeof(Component), l, includeInactive, false);
+            foreach (var r in roots.ToArray()) CollectChildren(r, typeof(Component), l, includeInactive, false, false);
             foreach (var c in l)
             {
                 if (type == typeof(GameObject)) { if (c is Transform) yield return c.gameObject; }
