@@ -532,8 +532,7 @@ namespace UnityEngine
         internal static void Frame()
         {
             if (quitDone) return;
-            // A real operation (web request) is in flight: let real time pass with the frame.
-            if (realOpsInFlight > 0) Thread.Sleep(16);
+            Pace();
             Time.frameCount++;
             Time.unscaledDeltaTime = Time.Step;
             Time.deltaTime = Time.Step * Time.timeScale;
@@ -578,6 +577,49 @@ namespace UnityEngine
             Input.EndFrame();
 
             if (quitRequested) QuitNow();
+        }
+
+        static readonly System.Diagnostics.Stopwatch wall = System.Diagnostics.Stopwatch.StartNew();
+        static double paceWall = -1, paceVirtual;
+        static int threadBaseline = -1, threadCheckFrame = -100;
+        static bool threadsBusy;
+
+        /// <summary>
+        /// Frames run without sleeping, except while something runs on real time beside them: a web request, work on
+        /// the thread pool, or a thread the game started (its waits are in real milliseconds). Then each frame waits
+        /// until the wall clock has caught up with the game's clock.
+        /// </summary>
+        static void Pace()
+        {
+            if (Time.frameCount - threadCheckFrame >= 10) { threadCheckFrame = Time.frameCount; threadsBusy = GameThreads(); }
+            if (!(realOpsInFlight > 0 || PoolBusy() || threadsBusy)) { paceWall = -1; return; }
+            double now = wall.Elapsed.TotalSeconds;
+            if (paceWall < 0 || now - (paceWall + realtime - paceVirtual) > 0.1) { paceWall = now; paceVirtual = realtime; }
+            double ahead = paceWall + (realtime + Time.Step - paceVirtual) - now;
+            if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+        }
+
+        /// <summary>Whether background work (Task.Run, ThreadPool) is running.</summary>
+        static bool PoolBusy()
+        {
+            ThreadPool.GetMaxThreads(out int max, out _);
+            ThreadPool.GetAvailableThreads(out int free, out _);
+            return max - free > 0 || ThreadPool.PendingWorkItemCount > 0;
+        }
+
+        /// <summary>More threads than at the start that are not the runtime's own (those are named ".NET ...").</summary>
+        static bool GameThreads()
+        {
+            if (!System.IO.Directory.Exists("/proc/self/task")) return false;
+            int n = 0;
+            try
+            {
+                foreach (var d in System.IO.Directory.GetDirectories("/proc/self/task"))
+                    if (!System.IO.File.ReadAllText(System.IO.Path.Combine(d, "comm")).StartsWith(".NET")) n++;
+            }
+            catch (System.IO.IOException) { return threadsBusy; }
+            if (threadBaseline < 0) threadBaseline = n;
+            return n > threadBaseline;
         }
 
         internal static void QuitNow()
