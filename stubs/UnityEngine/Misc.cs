@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -90,7 +91,9 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write("Error: " + (message?.ToString() ?? "Null"));
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception) => Write(exception.ToString());
+        /// <summary>The exception as the engine logs it: without the frames of the stand-in's reflective call.</summary>
+        public static void LogException(Exception exception) =>
+            Write(string.Join("\n", exception.ToString().Split('\n').Where(l => !l.Contains("System.Reflection.") && !l.Contains("InvokeStub_"))));
         public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 
