@@ -1516,7 +1516,7 @@ namespace EvlaRix
 
         private void LateUpdate()
         {
-            if (detailCard == null || nameFrame == null) return;
+            if (detailCard == null || nameFrame == null || detailScroll == null) return;
             // 名前の枠と本文は、カードの絵の高さに合わせて下へずらす
             float h = detailCard.rect.height;
             // The name frame sits below the card art: 6 top padding, the art height, then an 8
