@@ -23,6 +23,15 @@ namespace EvlaRix.Tests
             return game;
         }
 
+        /// <summary>A game folder whose save already has chapter 1 cleared (as the story saves it), so つづきから opens the title.</summary>
+        public static string GameWithProgress()
+        {
+            string game = NewGameDir();
+            Directory.CreateDirectory(Path.Combine(game, "save"));
+            File.WriteAllText(Path.Combine(game, "save", "settings.json"), "{\"story_clear_ch1_marisa\":1}");
+            return game;
+        }
+
         static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
