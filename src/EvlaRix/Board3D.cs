@@ -247,6 +247,7 @@ public partial class Board3D : MonoBehaviour {
       Color scFill = p == me ? WithAlpha(sc, .38f) : new Color(.26f, 0, .09f, .75f);
       var scParts = ZoneFrame(new Vector3(0, .012f, zs * ShieldZ), new Vector2(5.4f, 1.15f), scFill);
       zoneFrames[p == me ? "myShield" : "oppShield"] = (scParts, scFill);
+      scParts.name = p == me ? "myShieldZone" : "oppShieldZone";   // a typed "click #oppShieldZone" aims at the zone
       if (p == me) {
         var fl = ZoneFrame(new Vector3(0, .012f, zs * FieldZ), new Vector2(11.2f, 1.6f), WithAlpha(sc, 0));
         zoneFrames["field"] = (fl, WithAlpha(sc, 0)); }
