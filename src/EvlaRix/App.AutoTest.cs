@@ -490,8 +490,7 @@ namespace EvlaRix
             var att = PutCard(tg, a0, fa.one.Id, Zone.Battle);
             AddShields(tg, b0, 2);
             atp(tg.AttackTargets(att).Contains(b0), "相手プレイヤーを攻撃できる", ref fa);
-            var ans = new AnswerAgent();
-            b0.Agent = ans;
+            b0.Agent = new AnswerAgent();
             int hand = b0.Hand.Count;
             tg.TestAttack(a0, att, b0);
             atp(b0.Shields.Count == 1 && b0.Hand.Count == hand + 1 && att.Tapped, "攻撃でシールドが1枚手札に加わる", ref fa);
@@ -533,7 +532,6 @@ namespace EvlaRix
             auw(string.Format("AI値 相手なし {0:F2} / 相手あり {1:F2}", v0, v1), ref lg);
             atp(v1 > v0, "相手のブレイカーがいると破壊のアクションの値が上がる", ref fa);
             foreach (var l in tg.LogLines) auw("  " + l, ref lg);
-            atg((fa.faOk ? "OK" : "NG") + " rules: " + ans.Asked + " yes/no");
             yield break;
         }
 
