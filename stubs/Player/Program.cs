@@ -18,13 +18,29 @@ static class Program
         Console.InputEncoding = Encoding.UTF8;
         StandIn.Load(Assembly.Load(new AssemblyName("Assembly-CSharp")));
         StandIn.RunSeconds(StartSeconds);
-        string line;
-        while (!StandIn.HasQuit && (line = Console.ReadLine()) != null)
+        if (Console.IsInputRedirected)
         {
-            var output = StandIn.Command(line);
-            if (output.Length > 0) Console.WriteLine(output);
+            string line;
+            while (!StandIn.HasQuit && (line = Console.ReadLine()) != null) Run(line);
+        }
+        else
+        {
+            // Typed at a terminal: the game keeps running in real time between the lines a person types.
+            var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+            new System.Threading.Thread(() => { string l; while ((l = Console.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+            while (!StandIn.HasQuit && !lines.IsCompleted)
+            {
+                if (lines.TryTake(out var line, 16)) Run(line);
+                else StandIn.RunFrames(1);
+            }
         }
         if (!StandIn.HasQuit) StandIn.Quit();
         return 0;
+    }
+
+    static void Run(string line)
+    {
+        var output = StandIn.Command(line);
+        if (output.Length > 0) Console.WriteLine(output);
     }
 }
