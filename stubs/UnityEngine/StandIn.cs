@@ -166,6 +166,10 @@ namespace UnityEngine
         {
             ui = true;
             covered = null;
+            // "LABEL @N": the N-th of the objects showing LABEL, in the order `screen` lists them (0: the topmost).
+            int nth = 0;
+            var at = Regex.Match(label, @"^(.*\S)\s+@(\d+)$");
+            if (at.Success) { label = at.Groups[1].Value; nth = int.Parse(at.Groups[2].Value); }
             var targets = EventSystem.RaycastTargets();
             // Topmost last: by the canvas's sorting order, then hierarchy order.
             targets.Sort((a, b) => a.order != b.order ? a.order.CompareTo(b.order) : a.index.CompareTo(b.index));
@@ -179,15 +183,18 @@ namespace UnityEngine
             GameObject Pick(Func<GameObject, bool> match, out string cover)
             {
                 cover = null;
+                var hits = new List<GameObject>();
                 for (int i = targets.Count - 1; i >= 0; i--)
                 {
                     var go = targets[i].g.gameObject;
                     if (!match(go)) continue;
                     var over = full.LastOrDefault(f => f.at > i && !go.transform.IsChildOf(f.g.transform)).g;
-                    if (over == null) return go;
+                    if (over == null) { if (nth == 0) return go; hits.Insert(0, go); continue; }
                     cover = cover ?? over.gameObject.name;
                 }
-                return null;
+                // Panels that match only through a matching child are left out of the count.
+                hits = hits.Where(h => !hits.Any(o => o != h && o.transform.IsChildOf(h.transform))).ToList();
+                return nth > 0 && nth <= hits.Count ? hits[nth - 1] : null;
             }
             if (label.StartsWith("#"))
             {
