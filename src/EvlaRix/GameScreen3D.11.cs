@@ -322,6 +322,7 @@ namespace EvlaRix
                 rt.anchorMin = rt.anchorMax = new Vector2(0, 0.5f); rt.pivot = new Vector2(0, 0.5f);
                 rt.sizeDelta = new Vector2(cw, ch); rt.anchoredPosition = new Vector2(ci * (cw + 22f), 0);
                 var go = v.gameObject;
+                go.name = "shield" + (ci + 1);   // the number shown under it, for a typed "click #shield1"
                 var h = Hover.On(go);
                 if (!sbFlip) h.OnEnter = () => ShowDetail(card, null, true);
                 h.OnLeft = () => ModalPick(cand);
