@@ -31,7 +31,8 @@ namespace EvlaRix.Tests
             var t = TutorialScript.Get("tutorial1");
             Assert.Empty(t.Missing());
             Assert.Null(new DeckList { Cards = t.GiftDeck, Master = t.GiftMaster }.Validate());
-            Assert.All(t.MyDeck.Concat(t.CpuDeck), id => Assert.True(CardDB.All.ContainsKey(id)));
+            Assert.Null(new DeckList { Cards = t.MyDeck }.Validate());
+            Assert.Null(new DeckList { Cards = t.CpuDeck }.Validate());
             // the start-up renumbering has nothing to do: the shipped numbers are AssignNo's own
             Assert.All(CustomCards.All, d => Assert.False(CustomCards.AssignNo(d)));
         }
