@@ -1342,9 +1342,9 @@ namespace EvlaRix
             RefreshCivBar();
 
             string deckWarn = deck.Validate();
-            // A validation warning is shown only when nothing else is on the message line, so it
-            // never overwrites a fresher message from Add, Save or a button.
-            if (deckWarn != null && string.IsNullOrEmpty(msgText.text)) msgText.text = deckWarn;
+            // A validation warning is shown only when nothing else, or an earlier warning, is on the
+            // message line, so it never overwrites a fresher message from Add, Save or a button.
+            if (deckWarn != null && (string.IsNullOrEmpty(msgText.text) || msgText.text.StartsWith("デッキは"))) msgText.text = deckWarn;
             // Any message beginning with "デッキは" is treated as an earlier validation warning and
             // cleared once the deck validates. Other messages stay.
             if (deckWarn == null && msgText.text.StartsWith("デッキは")) msgText.text = "";
