@@ -290,6 +290,8 @@ namespace EvlaRix {
             ar.anchorMin = ar.anchorMax = new Vector2(0, 0); ar.pivot = new Vector2(0, 0); ar.anchoredPosition = new Vector2(8, 10);
             var ar2 = DeckEditor.SkyBtn(framed.transform, "▶", () => step(+1), 52, 52, 24, null, "cursor").GetComponent<RectTransform>();
             ar2.anchorMin = ar2.anchorMax = new Vector2(1, 0); ar2.pivot = new Vector2(1, 0); ar2.anchoredPosition = new Vector2(-8, 10);
+            // Both panels have the same arrows, so each is named for a typed "click #cpuNext".
+            ar.name = cpu ? "cpuPrev" : "myPrev"; ar2.name = cpu ? "cpuNext" : "myNext";
             // Draws the face and the deck list once for the starting choice.
             refresh(); buildList();
         }
