@@ -26,5 +26,23 @@ namespace EvlaRix.Tests
             Assert.Contains("OK", File.ReadAllText(Path.Combine(dir, "rules.txt")));
             Assert.Equal(before, Directory.GetFiles(save).ToDictionary(f => f, File.ReadAllText));
         }
+
+        [Fact]
+        public void DuelWithEffectsOnPlaysThroughTheScreenToItsEnd()
+        {
+            var game = Harness.GameWithProgress();
+            var dir = Path.Combine(game, "autotest");
+            Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(game, "EvlaRix_Data", "json", "custom_cards.json"), Path.Combine(dir, "custom_cards.json"));
+            // the duel section starts a free duel by デュエル開始 and plays the human's side through the screen (AutoUi),
+            // with the effects on, so every event goes through FX3D.Duration and Update
+            var r = Harness.Player(game, "wait 30000", "-autotest", dir, "-only", "duel", "-duelsec", "400");
+            Assert.Equal(0, r.Exit);
+            var duel = File.ReadAllText(Path.Combine(dir, "duel.txt"));
+            Assert.Contains("OK 対戦が最後まで進む", duel);
+            Assert.Contains("winner=", File.ReadAllText(Path.Combine(dir, "result.txt")));
+            Assert.DoesNotContain("NG", duel);
+            Assert.DoesNotContain("Exception", r.Err);
+        }
     }
 }

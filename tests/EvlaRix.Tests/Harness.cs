@@ -56,7 +56,7 @@ namespace EvlaRix.Tests
             var stdout = p.StandardOutput.ReadToEndAsync();
             p.StandardInput.Write(commands.Replace("\r", "") + "\n");
             p.StandardInput.Close();
-            if (!p.WaitForExit(240_000)) { p.Kill(true); throw new TimeoutException("player did not quit:\n" + stdout.Result + err.Result); }
+            if (!p.WaitForExit(600_000)) { p.Kill(true); throw new TimeoutException("player did not quit:\n" + stdout.Result + err.Result); }
             return new Run(p.ExitCode, stdout.Result, err.Result);
         }
     }
