@@ -164,7 +164,8 @@ namespace EvlaRix
             scaler.matchWidthOrHeight = 0.5f;
             c.AddComponent<GraphicRaycaster>();
             canvasRoot = (RectTransform)c.transform;
-            StartRest();
+            // On a phone the first-run preparation comes first; MobileBoot goes on to the rest of the start.
+            if (Plat.Mobile) StartCoroutine(MobileBoot()); else StartRest();
         }
 
         /// <summary>モバイル：最初だけ準備画面を出す（準備が終わってから起動の続き）</summary>
