@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -59,5 +60,59 @@ namespace EvlaRix.Tests
             if (!p.WaitForExit(600_000)) { p.Kill(true); throw new TimeoutException("player did not quit:\n" + stdout.Result + err.Result); }
             return new Run(p.ExitCode, stdout.Result, err.Result);
         }
+    }
+
+    /// <summary>The player with typed commands, one reply at a time, for a job whose pace follows the duel's own
+    /// thread (real time): like a person, it reads the screen and clicks on until the prompt it waits for shows.</summary>
+    public sealed class Live : IDisposable
+    {
+        const string End = "wait needs seconds, e.g. wait 2";   // the reply to "wait -": marks the end of a reply
+        readonly Process p;
+        readonly System.Threading.Tasks.Task<string> err;
+        public readonly StringBuilder Seen = new StringBuilder();
+
+        public Live(string game)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "EvlaRix.dll"));
+            psi.Environment["UNITY_DATA_PATH"] = Path.Combine(game, "EvlaRix_Data");
+            psi.Environment["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(game, "persistent");
+            psi.StandardInputEncoding = Encoding.UTF8;
+            psi.StandardOutputEncoding = Encoding.UTF8;
+            p = Process.Start(psi);
+            err = p.StandardError.ReadToEndAsync();
+        }
+
+        public string Do(string commands)
+        {
+            p.StandardInput.Write(commands + "\nwait -\n");
+            p.StandardInput.Flush();
+            var sb = new StringBuilder();
+            string l;
+            while ((l = p.StandardOutput.ReadLine()) != null && l != End) sb.Append(l).Append('\n');
+            Seen.Append(sb);
+            return sb.ToString();
+        }
+
+        /// <summary>Looks at the screen, and while it doesn't show what is awaited, does step.</summary>
+        public string Until(Func<string, bool> shows, string step, int tries = 60)
+        {
+            string s = "";
+            for (int i = 0; i < tries; i++)
+            {
+                s = Do("screen");
+                if (shows(s)) return s;
+                Do(step);
+            }
+            throw new Xunit.Sdk.XunitException("never showed what was awaited; last screen:\n" + s + "\n" + Err());
+        }
+
+        public string Err()
+        {
+            if (!p.HasExited) { p.StandardInput.Close(); p.WaitForExit(60_000); }
+            return err.Result;
+        }
+
+        public void Dispose() { if (!p.HasExited) p.Kill(true); p.Dispose(); }
     }
 }
