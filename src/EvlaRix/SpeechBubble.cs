@@ -63,6 +63,7 @@ namespace EvlaRix
             if (gameObject.activeSelf && Time.time < until && prio < this.prio) return;
             this.prio = prio;
             until = Time.time + secs;
+            s = Dialogue.Tags(s);
             text.text = s;
             text.fontStyle = strong ? FontStyle.Bold : FontStyle.Normal;
             text.fontSize = strong ? FontSize + 4 : FontSize;

@@ -18,6 +18,8 @@ namespace UnityEngine.EventSystems
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+    public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
+    public enum MoveDirection { Left, Right }
 
     public class UIBehaviour : MonoBehaviour
     {
@@ -54,6 +56,13 @@ namespace UnityEngine.EventSystems
         public RaycastResult pointerCurrentRaycast { get; set; }
     }
 
+    /// <summary>A move sent to the selected object when an arrow key is pressed.</summary>
+    public class AxisEventData : BaseEventData
+    {
+        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public MoveDirection moveDir { get; set; }
+    }
+
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
@@ -76,6 +85,7 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IDragHandler> dragHandler { get; } = (h, e) => h.OnDrag((PointerEventData)e);
         public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, e) => h.OnEndDrag((PointerEventData)e);
         public static EventFunction<IDropHandler> dropHandler { get; } = (h, e) => h.OnDrop((PointerEventData)e);
+        public static EventFunction<IMoveHandler> moveHandler { get; } = (h, e) => h.OnMove((AxisEventData)e);
 
         static bool Handles<T>(GameObject go)
         {
@@ -121,6 +131,10 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
+
+        /// <summary>The object a click selected (a Selectable); arrow keys send it moves.</summary>
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
 
         protected override void OnEnable() { current = this; }
         protected override void OnDisable() { if (current == this) current = null; }
@@ -207,7 +221,15 @@ namespace UnityEngine.EventSystems
             return Rect.MinMaxRect(x0, y0, x1, y1);
         }
 
-        internal static void Process() => CommandPointer.Step();
+        internal static void Process()
+        {
+            CommandPointer.Step();
+            // The input module's move: an arrow key pressed this frame goes to the selected object.
+            var selected = current != null ? current.currentSelectedGameObject : null;
+            if (selected == null || !selected.activeInHierarchy) return;
+            if (Input.GetKeyDown(KeyCode.LeftArrow)) ExecuteEvents.Execute(selected, new AxisEventData(current) { moveDir = MoveDirection.Left }, ExecuteEvents.moveHandler);
+            if (Input.GetKeyDown(KeyCode.RightArrow)) ExecuteEvents.Execute(selected, new AxisEventData(current) { moveDir = MoveDirection.Right }, ExecuteEvents.moveHandler);
+        }
     }
 
     /// <summary>The pointer that the typed commands move: a queue of steps, one a frame.</summary>
@@ -257,6 +279,8 @@ namespace UnityEngine.EventSystems
                 Move(pos, target, ui);
                 Input.Press(button);
                 ev = Data(pos, button);
+                // A press deselects; the Selectable pressed (if any) selects itself in its OnPointerDown.
+                if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
                 if (!ui || target == null) return;
                 ev.pointerCurrentRaycast = new RaycastResult { gameObject = target, screenPosition = pos };
                 Hover(target, ev);

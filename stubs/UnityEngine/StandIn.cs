@@ -22,9 +22,11 @@ namespace UnityEngine
         /// <summary>True once Application.Quit has taken effect (OnApplicationQuit has run).</summary>
         public static bool HasQuit => Engine.quitDone;
 
-        /// <summary>Calls every static [RuntimeInitializeOnLoadMethod] method of the assembly.</summary>
+        /// <summary>Creates the persistent folder, then calls every static [RuntimeInitializeOnLoadMethod] method of the assembly.</summary>
         public static void Load(Assembly game)
         {
+            // As the engine does before the game starts: the persistent folder exists.
+            System.IO.Directory.CreateDirectory(Application.persistentDataPath);
             foreach (var type in game.GetTypes())
                 foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -131,6 +133,12 @@ namespace UnityEngine
                         string ph = input.placeholder is Text pt ? Shown(pt) : "";
                         sb.Append(pad).Append('<').Append(input.text.Length > 0 ? input.text.Replace("\n", " / ") : ph.Length > 0 ? "(" + ph + ")" : "").Append('>').Append('\n');
                         foreach (var x in go.GetComponentsInChildren<Text>(true)) done.Add(x);
+                        return;
+                    }
+                    var slider = go.GetComponent<Slider>();
+                    if (slider != null && slider.enabled)
+                    {
+                        sb.Append(pad).Append("<slider ").Append(slider.value.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(">\n");
                         return;
                     }
                     var button = go.GetComponent<Button>();

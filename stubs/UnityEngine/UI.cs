@@ -1,6 +1,6 @@
 // Stand-in of Unity's uGUI (UnityEngine.UI): the components keep their values and react to the EventSystem's
-// events (Button clicks, InputField text, ScrollRect drag/scroll); nothing is drawn and layout groups only
-// keep their settings.
+// events (Button clicks, InputField text, ScrollRect drag/scroll, a selected Slider's arrow-key steps); nothing
+// is drawn and layout groups only keep their settings.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -119,11 +119,15 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void OnPointerDown(PointerEventData eventData) { }
+        /// <summary>A left press on an interactable one makes it the EventSystem's selected object.</summary>
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) Select();
+        }
         public virtual void OnPointerUp(PointerEventData eventData) { }
         public virtual void OnPointerEnter(PointerEventData eventData) { }
         public virtual void OnPointerExit(PointerEventData eventData) { }
-        public virtual void Select() { }
+        public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -139,7 +143,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IMoveHandler
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class SliderEvent : UnityEvent<float> { }
@@ -162,6 +166,14 @@ namespace UnityEngine.UI
             if (v == m_Value) return;
             m_Value = v;
             if (notify) onValueChanged.Invoke(v);
+        }
+
+        /// <summary>An arrow key while selected: one step (1 with whole numbers, else a tenth of the range).</summary>
+        public virtual void OnMove(AxisEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            float step = m_Whole ? 1f : (m_Max - m_Min) * 0.1f;
+            Set(m_Value + (eventData.moveDir == MoveDirection.Right ? step : -step), true);
         }
     }
 

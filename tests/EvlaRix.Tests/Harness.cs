@@ -20,7 +20,6 @@ namespace EvlaRix.Tests
         {
             string game = Path.Combine(Path.GetTempPath(), "evlarix-test-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(Out, "EvlaRix_Data"), Path.Combine(game, "EvlaRix_Data"));
-            Directory.CreateDirectory(Path.Combine(game, "persistent"));
             return game;
         }
 

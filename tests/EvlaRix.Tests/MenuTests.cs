@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace EvlaRix.Tests
@@ -9,9 +10,13 @@ namespace EvlaRix.Tests
         public void OptionsSavedAreKeptAfterARestartAndUnsavedChangesRevert()
         {
             var game = Harness.GameWithProgress();
-            var r1 = Harness.Player(game, "click つづきから\nclick オプション\nclick 普通\nclick 選ぶ\nclick 保存して戻る\nquit");
+            // the BGM slider (the first slider's handle) is clicked and moved from 50 to 44 by the arrow key
+            var r1 = Harness.Player(game, "click つづきから\nclick オプション\nclick 普通\nclick 選ぶ\nclick #Handle @1\n"
+                + string.Concat(Enumerable.Repeat("key LeftArrow\n", 6)) + "screen\nclick 保存して戻る\nquit");
             Assert.Equal(0, r1.Exit);
+            Assert.Contains("<slider 44>", r1.Out);
             var r2 = Harness.Player(game, "click つづきから\nclick オプション\nscreen\nclick ゆっくり\nclick ◀\nclick オプション\nscreen");
+            Assert.Contains("<slider 40>", r2.Out);
             Assert.Contains("[ゆっくり]", r2.Out);
             Assert.Contains("[相手のシールドが増えてないならランダム]", r2.Out);
             // the second visit, after leaving without saving, shows the saved speed again
@@ -21,6 +26,7 @@ namespace EvlaRix.Tests
             var settings = File.ReadAllText(Path.Combine(game, "save", "settings.json"));
             Assert.Contains("\"speed\":900", settings);
             Assert.Contains("\"shieldPick\":1", settings);
+            Assert.Contains("\"bgmlv\":4", settings);
         }
 
         [Fact]
