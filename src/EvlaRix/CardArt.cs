@@ -184,16 +184,20 @@ namespace EvlaRix
             try
             {
                 if (!File.Exists(SettingsPath)) return;
-                // Numbers come back as double. A missing key or wrong type throws and stops the
-                // loop, but entries read before it are kept.
+                // Numbers come back as double. An entry with a missing key or wrong type is
+                // skipped, and the other entries are kept.
                 foreach (var kv in (Dictionary<string, object>)Melranex.Json.Parse(File.ReadAllText(SettingsPath)))
                 {
-                    var o = (Dictionary<string, object>)kv.Value;
-                    settings[int.Parse(kv.Key)] = new ArtSettings
+                    try
                     {
-                        Zoom = (float)(double)o["zoom"], Ox = (float)(double)o["ox"], Oy = (float)(double)o["oy"],
-                        Illustrator = (string)o["illustrator"], Flavor = (bool)o["flavor"]
-                    };
+                        var o = (Dictionary<string, object>)kv.Value;
+                        settings[int.Parse(kv.Key)] = new ArtSettings
+                        {
+                            Zoom = (float)(double)o["zoom"], Ox = (float)(double)o["ox"], Oy = (float)(double)o["oy"],
+                            Illustrator = (string)o["illustrator"], Flavor = (bool)o["flavor"]
+                        };
+                    }
+                    catch (Exception ex) { Debug.LogWarning("_settings.json " + kv.Key + ": " + ex.Message); }
                 }
             }
             catch (Exception e) { Debug.LogWarning(e); }
