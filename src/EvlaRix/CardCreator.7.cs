@@ -231,7 +231,7 @@ namespace EvlaRix
                 // the buttons never overlap the label.
                 rge.offsetMin = new Vector2(96f, 0f);
                 rge.offsetMax = Vector2.zero;
-                U.Grid(rge.gameObject, new Vector2(330f, 44f), new Vector2(6f, 6f), 2);
+                U.Grid(rge.gameObject, new Vector2(330f, 44f), new Vector2(6f, 6f), 4);
                 foreach (AutoEffectInfo ef in grp)
                 {
                     Tog(rge, ef.Label, w.Effect == ef.Key, () =>
