@@ -621,10 +621,25 @@ namespace EvlaRix
                 // stopping the batch.
                 try { art = CardArt.LoadIllust(d.Id); } catch { }
                 var s = CardArt.Settings(d.Id);
-                CardArt.Render(d, s, art, System.IO.Path.Combine(CardArt.CardsDir, d.Id + ".png"));
-                RemoveJpg(d.Id);
-                // Each loaded illustration is destroyed before moving to the next card.
-                if (art != null) Destroy(art);
+                string err = null;
+                try
+                {
+                    CardArt.Render(d, s, art, System.IO.Path.Combine(CardArt.CardsDir, d.Id + ".png"));
+                    RemoveJpg(d.Id);
+                }
+                catch (System.Exception e) { err = e.Message; }
+                finally
+                {
+                    // Each loaded illustration is destroyed before moving to the next card.
+                    if (art != null) Destroy(art);
+                }
+                if (err != null)
+                {
+                    busy = false;
+                    RefreshList();
+                    Status(string.Format("一括保存に失敗しました（No.{0:000}）：{1}", d.Id, err));
+                    yield break;
+                }
                 Status(string.Format("一括保存中… {0}枚（No.{1:000}）", ++n, d.Id));
                 yield return null;  // 1枚ごとに画面を更新
             }
