@@ -166,7 +166,7 @@ namespace EvlaRix {
                 }
             }
             if (Hold != null && Card != null) {
-                if (cg == null) cg = gameObject.GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+                if (cg == null) { cg = gameObject.GetComponent<CanvasGroup>(); if (cg == null) cg = gameObject.AddComponent<CanvasGroup>(); }
                 bool h = Hold.TryGetValue(Card, out var until) && Time.time < until;
                 cg.alpha = h ? 0 : 1;               // 保留期間隱藏
                 // While Hold's deadline is in the future, the card is invisible and parked at (0,
