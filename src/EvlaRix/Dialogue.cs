@@ -14,6 +14,8 @@ namespace EvlaRix
         public const int DefaultPriority = 3;
 
         static Dictionary<string, Dictionary<string, Slot>> data;
+        // 読み込みに失敗したらファイルを書き戻さない。
+        static bool loadFailed;
 
         // 自動テスト中は別の場所のファイルを使い、通常データを汚さない。
         static string Dir => App.I != null && App.I.AutoTest && App.I.AutoTestDir != null ? App.I.AutoTestDir : Plat.JsonDir;
@@ -29,7 +31,7 @@ namespace EvlaRix
             {
                 if (!System.IO.File.Exists(FilePath)) return;
                 var root = Json.Parse(System.IO.File.ReadAllText(FilePath)) as Dictionary<string, object>;
-                if (root == null) return;
+                if (root == null) { loadFailed = true; return; }
                 foreach (var kv in root)
                 {
                     if (!(kv.Value is Dictionary<string, object> m)) continue;
@@ -57,11 +59,12 @@ namespace EvlaRix
                     data[kv.Key] = slots;
                 }
             }
-            catch (System.Exception ex) { Debug.LogWarning("dialogue_lines.json: " + ex.Message); }
+            catch (System.Exception ex) { loadFailed = true; Debug.LogWarning("dialogue_lines.json: " + ex.Message); }
         }
 
         static void Save()
         {
+            if (loadFailed) { Debug.LogWarning("dialogue_lines.json: not saved because it could not be read"); return; }
             try
             {
                 var root = new Dictionary<string, object>();
@@ -159,6 +162,8 @@ namespace EvlaRix
         };
 
         static Dictionary<string, Setting> data;
+        // 読み込みに失敗したらファイルを書き戻さない。
+        static bool loadFailed;
 
         // 自動テスト中は別の場所のファイルを使い、通常データを汚さない。
         static string Dir => App.I != null && App.I.AutoTest && App.I.AutoTestDir != null ? App.I.AutoTestDir : Plat.JsonDir;
@@ -172,7 +177,7 @@ namespace EvlaRix
             {
                 if (!System.IO.File.Exists(FilePath)) return;
                 var root = Json.Parse(System.IO.File.ReadAllText(FilePath)) as Dictionary<string, object>;
-                if (root == null) return;
+                if (root == null) { loadFailed = true; return; }
                 foreach (var kv in root)
                 {
                     if (!(kv.Value is Dictionary<string, object> m)) continue;
@@ -181,14 +186,15 @@ namespace EvlaRix
                         Bgm = m.TryGetValue("bgm", out var bg) ? bg?.ToString() ?? "" : "" };
                 }
             }
-            catch (System.Exception ex) { Debug.LogWarning("chara_special.json: " + ex.Message); }
+            catch (System.Exception ex) { loadFailed = true; Debug.LogWarning("chara_special.json: " + ex.Message); }
         }
 
         static void Save()
         {
+            if (loadFailed) { Debug.LogWarning("chara_special.json: not saved because it could not be read"); return; }
             try
             {
-                // Saving always rewrites the whole file from data.
+                // Saving rewrites the whole file from data, unless loading failed.
                 System.IO.File.WriteAllText(FilePath,
                     Json.Write(data.ToDictionary(kv => kv.Key, kv => (object)new Dictionary<string, object> { { "effect", kv.Value.Effect }, { "bgm", kv.Value.Bgm } })));
             }
