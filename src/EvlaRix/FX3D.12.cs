@@ -104,7 +104,8 @@ namespace EvlaRix {
         }
         // 時の再開：ギアと時計が回り、ナイフが八方へ散って全体が消える
         IEnumerator TimeResume() {
-            var ts = board.Cam.GetComponent<TimeStopScreen>() ?? board.Cam.gameObject.AddComponent<TimeStopScreen>();
+            var ts = board.Cam.GetComponent<TimeStopScreen>();
+            if (ts == null) ts = board.Cam.gameObject.AddComponent<TimeStopScreen>();
             ts.Center = new Vector2(0.5f, 0.5f);
             SFX.Play("chime", 0.9f, 0.8f);
             Color trace = new Color(0.86f, 0.91f, 1f);
