@@ -235,7 +235,8 @@ cyc),
             if (UnityEngine.Time.unscaledTime - lastTimeStop < 1.5f) yield break;
             lastTimeStop = UnityEngine.Time.unscaledTime;
             // Reuses the camera's existing screen effect if there is one.
-            var ts = board.Cam.GetComponent<TimeStopScreen>() ?? board.Cam.gameObject.AddComponent<TimeStopScreen>();
+            var ts = board.Cam.GetComponent<TimeStopScreen>();
+            if (ts == null) ts = board.Cam.gameObject.AddComponent<TimeStopScreen>();
             ts.Center = new Vector2(0.5f, 0.5f);
             SFX.Play("timestop", 1f, 1f);
             Color gold = new Color(0.86f, 0.91f, 1f);
