@@ -29,6 +29,7 @@ namespace EvlaRix
             GameObject swirl = A("slitSwirl", root, new Material(Assets3D.UnlitMat) { renderQueue=3002 });
             GameObject swirl2 = A("slitSwirl2", root, Assets3D.Add(Assets3D.Soft));
             Fx.SetTex(swirl, Fx.Ring); Fx.SetTex(swirl2, Fx.Ring);
+            foreach (var g in new[] { slit, slitGlow, hole.gameObject, swirl, swirl2 }) { g.transform.position = center; g.transform.rotation = rot; }
             GameObject pool = A("voidPool", root, new Material(Assets3D.DarkMat) { renderQueue=3002 });
             pool.transform.position = new Vector3(center.x, 0.03f, center.z) + fwd * 0.02f;
             pool.transform.rotation = Quaternion.Euler(90, 0, 0);
