@@ -69,7 +69,7 @@ namespace EvlaRix
             // 突き — 残光を引いて一直線に
             var trail = Fx.Particles(fxRoot, from, col, Assets3D.Soft, 0,
                 0.35f, 0.4f, 0.2f, true, 120f, null, 0.2f, 0f);
-            Vector3 startOff = o.UnitOffset;
+            Vector3 startOff = -dir * 0.40f + Vector3.up * 0.2f;
             yield return Tween(dash, k =>
             {
                 // The sine adds an arc up to 0.8 high at mid-dash and is back to zero at k = 1, so
@@ -107,7 +107,7 @@ namespace EvlaRix
             yield return new WaitForSeconds(dur * 0.08f);
 
             // 振り抜き — 弧を描いて滑り戻る
-            Vector3 hitOff = o.UnitOffset;
+            Vector3 hitOff = hitPos - from;
             yield return Tween(ret, k =>
             {
                 float e3 = EaseOutQuad(k);
