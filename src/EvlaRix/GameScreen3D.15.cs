@@ -562,8 +562,9 @@ namespace EvlaRix
                 case ReqKind.Block:
                     // The first call picks the blocker or declines; the second clicks the same
                     // card again.
-                    if (autoStage++ == 0)
+                    if (autoStage == 0)
                     {
+                        autoStage = 1;
                         var pick = p.Picks.OfType<Card>().FirstOrDefault();
                         if (pick != null) { OnCardClick(pick); autoWaitUntil = Time.time + 0.3f; }
                         else if (!ClickBtn(mainBtn, "ブロックしない"))
