@@ -28,7 +28,7 @@ namespace EvlaRix
         string fxMode = "normal";
         public volatile int TestHoldMs = -1;
         readonly List<Card> dbgSel = new List<Card>();
-        readonly List<Action> pendingActions = new List<Action>();
+        readonly ConcurrentQueue<Action> pendingActions = new ConcurrentQueue<Action>();
         readonly Image[] phaseChips = new Image[5];
         readonly Text[] phaseTexts = new Text[5];
         string phaseSubBase = "";

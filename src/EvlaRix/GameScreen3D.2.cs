@@ -173,7 +173,7 @@ namespace EvlaRix
                 // 250–1200, e.g. Speed 500 → 650 and Speed 100 → 250.
                 g = tut.NewGame("あなた", human, new DelayAgent(tut.Cpu, () => app.AutoTest && !app.PvMode ? 120 : Mathf.Clamp((int)(app.Speed * 1.3f), 250, 1200)), "CPU");
                 human.Tut = tut;
-                human.OnReject += msg => pendingActions.Add(() => TutReject(msg));
+                human.OnReject += msg => pendingActions.Enqueue(() => TutReject(msg));
                 human.G = g;
                 if (app.AutoTest) human.AutoPilot = tut.Pilot;
             }

@@ -186,7 +186,7 @@ namespace EvlaRix
             flavorText = DeckEditor.MakeFlavor(cont2);  // フレーバーテキスト
 
             // 詳細カード欄にカードの裏面を表示
-            pendingActions.Add(() => {
+            pendingActions.Enqueue(() => {
                 RawImage img = U.Rect("back", detailCard).gameObject.AddComponent<RawImage>();
                 U.Stretch((RectTransform)img.transform, 0, 0, 0, 0);
                 img.texture = Assets3D.Back; img.raycastTarget = false;
@@ -248,7 +248,7 @@ namespace EvlaRix
                                            SavePrefs.SetInt("shieldPick", App.ShieldPickMode); U.SetBtnText(spb, spLabel()); });
             // The button is created with empty text. Its first label is filled in when
             // pendingActions runs.
-            pendingActions.Add(() => U.SetBtnText(spb, spLabel()));
+            pendingActions.Enqueue(() => U.SetBtnText(spb, spLabel()));
 
             // Rich-text tags render the note smaller and in a muted color after the heading.
             U.Anchor(U.Label(menuPanel.transform, "■ ログ　<size=15><color=#5a7290>（カード名をクリックすると、左にそのカードの詳細）</color></size>", 19, Ink).rectTransform, 0.36f, 0.95f, 1, 1, 10);
@@ -305,7 +305,7 @@ namespace EvlaRix
             b.onClick.AddListener(() => { act(); U.SetBtnText(b, label()); });
             // Sets the first label through pendingActions, because the button starts blank and the
             // click handler only relabels after act().
-            pendingActions.Add(() => U.SetBtnText(b, label()));
+            pendingActions.Enqueue(() => U.SetBtnText(b, label()));
         }
 
         // 手札の上に出るフェーズバー（5フェーズ＋補足行）

@@ -215,8 +215,8 @@ void EdgeTexts() {
 			var usw = diagFrames < 300 ? System.Diagnostics.Stopwatch.StartNew() : null;
 			string uDiagSnap = UpdDiag;
 			if (pendingActions.Count > 0) { // バックグラウンドから来たものはメインスレッドで
-				foreach (var a in pendingActions.ToList()) a();
-				pendingActions.Clear();
+				// 取り出した分だけ実行する。実行中に来たものは次の分として残す
+				while (pendingActions.TryDequeue(out var a)) a();
 			}
 			if (usw != null) UpdDiag += "[" + diagFrames + "] 予約" + usw.ElapsedMilliseconds + " ";
 			if (g == null || !screenReady) { if (usw != null && usw.ElapsedMilliseconds < 40) UpdDiag = uDiagSnap; diagFrames++; return; }
