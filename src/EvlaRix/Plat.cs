@@ -66,7 +66,7 @@ namespace EvlaRix
         /// <c>progress(0～1, 今取り出しているファイル)</c> を逐次、終わったら <c>onDone(null)</c>、
         /// 失敗したら <c>onDone(そのわけ)</c>。<para/>
         /// 素材の一覧を引いて、前回取り出した一覧と違えば全部取り出し直す。遊ぶ側が変えた
-        /// game/ の素材は、上書きする前に控えに残す。印のファイルには1行目に一覧の見出し、
+        /// game/ の素材は、上書きする前に控えに残す。印のファイルには1行目に一覧の見出し（取り出せない素材があれば空）、
         /// 2行目からは取り出した素材の明細を残す。
         /// </summary>
         public static IEnumerator Prepare(Action<float, string> progress, Action<string> onDone)
@@ -103,11 +103,12 @@ namespace EvlaRix
             catch { }
 
             // 前回と同じ一覧を取り出し済みなら、取り出し直さない
-            if (stored == manifest && Directory.Exists(StreamingDir) && Directory.Exists(GameDir)) { onDone(null); yield break; }
+            if (stored == manifest && files.All(f => File.Exists(Path.Combine(Application.persistentDataPath, f)))) { onDone(null); yield break; }
 
             // 変えた分は控えに残す
-            string backupDir = Path.Combine(GameDir, "スマホで変えた分の控え_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            string backupDir = Path.Combine(Application.persistentDataPath, "スマホで変えた分の控え_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
             int backed = 0;
+            int failed = 0;
             var done = new List<string>();
 
             for (int i = 0; i < files.Count; i++)
@@ -116,7 +117,7 @@ namespace EvlaRix
                 progress((float)i / files.Count, rel);
                 byte[] data = null;
                 yield return Fetch(rel, d => data = d);
-                if (data == null) { Debug.LogWarning($"取り出せません: {rel}"); continue; }
+                if (data == null) { Debug.LogWarning($"取り出せません: {rel}"); failed++; if (storedInfo.TryGetValue(rel, out var prev)) done.Add(rel + "\t" + prev); continue; }
                 string dest = Path.Combine(Application.persistentDataPath, rel);
                 try
                 {
@@ -138,10 +139,10 @@ namespace EvlaRix
                     File.WriteAllBytes(dest, data);
                     if (rel.StartsWith("game/")) done.Add(rel + "\t" + Info(dest));
                 }
-                catch (Exception e) { Debug.LogWarning($"取り出せません: {rel} {e.Message}"); }
+                catch (Exception e) { Debug.LogWarning($"取り出せません: {rel} {e.Message}"); failed++; }
                 if (i % 8 == 7) yield return null;
             }
-            try { File.WriteAllLines(MarkerPath, new[] { manifest }.Concat(done)); }
+            try { File.WriteAllLines(MarkerPath, new[] { failed > 0 ? "" : manifest }.Concat(done)); }
             catch (Exception e) { Debug.LogWarning(e); }
             progress(1f, "");
             if (backed > 0) Debug.Log($"スマホで変えたデータ {backed} 個を控えに残しました: {backupDir}");
