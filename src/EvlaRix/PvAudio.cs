@@ -126,6 +126,9 @@ namespace EvlaRix
             var psrc = Src(c, path);
             if (psrc == null) { w.WriteLine($"{Frame}\tmissing\t{c?.name}"); return; }
             // nextId is never reset, so track IDs stay unique across takes.
+            // A source that is reused for another clip closes its earlier track first.
+            for (int i = tracks.Count - 1; i >= 0; i--)
+                if (tracks[i].S == s) { w.WriteLine($"{Frame}\tstop\t{tracks[i].Id}"); tracks.RemoveAt(i); }
             var t = new Track { S = s, Id = ++nextId };
             tracks.Add(t);
             w.WriteLine(string.Format("{0}\tstart\t{1}\t{2}\t{3}\t{4}\t{5}",
@@ -141,9 +144,9 @@ namespace EvlaRix
             for (int i = tracks.Count - 1; i >= 0; i--)
             {
                 var t = tracks[i];
-                // A destroyed AudioSource compares equal to null; its track is closed with a stop
-                // line.
-                if (t.S == null) { w.WriteLine($"{Frame}\tstop\t{t.Id}"); tracks.RemoveAt(i); continue; }
+                // A destroyed AudioSource compares equal to null; its track, like that of a source
+                // that is no longer playing or waiting to play, is closed with a stop line.
+                if (t.S == null || (!t.S.isPlaying && !Scheduled.ContainsKey(t.S))) { w.WriteLine($"{Frame}\tstop\t{t.Id}"); tracks.RemoveAt(i); continue; }
                 // Muted or disabled sources are logged as volume 0.
                 float v = (t.S.mute || !t.S.enabled) ? 0f : t.S.volume;
                 if (Mathf.Abs(v - t.Vol) > 0.0005f)
