@@ -24,6 +24,7 @@ namespace EvlaRix
         private string tmpVideo;
         private int w, h;
         private float realStart;
+        private Coroutine loop;
 
         public bool Recording { get; private set; }
         public int Frames { get; private set; }
@@ -69,7 +70,7 @@ namespace EvlaRix
             Frames = 0;
             realStart = Time.realtimeSinceStartup;
             Recording = true;
-            StartCoroutine(Loop());
+            loop = StartCoroutine(Loop());
         }
 
         private IEnumerator Loop()
@@ -106,6 +107,7 @@ namespace EvlaRix
         {
             if (!Recording) return null;
             Recording = false;
+            if (loop != null) { StopCoroutine(loop); loop = null; }
             PvAudio.End();
             Time.captureFramerate = 0;
             float realDur = Time.realtimeSinceStartup - realStart;
