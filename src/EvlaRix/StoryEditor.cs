@@ -457,12 +457,13 @@ namespace EvlaRix
         /// <summary>ボタンを押すと選ぶ画面が出る（一覧をいつも出さず、画面を半分けちらない）</summary>
         void Cycle(string caption, string[] values, string[] names, string cur, Action<string> set)
         {
-            // A value that is not in the list is shown as the first option. Pick then treats that
-            // option as current, so choosing it changes nothing.
-            int i = Mathf.Max(0, Array.IndexOf(values, cur));
+            // A value that is not in the list is shown as the first option. Pick then marks no
+            // option as current, so choosing any option stores it.
+            int found = Array.IndexOf(values, cur);
+            int i = Mathf.Max(0, found);
             // Changed runs after set, and it records nothing if the choice left the data as it
             // was.
-            Btn(editPanel, caption + "：<b>" + names[i] + "</b>　▼", () => Pick(caption, values, names, i, v => { set(v); Changed(); BuildSteps(); BuildEdit(); }), 50, new Color(0.3f, 0.55f, 0.85f));
+            Btn(editPanel, caption + "：<b>" + names[i] + "</b>　▼", () => Pick(caption, values, names, found, v => { set(v); Changed(); BuildSteps(); BuildEdit(); }), 50, new Color(0.3f, 0.55f, 0.85f));
         }
 
         void Pick(string caption, string[] values, string[] names, int cur, Action<string> chosen)
