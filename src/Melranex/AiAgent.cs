@@ -37,6 +37,7 @@ public class AiAgent:IAgent{
         }
         switch(r.Kind){
         case ReqKind.Main:
+            bool wasAttacked=finisherAttacked;
             var heur=new Response{Action=g.Phase==Phase.Attack?ChooseAttack(g,r):ChooseMain(g,r)};
             var res=st.Search>0&&!searchBroken&&r.Actions.Count>0?Search(g,r,heur):heur;
             // search would pass instead of the heuristic attack: keep attacking when committed or the opponent has no creatures
@@ -49,6 +50,9 @@ public class AiAgent:IAgent{
             if (res!=heur&&res.Action!=null&&g.Phase==Phase.Attack
                 &&(PointlessAttack(g,res.Action)||(!IsLethal(g,r)&&WastedByBlocker(g,res.Action))))
                 res=heur;
+            // the finisher counts as having attacked only when the final action is its attack
+            finisherAttacked=wasAttacked||(res.Action!=null&&res.Action.Kind==ActionKind.Attack&&res.Action.Card!=null
+                &&st.FinisherId!=0&&res.Action.Card.Def.Id==st.FinisherId);
             if (Track&&res.Action!=null&&res.Action.Kind==ActionKind.Charge) CountCharge(g,r.Player,res.Action.Card);
             return res;
         case ReqKind.Block:
