@@ -12,6 +12,7 @@ namespace Melranex
     public static string FilePath;
     static string loadedPath;
     static System.DateTime loadedAt;
+    static bool loadFailed;   // 読めなかったファイルは上書きしない
 
     /// <summary>台本ごとのステップ編集（行番号と操作・カードで照合する）</summary>
     static readonly Dictionary<string, List<Edit>> edits = new Dictionary<string, List<Edit>>();
@@ -42,7 +43,7 @@ namespace Melranex
         // DateTime.MinValue.
         if (loadedPath == FilePath && loadedAt == at) return;
         loadedPath = FilePath; loadedAt = at;
-        edits.Clear(); scripts.Clear(); bubbles.Clear();
+        edits.Clear(); scripts.Clear(); bubbles.Clear(); loadFailed = false;
         if (at == System.DateTime.MinValue) return;
         try
         {
@@ -65,14 +66,14 @@ namespace Melranex
         }
         catch (System.Exception e)
         {
-            edits.Clear(); scripts.Clear(); bubbles.Clear();
+            edits.Clear(); scripts.Clear(); bubbles.Clear(); loadFailed = true;
             System.Console.WriteLine("tutorial_text.json: " + e.Message);   // 壊れた編集は無かったことに
         }
     }
 
     static void Save()
     {
-        if (FilePath == null) return;
+        if (FilePath == null || loadFailed) return;
         var root = new Dictionary<string, object>
         {
             ["scripts"] = scripts.ToDictionary(kv => kv.Key, kv => (object)kv.Value),
