@@ -1020,7 +1020,7 @@ namespace EvlaRix
             sortText.text = "並び：" + SortNames[sortKey] + "（" + SortDirName(sortDesc) + "）";
             // With no filter set, the reset button is disabled and dimmed to 0.6. The CanvasGroup
             // is added the first time only.
-            if (resetBtn != null) { bool on = AnyFilter; resetBtn.interactable = on; (resetBtn.GetComponent<CanvasGroup>() ?? resetBtn.gameObject.AddComponent<CanvasGroup>()).alpha = on ? 1f : 0.6f; }
+            if (resetBtn != null) { bool on = AnyFilter; resetBtn.interactable = on; var cg = resetBtn.GetComponent<CanvasGroup>(); if (cg == null) cg = resetBtn.gameObject.AddComponent<CanvasGroup>(); cg.alpha = on ? 1f : 0.6f; }
         }
         /// <summary>
         /// Zero bounds mean no limit, so only values above 0 count as a filter.

@@ -46,7 +46,9 @@ public partial class GameScreen3D : MonoBehaviour
 			Text bt = b.GetComponentInChildren<Text>();
 			bt.color = new Color(1f, 0.97f, 0.88f);
 			bt.font = CardArt.Mincho; bt.fontStyle = FontStyle.Bold; bt.fontSize = 22;
-			(bt.GetComponent<Shadow>() ?? bt.gameObject.AddComponent<Shadow>()).effectColor = new Color(0, 0, 0, 0.70f);
+			var sh = bt.GetComponent<Shadow>();
+			if (sh == null) sh = bt.gameObject.AddComponent<Shadow>();
+			sh.effectColor = new Color(0, 0, 0, 0.70f);
 			// 墓石の絵は飾り。クリックは下のボタンへ通す
 			RawImage tomb = MD.Raw(b.transform, TombTex, new Color(1f, 0.95f, 0.8f), "tomb");
 			tomb.raycastTarget = false;

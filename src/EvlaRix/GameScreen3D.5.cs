@@ -165,7 +165,8 @@ void EdgeTexts() {
 				// Width is the larger axis times 1.05, so (2,-1) gives 2.1.
 				if (olBuf.Count > 0) {
 					var outs = olBuf.ToArray();
-					var edge = t.GetComponent<SmoothOutline>() ?? t.gameObject.AddComponent<SmoothOutline>();
+					var edge = t.GetComponent<SmoothOutline>();
+					if (edge == null) edge = t.gameObject.AddComponent<SmoothOutline>();
 					var layers = edge.Layers.Concat(outs.Select(o => (o.effectColor,
 						Mathf.Max(Mathf.Abs(o.effectDistance.x), Mathf.Abs(o.effectDistance.y)) * 1.05f))).OrderByDescending(l => l.Item2).ToList();
 					// A single outline on a text with at most one layer replaces the layers

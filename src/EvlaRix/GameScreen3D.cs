@@ -538,7 +538,8 @@ namespace EvlaRix
             var v = new Vector2(UnityEngine.Random.Range(-900f, 900f), UnityEngine.Random.Range(700f, 1300f));
             var spin = UnityEngine.Random.Range(-720f, 720f);
             var t0 = Time.time;
-            var cg = t.gameObject.GetComponent<CanvasGroup>() ?? t.gameObject.AddComponent<CanvasGroup>();
+            var cg = t.gameObject.GetComponent<CanvasGroup>();
+            if (cg == null) cg = t.gameObject.AddComponent<CanvasGroup>();
             // The loop also ends if the card object is destroyed mid-flight. Alpha goes linearly
             // from 1 to 0 over 1.6s.
             while (t != null && Time.time - t0 < 1.6f)
