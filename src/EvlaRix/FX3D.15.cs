@@ -264,7 +264,7 @@ namespace EvlaRix
             var trail = Fx.Particles(fxRoot, from, hot, Assets3D.Soft,
                 0, 0.5f, 1.0f, 0.3f, true, 500f, null, 0.35f, 0f, col, true, 0.5f, false);
             // 体を起こして構え，一気に振り下ろす．動く影が突進のなごりを引く
-            var startOff = o.UnitOffset;
+            var startOff = -dir * 0.75f + Vector3.up * 1.0f;
             yield return Tween(0.18f, k =>
             {
                 // The offset moves the unit from its wound-up pose to the impact point. A sine arc
@@ -352,7 +352,7 @@ namespace EvlaRix
             }
 
             // 突進位置から元の位置へ戻る
-            var hitOff = o.UnitOffset;
+            var hitOff = target - from;
             yield return Tween(0.55f, k =>
             {
                 Lunge(o, Vector3.Lerp(hitOff, Vector3.zero, EaseOutQuad(k))

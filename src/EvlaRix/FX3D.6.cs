@@ -139,9 +139,9 @@ namespace EvlaRix
 
             // === DASH: fast low lunge, lightning trail ===
             var trail = Particles(fxRoot, from, hot, Assets3D.Soft, 0, 0.5f, 0.8f, 0.3f, true, 400f, null, 0.3f, 0f, new Color(1f, 0.9f, 0.4f), true, 0.5f, false);
-            // Captured after the wind-up so the dash starts from the leaned-back pose rather than
+            // The wind-up's end pose, so the dash starts from the leaned-back pose rather than
             // snapping to rest first.
-            Vector3 startOff = o.UnitOffset;
+            Vector3 startOff = -dir * 0.5f + Vector3.up * 0.7f;
             yield return Tween(dur * 0.1f, k =>
             {
                 Vector3 p = Vector3.Lerp(startOff, hitPos - from, EaseIn(k)) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 0.5f;
@@ -181,7 +181,7 @@ namespace EvlaRix
             }
             yield return new WaitForSeconds(dur * 0.18f);
             // === RETURN ===
-            Vector3 hitOff = o.UnitOffset;
+            Vector3 hitOff = hitPos - from;
             yield return Tween(dur * 0.4f, k => Lunge(o, Vector3.Lerp(hitOff, Vector3.zero, EaseOutQuad(k)) + Vector3.up * Mathf.Sin(k * Mathf.PI) * 0.6f, 16f * (1f - EaseOutQuad(k))));
             // Tween ends near zero but not exactly on it, so the pose and red tint are forced back
             // to rest here.
