@@ -63,14 +63,19 @@ namespace EvlaRix.Tests
         public void MakerOpenedFromTheCreatorSavesTheCardImageAndAGif()
         {
             var game = Harness.GameWithProgress();
+            // a framing entry that lacks its keys stands before a whole one: zooming saves the whole one again
+            var settings = Path.Combine(game, "EvlaRix_Data", "cards", "_settings.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(settings));
+            File.WriteAllText(settings, "{\"1001\":{\"zoom\":1.0},\"1003\":{\"zoom\":2.0,\"ox\":0.0,\"oy\":0.0,\"illustrator\":\"絵師\",\"flavor\":true}}");
             var r = Harness.Player(game, Open +
-                "click 000002 [2] C 湖の霧妖精\nwait 1\nclick カード画像へ\nwait 1\nscreen\n" +
+                "click 000002 [2] C 湖の霧妖精\nwait 1\nclick カード画像へ\nwait 1\nscreen\nclick 拡大 ＋\n" +
                 "click この画像を保存\nwait 1\nclick 画像（PNG）\nwait 1\nclick この画像を保存\nwait 1\nclick GIFアニメーション\nwait 1");
             Assert.Equal(0, r.Exit);
             Assert.DoesNotContain("Exception", r.Err);
             Assert.Contains("No.000002　湖の霧妖精", r.Out);
             Assert.Equal("SBI", File.ReadAllText(Path.Combine(game, "EvlaRix_Data", "cards", "1002.sbi")).Substring(0, 3));
             Assert.StartsWith("GIF89a", File.ReadAllText(Path.Combine(game, "EvlaRix_Data", "card_gif", "1002.gif")));
+            Assert.Contains("\"illustrator\":\"絵師\"", File.ReadAllText(settings));
         }
 
         [Fact]

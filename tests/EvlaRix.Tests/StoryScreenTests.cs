@@ -140,6 +140,34 @@ screen");
         }
 
         [Fact]
+        public void EditorsLeaveALineFileTheyCouldNotReadAsItWas()
+        {
+            var game = Harness.GameWithProgress();
+            var json = Path.Combine(game, "EvlaRix_Data", "json");
+            string lines = "{\"001\": {\"start\": [\"前のセリフ\"]},\n", tut = "{\"scripts\": {}, \"steps\": {\n";
+            File.WriteAllText(Path.Combine(json, "dialogue_lines.json"), lines);
+            File.WriteAllText(Path.Combine(json, "tutorial_text.json"), tut);
+            var r = Harness.Player(game, @"click つづきから
+wait 1
+click ver 0.9
+wait 1
+click デュエル中のセリフ編集
+wait 1
+click #input
+type 新しい始めのセリフだぜ！
+click ◀
+wait 1
+click チュートリアルのセリフ編集
+wait 1
+click #input
+type 新しいチュートリアルの挨拶よ。
+click ◀");
+            Assert.Equal(0, r.Exit);
+            Assert.Equal(lines, File.ReadAllText(Path.Combine(json, "dialogue_lines.json")));
+            Assert.Equal(tut, File.ReadAllText(Path.Combine(json, "tutorial_text.json")));
+        }
+
+        [Fact]
         public void StoryMoneyAndTheFirstClearBonusArePaidOnceWhenTheChapterIsPlayedAgain()
         {
             // the story editor's test play from a step: chapter 2's prize after its duel, and chapter 3's end
