@@ -12,7 +12,7 @@ namespace EvlaRix
 {
     public partial class App : MonoBehaviour
     {
-        // State shared by the -autotest sections and their helpers in App.5.cs (passed as `ref`).
+        // State shared by the -autotest sections and their helpers in App.AutoTestHelpers.cs (passed as `ref`).
         struct dv { public Game hg; }
         struct em { public bool faOk; public string faOut; public CardDef one; }
         struct eq { public string wtOut; }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Melranex;
@@ -5,236 +6,1031 @@ using UnityEngine;
 
 namespace EvlaRix
 {
-    // セリフのユーザー上書き（dialogue_lines.json）。
-    // { "<キャラ>": { "talk": { "lines": ["…", …], "tension": bool, "cutin": bool, "priority": 4 } } }
-    // 中身がすべて既定と同じならファイルに書かない＝編集前に戻る。
-    public static class DialogueTexts
+    // セリフ
+    public static class Dialogue
     {
-        // Slot の重要度の既定値。
-        public const int DefaultPriority = 3;
-
-        static Dictionary<string, Dictionary<string, Slot>> data;
-        // 読み込みに失敗したらファイルを書き戻さない。
-        static bool loadFailed;
-
-        // 自動テスト中は別の場所のファイルを使い、通常データを汚さない。
-        static string Dir => App.I != null && App.I.AutoTest && App.I.AutoTestDir != null ? App.I.AutoTestDir : Plat.JsonDir;
-        static string FilePath => System.IO.Path.Combine(Dir, "dialogue_lines.json");
-
-        static void Load()
+        // アバターIDごとに登録
+        static readonly Dictionary<string, Dictionary<string, string[]>> lines = new Dictionary<string, Dictionary<string, string[]>>
         {
-            // Loads once. After the first call data is never null, even when the file is missing
-            // or unreadable.
-            if (data != null) return;
-            data = new Dictionary<string, Dictionary<string, Slot>>();
-            try
+            ["001"] = new Dictionary<string, string[]>   // 霊夢
             {
-                if (!System.IO.File.Exists(FilePath)) return;
-                var root = Json.Parse(System.IO.File.ReadAllText(FilePath)) as Dictionary<string, object>;
-                if (root == null) { loadFailed = true; return; }
-                foreach (var kv in root)
-                {
-                    if (!(kv.Value is Dictionary<string, object> m)) continue;
-                    var slots = new Dictionary<string, Slot>();
-                    foreach (var e in m)
-                    {
-                        var slot = new Slot();
-                        List<object> list = e.Value as List<object>;
-                        // Either a bare array of lines or an object is accepted. A bare array
-                        // keeps the flags off and the priority at DefaultPriority, not the
-                        // built-in priority.
-                        if (e.Value is Dictionary<string, object> d)  // {lines, tension, cutin, priority}
-                        {
-                            list = d.TryGetValue("lines", out var l) ? l as List<object> : null;
-                            slot.Tension = d.TryGetValue("tension", out var t) && t is bool tb && tb;
-                            slot.CutIn = d.TryGetValue("cutin", out var c) && c is bool cb && cb;
-                            // priority が無い行は組み込みの重要度にする。
-                            slot.Priority = d.TryGetValue("priority", out var p) && p is double pd
-                                ? (int)pd : Dialogue.BuiltinPriority(kv.Key, e.Key);
-                        }
-                        if (list != null)
-                            slot.Lines = list.Select(x => x?.ToString()).Where(x => !string.IsNullOrEmpty(x)).ToList();
-                        slots[e.Key] = slot;
-                    }
-                    data[kv.Key] = slots;
-                }
-            }
-            catch (System.Exception ex) { loadFailed = true; Debug.LogWarning("dialogue_lines.json: " + ex.Message); }
-        }
-
-        static void Save()
-        {
-            if (loadFailed) { Debug.LogWarning("dialogue_lines.json: not saved because it could not be read"); return; }
-            try
+                { "start", new[] { "なに？私と勝負したいの？",
+                                   "いいわ、相手になってあげる。＜改＞かかってきなさい！",
+                                   "さっさと済ませるわよ。＜改＞私、暇じゃないの。" } },
+                { "turn", new[] { "私の番ね。", "ぐずぐずしてられないわ。", "さて、片付けるわよ。" } },
+                { "summon", new[] { "ほら、行ってきなさい。", "出番よ。しっかりやりなさい。", "頼んだわよ。" } },
+                { "summonSelf", new[] { "仕方ないわね、私が出るわ。", "博麗の巫女の出番よ。" } },
+                { "spell", new[] { "これでも喰らいなさい！", "大人しく成敗されなさい！", "ほら、もう一枚よ。" } },
+                { "attack", new[] { "行くわよ！", "邪魔よ、どきなさい！", "本気出さないと、痛い目見るわよ。" } },
+                { "bigattack", new[] { "まとめて叩きのめしてあげる！", "これで終わりにするわ！", "手加減なんて、してあげないわよ！" } },
+                { "damage", new[] { "……ふーん、やるじゃない。", "痛っ……調子に乗らないことね。", "このくらい、なんてことないわ。" } },
+                { "bigdamage", new[] { "ちょっと、やりすぎよ！", "……油断しただけよ。", "あーもう、＜改＞面倒なことしてくれるわね！" } },
+                { "hit", new[] { "ほら、言わんこっちゃない。", "まだまだ行くわよ。", "どう？少しは懲りた？" } },
+                { "killOpp", new[] { "はい、退治完了。", "数ばっかりで鬱陶しいわね。", "大人しくしてなさい。" } },
+                { "lostMine", new[] { "……あーもう、面倒ね。", "やられたわね。仕方ないわ。", "後で埋め合わせしなさいよ。" } },
+                { "counterMe", new[] { "ちょっと、ずるいわよ！", "……そう来たのね。" } },
+                { "counterOpp", new[] { "お見通しよ。", "甘いわね。勘でわかるのよ。" } },
+                { "heal", new[] { "ふぅ。お茶が飲みたいわ。", "一息つけたわね。" } },
+                { "pinch", new[] { "負けっぱなしなんて、＜改＞私の性じゃないのよ……！",
+                                   "まだよ。ここからが本番。" } },
+                { "oppPinch", new[] { "そろそろ観念しなさい。",
+                                      "泣いても、＜改＞誰も助けてくれないわよ。" } },
+                { "win", new[] { "期待外れね。また、＜改＞いつでもかかってきなさい。",
+                                 "ふーん。ま、こんなものね。",
+                                 "勝負はおしまい。さぁ、＜改＞出てった出てった！" } },
+                { "finish", new[] { "大人しく成敗されなさい！", "これでおしまいよ！", "退治完了！" } },
+                { "lose", new[] { "油断しただけよ。次は、＜改＞ただじゃおかないわ。",
+                               "……次は、完勝してみせるわ。" } },
+                { "startVs:002", new[] { "また来たの、魔理沙？\u3000＜改＞さっさと済ませるわよ。",
+                                         "魔理沙、＜改＞うちの煎餅を食べたのはあんたでしょ？" } },
+                { "winVs:002", new[] { "はい、私の勝ち。＜改＞帰りに境内の掃除でもしていきなさい。" } },
+                { "loseVs:002", new[] { "……魔理沙のくせに。＜改＞次は負けないわよ。" } },
+                { "startVs:031", new[] { "アリス、＜改＞あんたまで勝負しに来たの？",
+                                         "人形遣いが何の用？\u3000手短にね。" } },
+                { "winVs:031", new[] { "人形はしまって、＜改＞さっさと帰りなさい。" } },
+                { "loseVs:031", new[] { "……人形相手に油断したわ。" } },
+                { "startVs:039", new[] { "また湖の妖精？\u3000＜改＞さっさと退治するわよ。" } },
+                { "winVs:039", new[] { "はい、退治完了。湖に帰りなさい。" } },
+                { "loseVs:039", new[] { "……なんで、チルノに負けるのよ。" } },
+                { "startVs:040", new[] { "門番が、こんな所で何してるのよ。" } },
+                { "winVs:040", new[] { "居眠りしてたほうが、＜改＞よかったんじゃない？" } },
+                { "loseVs:040", new[] { "……起きてる時は、＜改＞意外と手強いのね。" } },
+                { "startVs:042", new[] { "図書館の魔女が外に出てくるなんて、＜改＞雨でも降るのかしら。" } },
+                { "winVs:042", new[] { "たまには外で体を動かしなさい。" } },
+                { "loseVs:042", new[] { "……理屈っぽい戦い方、＜改＞やりにくいわね。" } },
+                { "startVs:043", new[] { "咲夜？\u3000お嬢様のお使いなら、＜改＞他を当たりなさい。" } },
+                { "winVs:043", new[] { "時間を止めても、勘でわかるのよ。" } },
+                { "loseVs:043", new[] { "……時間を止めるのは、＜改＞ずるいわよ。" } },
+                { "startVs:044", new[] { "吸血鬼のお嬢様が、神社に何の用？" } },
+                { "winVs:044", new[] { "暇つぶしなら、よそでやりなさい。" } },
+                { "loseVs:044", new[] { "……運命とやらで、＜改＞いい気にならないことね。" } },
+                { "startVs:045", new[] { "あんたが妹の方ね。＜改＞地下から出てきていいの？" } },
+                { "winVs:045", new[] { "遊びはおしまい。＜改＞お姉さんの所に帰りなさい。" } },
+                { "loseVs:045", new[] { "……手加減って言葉、知らないの？" } },
+                { "startVs:058", new[] { "霖之助さん、＜改＞今日はツケの話じゃないわよ。" } },
+                { "winVs:058", new[] { "勝ったから、ツケは帳消しね。" } },
+                { "loseVs:058", new[] { "……店主のくせに、＜改＞なかなかやるじゃない。" } },
+                { "startVs:037", new[] { "宵闇の妖怪ね。＜改＞さっさと退治してあげるわ。",
+                                         "暗くて見えないわよ。＜改＞その闇、どうにかしなさい。" } },
+                { "winVs:037", new[] { "はい、退治完了。＜改＞もう人を食べようとしないことね。" } },
+                { "loseVs:037", new[] { "……暗くて、＜改＞手元が見えなかっただけよ。" } },
+            },
+            ["044"] = new Dictionary<string, string[]>   // レミリア
             {
-                var root = new Dictionary<string, object>();
-                foreach (var kv in data)
-                {
-                    // A character whose slots were all removed is left out of the file.
-                    if (kv.Value.Count == 0) continue;
-                    var m = new Dictionary<string, object>();
-                    foreach (var e in kv.Value)
-                        m[e.Key] = new Dictionary<string, object> { { "lines", e.Value.Lines.Cast<object>().ToList() },
-                            { "tension", e.Value.Tension }, { "cutin", e.Value.CutIn }, { "priority", e.Value.Priority } };
-                    root[kv.Key] = m;
-                }
-                System.IO.File.WriteAllText(FilePath, Json.Write(root));
-            }
-            catch (System.Exception ex) { Debug.LogWarning(ex); }
-        }
-
-        // 1 スロットぶんの設定。lines が空なら組み込みのセリフを使う（フラグだけの上書き可）。
-        public class Slot { public List<string> Lines = new List<string>(); public bool Tension; public bool CutIn; public int Priority = DefaultPriority; }
-
-        // フラグを含めて引く。上書き線（JSON）が無ければ null。
-        public static Slot GetSlot(string avatarId, string key)
-        {
-            Load();
-            return avatarId != null && data.TryGetValue(avatarId, out var m) && m.TryGetValue(key, out var s) ? s : null;
-        }
-
-        // 行だけ引く。上書きが無いなら null（呼び出し側が組み込みを使う）。
-        public static List<string> Get(string avatarId, string key)
-        {
-            var s = GetSlot(avatarId, key);
-            // A slot that only overrides flags returns null here, so the built-in lines are still
-            // used.
-            return s != null && s.Lines.Count > 0 ? s.Lines : null;
-        }
-
-        static Slot Ensure(string avatarId, string key)
-        {
-            Load();
-            if (!data.TryGetValue(avatarId, out var m)) data[avatarId] = m = new Dictionary<string, Slot>();
-            // A new slot starts at the built-in priority so that Tidy treats it as unedited.
-            if (!m.TryGetValue(key, out var s)) m[key] = s = new Slot { Priority = Dialogue.BuiltinPriority(avatarId, key) };
-            return s;
-        }
-
-        /// <summary>
-        /// Null lines become an empty list so that Tidy and Save can rely on Lines being non-null.
-        /// </summary>
-        public static void Set(string avatarId, string key, List<string> lines) { Ensure(avatarId, key).Lines = lines ?? new List<string>(); Tidy(avatarId, key); Save(); }
-        public static void SetFlags(string avatarId, string key, bool tension, bool cutin) { var s = Ensure(avatarId, key); s.Tension = tension; s.CutIn = cutin; Tidy(avatarId, key); Save(); }
-        // 発言カードの角の重要度。JSON の "priority" として残る（Slot.Priority）。
-        public static void SetPriority(string avatarId, string key, int priority) { Ensure(avatarId, key).Priority = Mathf.Clamp(priority, 1, 9); Tidy(avatarId, key); Save(); }
-        /// <summary>
-        /// Tidy is not run here; the whole slot is dropped regardless of its contents.
-        /// </summary>
-        public static void Remove(string avatarId, string key) { Load(); if (data.TryGetValue(avatarId, out var m)) m.Remove(key); Save(); }
-
-        // 追加発言（"tali:3" のようなキー）＝特定の盤面状況でしか出ないセリフ。
-        public static void AddSpecial(string avatarId, string key) { Ensure(avatarId, key); Save(); }
-        // そのキャラの追加発言のキー一覧（":" を含むキー）。
-        public static List<string> Specials(string avatarId)
-        {
-            Load();
-            return data.TryGetValue(avatarId, out var m) ? m.Keys.Where(k => k.Contains(":")).ToList() : new List<string>();
-        }
-
-        // 空＋フラグなしで、重要度も組み込み通りなら不要として消す。
-        private static void Tidy(string avatarId, string key)
-        {
-            var s = data[avatarId][key];
-            // Keys containing ":" are never removed. An empty special slot stays as a placeholder
-            // so Specials keeps listing it.
-            if (!key.Contains(":") && s.Lines.Count == 0 && !s.Tension && !s.CutIn && s.Priority == Dialogue.BuiltinPriority(avatarId, key)) data[avatarId].Remove(key);
-        }
-    }
-
-    // キャラごとの盤面演出／BGM（chara_special.json）。
-    // { "004": { "effect": "night", "bgm": "reimu" } }
-    // 盤面演出と BGM の差し替え先。
-    public static class CharaSpecial
-    {
-        /// <summary>
-        /// The empty value means no board effect.
-        /// </summary>
-        public static readonly (string v, string label)[] Effects = { ("", "なし"), ("night", "夜にする（盤面が夜になる）") };
-        // 設定線（chara_special.json）が無いときの組み込み値。
-        static readonly Dictionary<string, Setting> builtin = new Dictionary<string, Setting>
-        {
-            ["045"] = new Setting { Bgm = "flan" },
-            ["001"] = new Setting { Bgm = "reimu" },
-            ["044"] = new Setting { Bgm = "septet" },
-            ["042"] = new Setting { Bgm = "lockedgirl" },
-            ["043"] = new Setting { Bgm = "lunadial" },
+                { "start", new[] { "お前が来ることは、＜改＞わかっていたわ。",
+                                   "答えは聞いてないわ。＜改＞お相手してもらうから。",
+                                   "退屈させないでちょうだいね？" } },
+                { "turn", new[] { "私の番ね。", "運命は、もう見えているわ。", "さぁ、夜の続きよ。" } },
+                { "summon", new[] { "来なさい、私の僕。", "存分に遊んでらっしゃい。", "期待しているわよ。" } },
+                { "summonSelf", new[] { "紅魔館の主の＜改＞お出ましよ。", "真打ちの登場よ。" } },
+                { "spell", new[] { "紅い月の力、＜改＞見せてあげる。",
+                                   "運命を、少しだけ＜改＞書き換えてあげるわ。",
+                                   "これがスカーレットの力よ。" } },
+                { "attack", new[] { "さぁ、踊りましょう？", "道を開けなさい。", "蹂躙しなさい！" } },
+                { "bigattack", new[] { "これが夜の王の力よ！", "グングニルの錆に＜改＞してあげる！", "本気でかかって来なさい！" } },
+                { "damage", new[] { "……ふん、かすり傷よ。", "少しは＜改＞楽しませてくれるじゃない。", "生意気ね。" } },
+                { "bigdamage", new[] { "なっ……この私に！？", "……運命が、＜改＞揺らいでいる……？", "くっ……許さないわよ。" } },
+                { "directHit", new[] { "っ……！＜改＞吸血鬼に直接、とはね。", "……やってくれるじゃない。" } },
+                { "hit", new[] { "あら、痛かった？", "まだ終わりじゃないわよ。", "その程度かしら？" } },
+                { "killOpp", new[] { "脆いわね。", "運命には逆らえないのよ。", "次は誰かしら？" } },
+                { "lostMine", new[] { "……まぁいいわ。＜改＞代わりはいくらでもいるもの。",
+                                      "よくも私の僕を……！" } },
+                { "counterMe", new[] { "小賢しい真似を……！", "私の運命を、＜改＞書き換えるつもり？" } },
+                { "counterOpp", new[] { "その運命は、見えていたわ。", "残念、無駄よ。" } },
+                { "heal", new[] { "ふふ、血が騒ぐわ。", "夜はまだ、これからよ。" } },
+                { "pinch", new[] { "……面白くなってきたじゃない。",
+                                   "今宵のご馳走は、＜改＞お前になるかしら……？" } },
+                { "oppPinch", new[] { "もう、おしまいかしら？",
+                                      "命乞いなら、＜改＞聞いてあげるわよ？" } },
+                { "win", new[] { "運命どおりね。", "楽しかったわ。＜改＞また、遊びにいらっしゃい。",
+                                 "答えは聞いてないわ。＜改＞私の勝ちよ。" } },
+                { "finish", new[] { "運命は、決まっていたのよ！", "跪きなさい！", "今宵のご馳走は、お前よ！" } },
+                { "lose", new[] { "……負けたわ。＜改＞強いじゃない。",
+                                 "ふふ……運命なんて、＜改＞いくらでも変わるものね。" } },
+                { "startVs:001", new[] { "霊夢。今夜は、＜改＞霧より楽しい遊びをしましょう？" } },
+                { "winVs:001", new[] { "この勝利も、運命よ。" } },
+                { "loseVs:001", new[] { "……霊夢、＜改＞お前の運命だけは読めないわ。" } },
+                { "startVs:002", new[] { "常識の外にいる人間……＜改＞見せてもらうわ。",
+                                         "お前、相当＜改＞おもしろい運命をしているわね。" } },
+                { "winVs:002", new[] { "運命どおりの結末ね、魔理沙。" } },
+                { "loseVs:002", new[] { "……博麗の巫女でもない人間が。＜改＞気に入ったわ。" } },
+                { "startVs:031", new[] { "さて、アリス・マーガトロイド。＜改＞糸の先を見せてもらうわ。" } },
+                { "winVs:031", new[] { "お前の隠し事も、＜改＞運命のうちよ。" } },
+                { "loseVs:031", new[] { "……人形に囲まれる運命は、＜改＞見えなかったわ。" } },
+                { "startVs:037", new[] { "宵闇の妖怪ね。＜改＞夜は私の時間よ。" } },
+                { "winVs:037", new[] { "闇の中でも、＜改＞運命は見えているわ。" } },
+                { "loseVs:037", new[] { "……私より暗い夜が＜改＞あるなんてね。" } },
+                { "startVs:039", new[] { "小さな氷精が、＜改＞大きく出たわね。" } },
+                { "winVs:039", new[] { "最強の座は、＜改＞譲ってもらうわ。" } },
+                { "loseVs:039", new[] { "……暇つぶしだもの。＜改＞本気じゃないわ。" } },
+                { "startVs:040", new[] { "美鈴、門番の本気、＜改＞見せてもらうわ。" } },
+                { "winVs:040", new[] { "門番の務め、＜改＞これからも励みなさい。" } },
+                { "loseVs:040", new[] { "……門番として、＜改＞頼もしいわね。" } },
+                { "startVs:042", new[] { "パチェ、たまには付き合いなさい。＜改＞退屈なのよ。" } },
+                { "winVs:042", new[] { "ふふ、親友でも＜改＞手加減はしないわ。" } },
+                { "loseVs:042", new[] { "……さすがね、パチェ。" } },
+                { "startVs:043", new[] { "咲夜、遠慮はいらないわ。＜改＞全力で来なさい。" } },
+                { "winVs:043", new[] { "よくできました、咲夜。" } },
+                { "loseVs:043", new[] { "……さすが、私のメイドね。" } },
+                { "startVs:045", new[] { "フラン、今夜は＜改＞お姉さまが遊んであげるわ。" } },
+                { "winVs:045", new[] { "まだまだね、フラン。" } },
+                { "loseVs:045", new[] { "……強くなったわね、フラン。" } },
+                { "startVs:058", new[] { "店主、紅魔館にふさわしい品は＜改＞あるかしら。" } },
+                { "winVs:058", new[] { "では、とっておきをいただくわ。" } },
+                { "loseVs:058", new[] { "……ただの人間では、＜改＞ないようね。" } },
+            },
+            [MenuMarisa] = new Dictionary<string, string[]>   // メニュー画面の魔理沙（NPC）
+            {
+                { "menuEnter", new[] { "よう！＜改＞今日は何して遊ぶんだ？",
+                                       "待ってたぜ。＜改＞さぁ、デュエルしようぜ！",
+                                       "おっ、来たな。＜改＞準備はできてるか？" } },
+                { "menuClick", new[] { "なんだ？＜改＞私に用か？", "くすぐったいぜ！",
+                                       "弾幕はパワーだぜ！",
+                                       "ストーリーを進めると、＜改＞いろんな奴と戦えるぜ。",
+                                       "デッキは何度でも＜改＞組み直せるからな。" } },
+                { "menuEnter:ch1_marisa", new[] { "なくした記憶か……＜改＞まぁ、デュエルしてりゃ思い出すさ。",
+                                                 "アリスの奴、＜改＞妙に親切だったな。" } },
+                { "menuClick:ch1_marisa", new[] { "私の家？\u3000散らかってるのは＜改＞いつものことだぜ。",
+                                                 "カードの使い方、＜改＞だいぶ慣れてきたか？" } },
+                { "menuEnter:ch3_kourindou", new[] { "香霖のところで、＜改＞いいパックは見つかったか？",
+                                                   "賞金勝負、＜改＞なかなか熱かったな！" } },
+                { "menuClick:ch3_kourindou", new[] { "香霖のツケ？\u3000＜改＞……聞かなかったことにしてくれ。",
+                                                   "パックを買うなら香霖堂だぜ。" } },
+                { "menuEnter:ch4_cirno", new[] { "霧の湖は冷えるな……＜改＞チルノのせいだぜ。",
+                                                 "あの氷精、＜改＞最強最強うるさいんだよな。" } },
+                { "menuClick:ch4_cirno", new[] { "カチコチにされる前に、＜改＞先に攻めるのがコツだぜ。",
+                                                 "湖の向こうに、＜改＞でっかい館が見えたな。" } },
+                { "menuEnter:ch5_meiling", new[] { "紅魔館の門番、＜改＞起きてると手強いぜ。",
+                                                   "門は突破した！＜改＞次は中に入るぜ。" } },
+                { "menuClick:ch5_meiling", new[] { "美鈴の奴、＜改＞またシエスタしてるかもな。",
+                                                   "正面突破はロマンだぜ！" } },
+                { "menuEnter:ch6_patchouli", new[] { "図書館の本、＜改＞ちょっとだけ借りてきたぜ。",
+                                                     "パチュリーの魔法、＜改＞なかなかのもんだったな。" } },
+                { "menuClick:ch6_patchouli", new[] { "借りてるだけだぜ。＜改＞死ぬまでな！",
+                                                     "本は読むもんじゃない、＜改＞借りるもんだぜ。" } },
+                { "menuEnter:ch7_remilia", new[] { "紅い月の夜だったな……＜改＞あのお嬢様、只者じゃないぜ。",
+                                                   "運命だか何だか知らないが、＜改＞勝てばいいのさ！" } },
+                { "menuClick:ch7_remilia", new[] { "レミリアのやつ、＜改＞また遊びに来いってさ。",
+                                                   "グングニル、＜改＞あれは反則だぜ……" } },
+                { "menuEnter:ex1_flandre", new[] { "地下の妹様……＜改＞とんでもない奴だったぜ。",
+                                                   "夜はまだ明けないな。＜改＞準備はいいか？" } },
+                { "menuClick:ex1_flandre", new[] { "フランと遊ぶのは、＜改＞命がいくつあっても足りないぜ。",
+                                                   "あの弾幕、＜改＞夢に出そうだぜ……" } },
+            },
+            ["002"] = new Dictionary<string, string[]>   // 魔理沙
+            {
+                { "start", new[] { "さぁ、始めようぜ！＜改＞カードの勝負ってやつをな！",
+                                   "弾幕じゃなくてカードか……＜改＞まぁ、やることは同じだぜ！",
+                                   "手加減はナシだ。＜改＞全力で来いよ！" } },
+                { "turn", new[] { "私の番だな！", "よーし、次はどれを出すかな。",
+                                  "ドローも弾幕も、＜改＞勢いが大事だぜ！" } },
+                { "summon", new[] { "行ってこい！", "頼んだぜ、相棒！", "暴れてこいよ！" } },
+                { "summonSelf", new[] { "真打ち登場だぜ！", "霧雨魔理沙様の＜改＞お出ましだ！" } },
+                { "spell", new[] { "こいつを喰らいな！", "スペルカード……＜改＞じゃなくてアクションだったな！",
+                                   "まとめて吹っ飛ばすぜ！" } },
+                { "attack", new[] { "行くぜ！", "止められるもんなら＜改＞止めてみな！", "正面突破だぜ！" } },
+                { "bigattack", new[] { "弾幕はパワーだぜ！", "火力全開で＜改＞ぶっ放すぜ！",
+                                       "マスタースパーク並みの＜改＞一撃を喰らいな！" } },
+                { "damage", new[] { "おっと、やるじゃないか。", "いてて……油断したぜ。",
+                                    "まだまだ、＜改＞こんなもんじゃないぜ。" } },
+                { "bigdamage", new[] { "うわっ、そんなのありかよ！？", "くっそー、やってくれたな！",
+                                       "ちょ、ちょっと待て！＜改＞今のはナシだろ！" } },
+                { "directHit", new[] { "ぐっ……！＜改＞直撃はさすがに効くぜ……", "うおっ、＜改＞こっちに来るのかよ！" } },
+                { "hit", new[] { "へへっ、どうだ！", "効いただろ？", "まだまだ行くぜ！" } },
+                { "killOpp", new[] { "一丁あがりだぜ！", "悪いな、どいてもらうぜ。", "よし、次だ次！" } },
+                { "lostMine", new[] { "くそっ、やられたか……！", "悪いな、仇は取るぜ。",
+                                      "ちぇっ、＜改＞まだ使い方が甘かったか。" } },
+                { "counterMe", new[] { "げっ、そう来るかよ！", "おいおい、＜改＞そんなの聞いてないぜ！" } },
+                { "counterOpp", new[] { "甘いぜ！", "へへっ、＜改＞アリスに教わった通りだぜ！" } },
+                { "heal", new[] { "ふぃー、一息つけたぜ。", "よし、まだまだいけるぜ！" } },
+                { "pinch", new[] { "へへっ……＜改＞ピンチの方が燃えるぜ！",
+                                   "記憶はなくても、＜改＞負けず嫌いは健在だぜ……！" } },
+                { "oppPinch", new[] { "あと一押しだな！", "そろそろ決めさせてもらうぜ！" } },
+                { "win", new[] { "へへっ、私の勝ちだぜ！", "なんだ、＜改＞案外いけるじゃないか！",
+                                 "魔理沙さんの強さ、＜改＞思い知ったか！" } },
+                { "finish", new[] { "これで決まりだぜ！", "最後は派手にいくぜ！", "弾幕はパワーだぜ！" } },
+                { "lose", new[] { "くっそー！＜改＞次は負けないぜ！",
+                               "ちぇっ……＜改＞まだ慣れてないだけだ！" } },
+                { "startVs:001", new[] { "よう霊夢！＜改＞……って、私のこと覚えてるよな？",
+                                         "霊夢とカードで勝負か。＜改＞なんだか変な感じだぜ。" } },
+                { "winVs:001", new[] { "へへっ、霊夢に勝ったぜ！＜改＞今日はお茶おごりな！" } },
+                { "loseVs:001", new[] { "ちぇっ……＜改＞どこの霊夢も強いのは同じか。" } },
+                { "startVs:031", new[] { "アリス、＜改＞教わった分はきっちり返すぜ！",
+                                         "先生、今日こそ＜改＞一本取らせてもらうぜ！" } },
+                { "winVs:031", new[] { "へへっ、＜改＞先生に勝つのは気分がいいぜ！" } },
+                { "loseVs:031", new[] { "くっそー、＜改＞また人形に囲まれたぜ……" } },
+                { "startVs:037", new[] { "なんだ、ルーミアか。＜改＞言っとくが、私は食べられないぜ？" } },
+                { "winVs:037", new[] { "闇なんて、＜改＞パワーで吹き飛ばしてやったぜ！" } },
+                { "loseVs:037", new[] { "真っ暗で、＜改＞何も見えなかったぜ……" } },
+                { "startVs:039", new[] { "またお前か、チルノ。＜改＞今度は何勝目のつもりだ？",
+                                         "凍らされる前に＜改＞片付けるぜ！" } },
+                { "winVs:039", new[] { "これで9999勝10敗か？＜改＞……なんてな。" } },
+                { "loseVs:039", new[] { "う、うそだろ……＜改＞チルノに負けるなんて……" } },
+                { "startVs:040", new[] { "よう門番、＜改＞今日はちゃんと起きてるか？",
+                                         "悪いけど、通してもらうぜ！" } },
+                { "winVs:040", new[] { "門は開けてもらうぜ！＜改＞咲夜には内緒な。" } },
+                { "loseVs:040", new[] { "起きてる時は＜改＞手強いんだな……" } },
+                { "startVs:042", new[] { "誰がコソ泥だ。＜改＞勝負で決着つけようぜ！",
+                                         "パチュリー、＜改＞たまには外の空気を吸えよ！" } },
+                { "winVs:042", new[] { "勝ったから、＜改＞この本は借りていくぜ！" } },
+                { "loseVs:042", new[] { "わかったよ……＜改＞本は置いていくぜ。" } },
+                { "startVs:043", new[] { "よう咲夜、＜改＞お嬢様の留守番か？" } },
+                { "winVs:043", new[] { "時間を止めても、＜改＞私の速さにはついてこれないぜ！" } },
+                { "loseVs:043", new[] { "くっ、ナイフの雨はきついぜ……" } },
+                { "startVs:044", new[] { "レミリア、＜改＞運命なんて吹っ飛ばしてやるぜ！",
+                                         "常識の外ってやつ、＜改＞見せてやるよ！" } },
+                { "winVs:044", new[] { "運命も、＜改＞パワーで書き換えられるってな！" } },
+                { "loseVs:044", new[] { "くっ……＜改＞運命ってやつは手強いぜ……" } },
+                { "startVs:045", new[] { "約束通り来たぜ、フラン！＜改＞全力で遊ぼうぜ！",
+                                         "壊されないように＜改＞気をつけないとな……行くぜ！" } },
+                { "winVs:045", new[] { "へへっ、壊れずに済んだぜ。＜改＞また遊ぼうな、フラン！" } },
+                { "loseVs:045", new[] { "は、ははっ……＜改＞さすがに強すぎるぜ……" } },
+                { "startVs:058", new[] { "こーりん、＜改＞賞金は用意してあるんだろうな？",
+                                         "ツケの話は＜改＞勝負の後にしようぜ！" } },
+                { "winVs:058", new[] { "賞金はいただいていくぜ、＜改＞こーりん！" } },
+                { "loseVs:058", new[] { "こーりんのくせに、＜改＞やるじゃないか……" } },
+            },
+            ["031_tut"] = new Dictionary<string, string[]>   // アリス（魔理沙の先生）
+            {
+                { "start", new[] { "仕方ないから、＜改＞付き合ってあげるわ。",
+                                   "わからない所があったら、＜改＞ちゃんと聞きなさいよ？",
+                                   "さ、始めるわよ。＜改＞しっかり覚えなさい。" } },
+                { "turn", new[] { "私の番ね。よく見てなさい。", "私のターンよ。＜改＞真似してもいいわよ？",
+                                  "次は私。＜改＞よそ見しないの。" } },
+                { "summon", new[] { "出番よ。", "この子を出すわ。", "召喚は、こうやるのよ。" } },
+                { "summonSelf", new[] { "私が出るわ。", "人形遣いの出番ね。" } },
+                { "spell", new[] { "アクションは、こう使うの。", "よく見てなさいよ？",
+                                   "これがアクション。覚えた？" } },
+                { "attack", new[] { "攻撃するわよ。", "攻めるっていうのは、＜改＞こういうことよ。",
+                                    "行きなさい。" } },
+                { "bigattack", new[] { "少しだけ、本気を見せてあげる。", "これは痛いわよ？" } },
+                { "damage", new[] { "へえ、ちゃんとできるじゃない。", "……まあ、合格ね。",
+                                    "ブレイク成功。＜改＞覚えは悪くないわね。" } },
+                { "bigdamage", new[] { "ちょっと、＜改＞やりすぎじゃない？", "……調子に乗らないの。" } },
+                { "hit", new[] { "痛かった？\u3000＜改＞でも手札は増えたでしょう？",
+                                 "これくらいで、＜改＞へこたれないでよ？",
+                                 "まだまだ、これからよ。" } },
+                { "killOpp", new[] { "悪いわね、倒させてもらったわ。", "パワーの大きい方が勝つ。＜改＞覚えておきなさい。" } },
+                { "lostMine", new[] { "……やるじゃない。", "今のは、悪くない判断ね。",
+                                      "ふうん、覚えが早いのね。" } },
+                { "counterMe", new[] { "そう、それが食らいボムよ。", "使いどころは、合ってるわね。" } },
+                { "counterOpp", new[] { "私も使わせてもらうわ。", "シールドには、＜改＞こういう事もあるの。" } },
+                { "heal", new[] { "少し、立て直させてもらうわ。", "ひと休みね。" } },
+                { "pinch", new[] { "……あら、追いつめられちゃった。",
+                                   "あと一押しよ。＜改＞ここで外さないでよね。" } },
+                { "oppPinch", new[] { "慌てないの。＜改＞ここからが大事よ。",
+                                      "あと少しよ。＜改＞しっかりしなさい。" } },
+                { "win", new[] { "はい、私の勝ち。＜改＞まあ、最初はこんなものね。",
+                                 "練習なんだから、＜改＞落ち込まないの。" } },
+                { "finish", new[] { "これで終わりよ。よく見てなさい。", "悪いけど、とどめよ。" } },
+                { "lose", new[] { "……ふうん。＜改＞ちゃんと覚えられたじゃない。",
+                                 "私の負けね。＜改＞教えた甲斐があったわ。" } },
+            },
+            ["043"] = new Dictionary<string, string[]>   // 咲夜
+            {
+                { "start", new[] { "あなたに割ける時間は、＜改＞あまりないのだけど。",
+                                   "相手をしてあげるわ。＜改＞満足したら、きちんと帰りなさい。",
+                                   "お嬢様のお客様でないなら……＜改＞お帰りいただきますわ。" } },
+                { "turn", new[] { "私の番ですわ。", "手早く済ませましょう。", "時間は無駄にしない主義なの。" } },
+                { "summon", new[] { "行きなさい。", "手際よくね。", "お願いするわ。" } },
+                { "summonSelf", new[] { "私が片付けますわ。", "メイド長、参ります。" } },
+                { "spell", new[] { "奇術をご覧あれ。", "ナイフの雨はいかが？", "種も仕掛けも、ございませんわ。" } },
+                { "attack", new[] { "そこですわ。", "失礼。", "お片付けの時間よ。" } },
+                { "bigattack", new[] { "完膚なきまでに、片付けてあげる。", "時よ止まれ――", "これで、おしまいですわ。" } },
+                { "damage", new[] { "……あら。", "少し、手を煩わされたわね。", "埃が付いてしまったわ。" } },
+                { "bigdamage", new[] { "っ……！", "……計算外ですわ。", "まさか、ここまでとは……" } },
+                { "hit", new[] { "お見事、とは言わせませんわ。", "まだ、時間はありますの。", "手応えありね。" } },
+                { "killOpp", new[] { "お片付け完了。", "お帰りはあちらです。", "失礼いたしました。" } },
+                { "lostMine", new[] { "……仕方ありませんわね。", "私の仕事を増やさないでほしいわ。" } },
+                { "counterMe", new[] { "……やりますわね。", "今のは、見えませんでしたわ。" } },
+                { "counterOpp", new[] { "お見通しですわ。", "時間を止めれば、簡単なことよ。" } },
+                { "heal", new[] { "少し、休憩をいただきますわ。", "紅茶の時間ね。" } },
+                { "pinch", new[] { "……お嬢様に、＜改＞顔向けできなくなるわね。",
+                                   "まだですわ。時間は、まだある。" } },
+                { "oppPinch", new[] { "そろそろ、お帰りの時間ですわ。", "あと一手ね。" } },
+                { "win", new[] { "お客様は、お帰りの時間ですわ。", "まったく、＜改＞手を煩わせないでほしいわ。",
+                                 "お嬢様のお手を煩わせるまでもありませんわ。" } },
+                { "finish", new[] { "これで、終わりですわ。", "お帰りはあちらです！", "時間切れですわ。" } },
+                { "lose", new[] { "……私の負けね。＜改＞まさか、ここまでとは。",
+                               "お嬢様に、なんと申し上げれば……" } },
+                { "startVs:001", new[] { "霊夢、お嬢様のお客様でないなら、＜改＞お引き取りを。" } },
+                { "winVs:001", new[] { "神社のお掃除は、ご自分でどうぞ。" } },
+                { "loseVs:001", new[] { "……勘が良すぎるのも、＜改＞困りものね。" } },
+                { "startVs:002", new[] { "……また本を持ち出す気ですわね、＜改＞魔理沙。" } },
+                { "winVs:002", new[] { "本は置いていってもらいますわ。" } },
+                { "loseVs:002", new[] { "……お嬢様に、なんと言えば。" } },
+                { "startVs:031", new[] { "アリス様。少しだけなら、＜改＞お相手いたしますわ。" } },
+                { "winVs:031", new[] { "糸の切れた人形、＜改＞片付けておきますわ。" } },
+                { "loseVs:031", new[] { "……人形の手入れまで、＜改＞行き届いているのね。" } },
+                { "startVs:039", new[] { "チルノ、＜改＞館の中を凍らせないでちょうだい。" } },
+                { "winVs:039", new[] { "氷の片付けも、＜改＞メイドの仕事ですわ。" } },
+                { "loseVs:039", new[] { "……館が、凍ってしまったわね。" } },
+                { "startVs:040", new[] { "美鈴、ちゃんと起きているかしら？" } },
+                { "winVs:040", new[] { "居眠りの罰は、＜改＞これくらいにしておくわ。" } },
+                { "loseVs:040", new[] { "……今日は、起きていたのね。" } },
+                { "startVs:042", new[] { "パチュリー様、＜改＞紅茶はいかがですか。勝負の後に。" } },
+                { "winVs:042", new[] { "勝負が終わったら、＜改＞淹れて差し上げますわ。" } },
+                { "loseVs:042", new[] { "……魔法の前では、＜改＞時間も敵いませんわね。" } },
+                { "startVs:044", new[] { "お嬢様、お手合わせ、＜改＞お願いいたします。" } },
+                { "winVs:044", new[] { "……ご無礼を。お嬢様。" } },
+                { "loseVs:044", new[] { "さすがは、お嬢様ですわ。" } },
+                { "startVs:045", new[] { "妹様、お部屋にお戻りください。" } },
+                { "winVs:045", new[] { "……妹様、＜改＞加減を覚えてくださいませ。" } },
+                { "loseVs:045", new[] { "妹様は、＜改＞遊ぶのが本当にお好きですのね。" } },
+                { "startVs:058", new[] { "店主、館で使えるお品はあるかしら。" } },
+                { "winVs:058", new[] { "お代は、まけていただきますわ。" } },
+                { "loseVs:058", new[] { "……商売人は、抜け目がないわね。" } },
+            },
+            ["031"] = new Dictionary<string, string[]>   // アリス
+            {
+                { "start", new[] { "相手してあげるわ。＜改＞退屈させないでよね。",
+                                   "人形遣いの腕前、＜改＞見せてあげる。",
+                                   "準備はいい？＜改＞手加減はしないわよ。" } },
+                { "turn", new[] { "私の番ね。", "さて、どう動かそうかしら。", "焦らなくても、＜改＞すぐ終わらせてあげるわ。" } },
+                { "summon", new[] { "出番よ。", "行ってきなさい。", "さ、働いてもらうわよ。" } },
+                { "summonSelf", new[] { "私が出るわ。", "人形任せばかりじゃ＜改＞ないのよ。" } },
+                { "spell", new[] { "これでどうかしら。", "糸を張っておいたわ。", "ここは、この一枚ね。" } },
+                { "attack", new[] { "行きなさい。", "囲んでしまいましょう。", "そこよ。" } },
+                { "bigattack", new[] { "人形遣いの本気、＜改＞見せてあげる。", "まとめて、＜改＞糸で絡め取ってあげる。",
+                                       "これで決めるわ。" } },
+                { "damage", new[] { "へえ、やるじゃない。", "……少し、＜改＞読みが甘かったかしら。",
+                                    "この程度、＜改＞なんてことないわ。" } },
+                { "bigdamage", new[] { "ちょっと……！", "……計算外だわ。", "……油断したわね、私。" } },
+                { "directHit", new[] { "っ……！＜改＞直接なんて、乱暴ね。", "……人形の陰に＜改＞隠れていればよかったわ。" } },
+                { "hit", new[] { "あら、痛かった？", "まだ続けるわよ。", "糸の届く範囲よ。" } },
+                { "killOpp", new[] { "悪いわね。", "はい、一つ片付いた。", "糸が届いたわ。" } },
+                { "lostMine", new[] { "……無理をさせたわね。",
+                                      "あとで、＜改＞ちゃんと直してあげるから。" } },
+                { "counterMe", new[] { "……そう来るのね。", "ふうん、＜改＞少しは考えてるじゃない。" } },
+                { "counterOpp", new[] { "その手は、読めてたわ。", "残念、お見通しよ。" } },
+                { "heal", new[] { "少し、立て直させてもらうわ。", "ふぅ……落ち着いたわ。" } },
+                { "pinch", new[] { "……まだよ。＜改＞人形は、最後まで諦めないわ。",
+                                   "少し苦しいわね……＜改＞でも、まだ。" } },
+                { "oppPinch", new[] { "あと少しね。", "もう詰みじゃないかしら？" } },
+                { "win", new[] { "はい、私の勝ち。", "まあ、こんなものね。",
+                                 "悪くはなかったわよ。＜改＞また相手してあげる。" } },
+                { "finish", new[] { "これで、おしまいよ。", "糸の先まで、私の勝ちね。", "最後は、人形たちに任せるわ。" } },
+                { "lose", new[] { "……手を抜いたつもりは、＜改＞なかったんだけど。",
+                               "はいはい、私の負け。＜改＞……次は勝つわよ。" } },
+                { "startVs:001", new[] { "霊夢、たまには付き合いなさいよ。" } },
+                { "winVs:001", new[] { "たまには、＜改＞私にも勝たせてもらうわ。" } },
+                { "loseVs:001", new[] { "……その勘、＜改＞ほんと腹が立つわね。" } },
+                { "startVs:002", new[] { "記憶が無くても、＜改＞負けず嫌いは変わらないのね。",
+                                         "教えた分、ちゃんと＜改＞身についたか見てあげる。" } },
+                { "winVs:002", new[] { "まだまだね、魔理沙。＜改＞教えることが多くて困るわ。" } },
+                { "loseVs:002", new[] { "……ほんと、＜改＞あなたらしい勝ち方ね。" } },
+                { "startVs:037", new[] { "ルーミア、＜改＞人形は食べ物じゃないわよ。" } },
+                { "winVs:037", new[] { "暗がりでも、＜改＞糸は迷わないの。" } },
+                { "loseVs:037", new[] { "……真っ暗で、＜改＞糸が見えなかったわ。" } },
+                { "startVs:039", new[] { "チルノ、＜改＞人形を凍らせないでちょうだいね。" } },
+                { "winVs:039", new[] { "凍らせる前に、＜改＞糸で縛っておいたわ。" } },
+                { "loseVs:039", new[] { "……人形が、凍っちゃったわね。" } },
+                { "startVs:040", new[] { "美鈴、今日は＜改＞ちゃんと起きてるみたいね。" } },
+                { "winVs:040", new[] { "気の力も、＜改＞人形の数には勝てないわ。" } },
+                { "loseVs:040", new[] { "……体術、侮れないわね。" } },
+                { "startVs:042", new[] { "パチュリー、魔法使いどうし、＜改＞腕比べしましょう。" } },
+                { "winVs:042", new[] { "魔力の使い方なら、＜改＞私も負けないわ。" } },
+                { "loseVs:042", new[] { "……さすが、七曜の魔女ね。" } },
+                { "startVs:043", new[] { "咲夜、少しだけ＜改＞お時間いただけるかしら？" } },
+                { "winVs:043", new[] { "時間が止まっても、＜改＞糸は切れないわ。" } },
+                { "loseVs:043", new[] { "……ナイフで、＜改＞糸を切られちゃったわね。" } },
+                { "startVs:044", new[] { "レミリア、＜改＞余計なことは言わないでくれる？",
+                                         "運命の糸、＜改＞たどらせてもらうわ。" } },
+                { "winVs:044", new[] { "あなたの運命、＜改＞糸で結んでおいたわ。" } },
+                { "loseVs:044", new[] { "……どこまで＜改＞見えているのかしらね。" } },
+                { "startVs:045", new[] { "フランドール、＜改＞人形は壊さないでね？" } },
+                { "winVs:045", new[] { "人形は、大切に扱うものよ。" } },
+                { "loseVs:045", new[] { "……人形が、＜改＞みんな壊されちゃったわ。" } },
+                { "startVs:058", new[] { "霖之助さん、人形の部品、＜改＞置いてあるかしら？" } },
+                { "winVs:058", new[] { "じゃあ、＜改＞部品はお安くしてもらうわね。" } },
+                { "loseVs:058", new[] { "……道具の目利きは、＜改＞伊達じゃないのね。" } },
+            },
+            ["037"] = new Dictionary<string, string[]>   // ルーミア
+            {
+                { "start", new[] { "あなたは、＜改＞食べてもいい人類？",
+                                   "目の前が真っ暗なのは、＜改＞私のせいなのだー。",
+                                   "勝負？\u3000そーなのかー。＜改＞じゃあ、遊んであげる。" } },
+                { "turn", new[] { "私の番なのだー。", "ん～、どれにしようかな。", "暗くて、よく見えないのだー。" } },
+                { "summon", new[] { "出ておいでー。", "いっしょに遊ぶのだー。", "がんばれー。" } },
+                { "summonSelf", new[] { "私が出るのだー。", "闇の中から、こんばんはー。" } },
+                { "spell", new[] { "えいっ。", "これでも、えいっ。", "闇符、なのだー。" } },
+                { "attack", new[] { "いただきまーす。", "とつげきー。", "暗闇から、がぶっ。" } },
+                { "bigattack", new[] { "まとめて、＜改＞いただきまーす！", "ぜーんぶ、＜改＞闇の中なのだー！",
+                                       "おなかいっぱいに、＜改＞なりそうなのだー！" } },
+                { "damage", new[] { "いたいのだー。", "あうっ。", "見えなかったのだー。" } },
+                { "bigdamage", new[] { "うぅ……いたいのだー……", "ひどいのだー！",
+                                       "おなかが減って、＜改＞力が出ないのだー……" } },
+                { "hit", new[] { "当たったのだー。", "えへへ、やったー。", "そーなのかー。" } },
+                { "killOpp", new[] { "ごちそうさまなのだー。", "おいしかったのだー。", "闇にのまれちゃったね。" } },
+                { "lostMine", new[] { "あー、いなくなっちゃった。", "そーなのかー……" } },
+                { "counterMe", new[] { "えー、なんでー？", "そーなのかー！？" } },
+                { "counterOpp", new[] { "ひっかかったのだー。", "暗くて、見えなかったでしょ？" } },
+                { "heal", new[] { "ちょっと、元気になったのだー。", "まだまだ遊べるのだー。" } },
+                { "pinch", new[] { "うぅ……おなかが、＜改＞ぺこぺこなのだー……", "まだ、＜改＞負けてないのだー。" } },
+                { "oppPinch", new[] { "もうすぐ、＜改＞ごはんの時間なのだー。", "あなた、＜改＞おいしそうなのだー。" } },
+                { "win", new[] { "勝ったのだー。＜改＞じゃあ、いただきまーす。",
+                                 "そーなのかー。＜改＞私の勝ちなのだー。",
+                                 "楽しかったのだー。＜改＞また遊ぼうね。" } },
+                { "finish", new[] { "いただきまーす！", "これで、おしまいなのだー！", "闇の中で、＜改＞おやすみなのだー！" } },
+                { "lose", new[] { "そーなのかー……＜改＞負けちゃったのだー。",
+                               "おなかが減ってたから、＜改＞しかたないのだー。" } },
+                { "startVs:001", new[] { "あ、紅白の巫女なのだー。＜改＞食べてもいい？" } },
+                { "winVs:001", new[] { "巫女に勝ったのだー。＜改＞お賽銭、もらってもいい？" } },
+                { "loseVs:001", new[] { "巫女は、＜改＞おいしくなさそうなのだー……" } },
+                { "startVs:002", new[] { "白黒の魔法使いなのだー。＜改＞あなたは食べてもいい人類？" } },
+                { "winVs:002", new[] { "白黒、まいったかー。＜改＞そーなのかー。" } },
+                { "loseVs:002", new[] { "光るのは、＜改＞まぶしくてずるいのだー。" } },
+                { "startVs:031", new[] { "お人形さん、＜改＞いっぱいなのだー。" } },
+                { "winVs:031", new[] { "お人形さんは、＜改＞食べられないのだー。" } },
+                { "loseVs:031", new[] { "糸が見えなかったのだー。" } },
+                { "startVs:039", new[] { "あ、チルノなのだー。＜改＞いっしょに遊ぶ？" } },
+                { "winVs:039", new[] { "チルノに勝ったのだー。＜改＞ひんやりしてたのだー。" } },
+                { "loseVs:039", new[] { "さむいのだー……" } },
+                { "startVs:040", new[] { "門番さん、起きてるのだー？" } },
+                { "winVs:040", new[] { "門番さん、＜改＞通っていい？" } },
+                { "loseVs:040", new[] { "門番さん、強いのだー。" } },
+                { "startVs:042", new[] { "本の妖怪？\u3000＜改＞そーなのかー。" } },
+                { "winVs:042", new[] { "本は、＜改＞おいしくなかったのだー。" } },
+                { "loseVs:042", new[] { "むずかしい魔法は、＜改＞よくわからないのだー。" } },
+                { "startVs:043", new[] { "メイドさんなのだー。＜改＞ごはん、ある？" } },
+                { "winVs:043", new[] { "メイドさんに勝ったのだー。＜改＞ごはん、ちょうだい。" } },
+                { "loseVs:043", new[] { "いつの間にか、＜改＞負けてたのだー。" } },
+                { "startVs:044", new[] { "吸血鬼なのだー。＜改＞夜はいっしょだね。" } },
+                { "winVs:044", new[] { "夜の勝負は、＜改＞私の勝ちなのだー。" } },
+                { "loseVs:044", new[] { "吸血鬼は、＜改＞闇でもよく見えるのだー……" } },
+                { "startVs:045", new[] { "だれ？\u3000＜改＞いっしょに遊ぶのだー？" } },
+                { "winVs:045", new[] { "壊されなかったのだー。" } },
+                { "loseVs:045", new[] { "ぜんぶ、＜改＞こわされちゃったのだー……" } },
+                { "startVs:058", new[] { "道具屋さん、＜改＞食べものは売ってる？" } },
+                { "winVs:058", new[] { "勝ったから、＜改＞食べもの、ちょうだい。" } },
+                { "loseVs:058", new[] { "道具は、＜改＞食べられないのだー……" } },
+            },
+            ["039"] = new Dictionary<string, string[]>   // チルノ
+            {
+                { "start", new[] { "あたいってば最強ね！＜改＞かかってきなさい！",
+                                   "湖を通るなら、＜改＞あたいと勝負よ！",
+                                   "せんせんふこくだ！＜改＞ぼこぼこにしてやる！" } },
+                { "turn", new[] { "あたいの番！", "ふふん、次はこれよ！", "サイキョーの手番だ！" } },
+                { "summon", new[] { "いけー！", "あたいの子分よ！", "やっちゃえー！" } },
+                { "summonSelf", new[] { "真打ちあたい、登場！", "サイキョーのあたいが＜改＞出るわ！" } },
+                { "spell", new[] { "凍っちゃえー！", "パーフェクトフリーズ！", "これでもくらえー！" } },
+                { "attack", new[] { "いっけー！", "とつげきー！", "カチコチにしてやる！" } },
+                { "bigattack", new[] { "サイキョーの一撃よ！", "まとめて氷漬けだー！",
+                                       "あたいの本気、＜改＞見せてやる！" } },
+                { "damage", new[] { "いったーい！", "ちょ、ちょっとまって！", "ま、まだまだよ！" } },
+                { "bigdamage", new[] { "うそでしょー！？", "ず、ずるい！＜改＞今のなし！",
+                                       "あたい、溶けちゃう……！" } },
+                { "directHit", new[] { "ひゃっ！＜改＞あたいを狙うなー！", "いたたっ……＜改＞あったかいのきらい！" } },
+                { "hit", new[] { "どうだ、まいったか！", "あたいってば天才ね！", "もう一発いくわよ！" } },
+                { "killOpp", new[] { "やったー！＜改＞カチコチだー！", "よわーい！", "あたいの勝ち！＜改＞……まだ途中だけど！" } },
+                { "lostMine", new[] { "あーっ、＜改＞あたいの子分がー！", "ゆるさないんだから！" } },
+                { "counterMe", new[] { "えっ、なにそれ！？", "ひきょうだぞー！" } },
+                { "counterOpp", new[] { "ふふん、＜改＞あたいはお見通しよ！", "かかったな！" } },
+                { "heal", new[] { "ひんやりして、＜改＞元気でたー！", "ふぅー、すっきり！" } },
+                { "pinch", new[] { "さ、サイキョーは＜改＞負けないんだから……！",
+                                   "まだよ！＜改＞ここから逆転よ！" } },
+                { "oppPinch", new[] { "あと少しで、＜改＞あたいの勝ちね！", "もう降参したら？" } },
+                { "win", new[] { "あたいの勝ち！＜改＞やっぱり最強ね！", "これで10000勝目ね！",
+                                 "ふふん、＜改＞また遊んであげる！" } },
+                { "finish", new[] { "サイキョーの一撃ー！", "とどめだー！＜改＞カチコチになれー！", "あたいの勝ちだー！" } },
+                { "lose", new[] { "うそじゃないのにー！＜改＞……次は勝つもん！",
+                               "きょ、今日は＜改＞調子が悪かっただけよ！" } },
+                { "startVs:001", new[] { "巫女だ！＜改＞今日こそ退治してやる！" } },
+                { "winVs:001", new[] { "巫女に勝ったー！＜改＞みんなに自慢しよっと！" } },
+                { "loseVs:001", new[] { "うう……＜改＞巫女はずるいー！" } },
+                { "startVs:002", new[] { "白黒！＜改＞前の勝負の続きよ！",
+                                         "あたいのこと、＜改＞今度は忘れないでよね！" } },
+                { "winVs:002", new[] { "あたいの9999勝目よ、＜改＞白黒！" } },
+                { "loseVs:002", new[] { "こ、今回は＜改＞負けを認めてやるわ！" } },
+                { "startVs:031", new[] { "人形つかい！＜改＞人形ごと凍らせてやる！" } },
+                { "winVs:031", new[] { "人形、＜改＞カチコチにしてやったわ！" } },
+                { "loseVs:031", new[] { "人形がいっぱいで＜改＞ずるいー！" } },
+                { "startVs:037", new[] { "ルーミア！＜改＞かくれんぼの続き？" } },
+                { "winVs:037", new[] { "闇なんて、＜改＞あたいには効かないわ！" } },
+                { "loseVs:037", new[] { "まっくらで、＜改＞なんにも見えない……" } },
+                { "startVs:040", new[] { "門番！＜改＞また寝てたでしょ！" } },
+                { "winVs:040", new[] { "居眠り門番に、＜改＞負けるわけないわ！" } },
+                { "loseVs:040", new[] { "起きてると、＜改＞けっこう強い……" } },
+                { "startVs:042", new[] { "本の魔女！＜改＞むずかしい話はなしよ！" } },
+                { "winVs:042", new[] { "本ばっかり読んでるから＜改＞負けるのよ！" } },
+                { "loseVs:042", new[] { "むずかしすぎて、＜改＞わかんない……" } },
+                { "startVs:043", new[] { "メイド！＜改＞時間止めるのはなしよ！" } },
+                { "winVs:043", new[] { "時間を止めても、＜改＞あたいは最強！" } },
+                { "loseVs:043", new[] { "いつの間にか＜改＞負けてた……！？" } },
+                { "startVs:044", new[] { "吸血鬼！＜改＞あたいの方が強いんだから！" } },
+                { "winVs:044", new[] { "あたいの勝ち！＜改＞運命なんて知らない！" } },
+                { "loseVs:044", new[] { "うんめい……って、＜改＞なに……？" } },
+                { "startVs:045", new[] { "あんた、だれ？＜改＞あたいと遊ぶ？" } },
+                { "winVs:045", new[] { "壊されなかった！＜改＞あたい最強！" } },
+                { "loseVs:045", new[] { "こ、こわかった……" } },
+                { "startVs:058", new[] { "古道具屋！＜改＞冷たいお菓子ある？" } },
+                { "winVs:058", new[] { "勝ったから、＜改＞なんかちょうだい！" } },
+                { "loseVs:058", new[] { "道具って、＜改＞むずかしい……" } },
+            },
+            ["040"] = new Dictionary<string, string[]>   // 紅美鈴
+            {
+                { "start", new[] { "ここから先は通しません！", "門番の務め、＜改＞果たさせてもらいます！",
+                                   "ふわぁ……＜改＞はっ、いえ、起きてますよ！" } },
+                { "turn", new[] { "私の番ですね！", "気の流れを読んで……＜改＞ここです！", "落ち着いて、一手ずつ。" } },
+                { "summon", new[] { "頼みます！", "出番ですよ！", "門を守ってください！" } },
+                { "summonSelf", new[] { "門番、参ります！", "私が直々に＜改＞お相手します！" } },
+                { "spell", new[] { "はぁっ！", "気を込めて……＜改＞えいっ！", "華符、いきます！" } },
+                { "attack", new[] { "はいやーっ！", "せいっ！", "守るだけじゃ＜改＞ありませんよ！" } },
+                { "bigattack", new[] { "全力の一撃です！", "虹色の気、＜改＞受けてみてください！",
+                                       "これが門番の本気です！" } },
+                { "damage", new[] { "いたっ……！", "まだ、立ってますよ！", "このくらい、平気です！" } },
+                { "bigdamage", new[] { "うわわっ！？", "門が……＜改＞破られちゃう……！",
+                                       "咲夜さんに＜改＞怒られる……！" } },
+                { "directHit", new[] { "ぐっ……！＜改＞門番が直接なんて……", "痛っ！＜改＞目が覚めました！" } },
+                { "hit", new[] { "どうです！", "まだまだいきますよ！", "門番は＜改＞伊達じゃありません！" } },
+                { "killOpp", new[] { "お引き取りください！", "ここは通しません！", "よしっ！" } },
+                { "lostMine", new[] { "あぁ……すみません……！", "仇は取ります！" } },
+                { "counterMe", new[] { "えっ、そんな！？", "気の流れが＜改＞読めなかった……！" } },
+                { "counterOpp", new[] { "見えてましたよ！", "気配でわかります！" } },
+                { "heal", new[] { "ふぅ……＜改＞深呼吸、深呼吸。", "気を整えます。" } },
+                { "pinch", new[] { "まだです……！＜改＞門は守りきります！",
+                                   "ここで寝たら、＜改＞本当に怒られます……！" } },
+                { "oppPinch", new[] { "あと少しで、＜改＞お引き取りいただけますね！",
+                                      "そろそろ＜改＞観念してください！" } },
+                { "win", new[] { "門番の勝ちです！＜改＞お帰りください！", "ふふん、門番は＜改＞伊達じゃありませんよ！",
+                                 "これで、咲夜さんに＜改＞褒められるかな？" } },
+                { "finish", new[] { "これで、＜改＞お引き取りください！", "門番の一撃、＜改＞受けてください！",
+                                    "はぁぁっ、とどめです！" } },
+                { "lose", new[] { "あぁ、負けた……＜改＞咲夜さんに怒られるぅ……",
+                               "……約束です。＜改＞どうぞお通りください。" } },
+                { "startVs:001", new[] { "霊夢さん、＜改＞今日は門を通しませんよ！" } },
+                { "winVs:001", new[] { "巫女さんにも＜改＞勝てました！" } },
+                { "loseVs:001", new[] { "……さすが、＜改＞博麗の巫女ですね。" } },
+                { "startVs:002", new[] { "魔理沙さん！＜改＞本は持っていかせませんよ！",
+                                         "……打ち筋が、＜改＞いつもと違う気がしますね。" } },
+                { "winVs:002", new[] { "本は置いていってくださいね！" } },
+                { "loseVs:002", new[] { "あ、でも本は＜改＞持っていかないでくださいね！" } },
+                { "startVs:031", new[] { "アリスさん、＜改＞今日はどういったご用件で？" } },
+                { "winVs:031", new[] { "人形でも、＜改＞門は通しません！" } },
+                { "loseVs:031", new[] { "糸さばき、＜改＞お見事です……" } },
+                { "startVs:037", new[] { "暗っ……！＜改＞あ、ルーミアさんですか。" } },
+                { "winVs:037", new[] { "気で居場所は＜改＞わかりますよ！" } },
+                { "loseVs:037", new[] { "暗くて、＜改＞気が読めない……" } },
+                { "startVs:039", new[] { "チルノさん、門の前を＜改＞凍らせないでくださいね。" } },
+                { "winVs:039", new[] { "門番は、＜改＞寒さにも強いんです！" } },
+                { "loseVs:039", new[] { "さ、寒い……＜改＞手がかじかんで……" } },
+                { "startVs:042", new[] { "パチュリー様、＜改＞お手合わせですか？" } },
+                { "winVs:042", new[] { "体を動かすのも、＜改＞いいものですよ！" } },
+                { "loseVs:042", new[] { "……魔法には、＜改＞敵いませんね。" } },
+                { "startVs:043", new[] { "さ、咲夜さん！？＜改＞寝てませんよ、本当ですよ！" } },
+                { "winVs:043", new[] { "……今日は、＜改＞ナイフなしでお願いします。" } },
+                { "loseVs:043", new[] { "うぅ……ナイフだけは＜改＞勘弁してください……" } },
+                { "startVs:044", new[] { "お嬢様、＜改＞お手合わせ光栄です！" } },
+                { "winVs:044", new[] { "……ご、ご無礼を！" } },
+                { "loseVs:044", new[] { "さすがは、お嬢様です！" } },
+                { "startVs:045", new[] { "妹様！？＜改＞お部屋にお戻りください！" } },
+                { "winVs:045", new[] { "……妹様、＜改＞加減してくださいね。" } },
+                { "loseVs:045", new[] { "門が……＜改＞粉々に……" } },
+                { "startVs:058", new[] { "古道具屋さん、＜改＞紅魔館に何のご用です？" } },
+                { "winVs:058", new[] { "お代は、＜改＞咲夜さんにどうぞ。" } },
+                { "loseVs:058", new[] { "道具の使い方、＜改＞お上手ですね。" } },
+            },
+            ["042"] = new Dictionary<string, string[]>   // パチュリー
+            {
+                { "start", new[] { "騒がしいわね。＜改＞手短に済ませましょう。",
+                                   "スペブレのことは、＜改＞スペブレで調べるのが一番。",
+                                   "本を読む時間が＜改＞減るのは困るのだけど。" } },
+                { "turn", new[] { "私の番ね。", "理論通りに。", "……計算は済んでいるわ。" } },
+                { "summon", new[] { "行きなさい。", "式は組んであるわ。", "出番よ。" } },
+                { "summonSelf", new[] { "仕方ないわね、＜改＞私が出るわ。", "七曜の魔女、参るわ。" } },
+                { "spell", new[] { "火と水の魔法よ。", "この一冊に＜改＞書いてあるわ。", "賢者の石、＜改＞使わせてもらうわ。" } },
+                { "attack", new[] { "行きなさい。", "そこね。", "……観測完了。＜改＞攻撃するわ。" } },
+                { "bigattack", new[] { "七曜の魔法、受けなさい。", "理論上、＜改＞これで終わりよ。",
+                                       "少しだけ、＜改＞本気を出すわ。" } },
+                { "damage", new[] { "……けほっ。", "想定の範囲内よ。", "少し、＜改＞計算がずれたわね。" } },
+                { "bigdamage", new[] { "……喘息が、＜改＞ひどくなりそう。",
+                                       "そんな式、＜改＞本には載ってなかったわ……", "ちょっと……！" } },
+                { "directHit", new[] { "っ……体を動かすのは＜改＞苦手なのよ。", "……けほっ、けほっ。" } },
+                { "hit", new[] { "仮説、立証ね。", "まだ続けるわ。", "効果は確認できたわね。" } },
+                { "killOpp", new[] { "片付いたわ。", "予想通りね。", "次。" } },
+                { "lostMine", new[] { "……興味深いわね。", "記録しておくわ。" } },
+                { "counterMe", new[] { "……その手は、＜改＞本に無かったわね。",
+                                       "なるほど。＜改＞覚えておくわ。" } },
+                { "counterOpp", new[] { "読んでいたわ。", "その本は、＜改＞もう読み終えているの。" } },
+                { "heal", new[] { "少し、休ませて。", "……落ち着いたわ。" } },
+                { "pinch", new[] { "……面倒ね。＜改＞少しだけ本気を出すわ。",
+                                   "まだよ。＜改＞結論を出すには早いわ。" } },
+                { "oppPinch", new[] { "証明は、＜改＞もうすぐ終わるわ。", "観念しなさい。" } },
+                { "win", new[] { "結論が出たわね。", "本を返してくれるかしら。", "もう帰っていいわよ。" } },
+                { "finish", new[] { "これで、証明完了よ。", "七曜の魔法、受けなさい。", "おしまいよ。" } },
+                { "lose", new[] { "……まるで別人ね。", "……興味深い結果だわ。＜改＞記録しておく。" } },
+                { "startVs:001", new[] { "霊夢が図書館に来るなんて、＜改＞珍しいこともあるのね。" } },
+                { "winVs:001", new[] { "勘だけでは、＜改＞理論に勝てないわ。" } },
+                { "loseVs:001", new[] { "……勘というのは、＜改＞理屈を超えるのね。" } },
+                { "startVs:002", new[] { "いつものコソ泥ね。＜改＞お灸を据えてあげるわ。",
+                                         "あなたの記憶の食い違い、＜改＞確かめさせてもらうわ。" } },
+                { "winVs:002", new[] { "本は置いていきなさい、＜改＞コソ泥さん。" } },
+                { "loseVs:002", new[] { "……腕を上げた。＜改＞いえ、まるで別人ね。" } },
+                { "startVs:031", new[] { "アリス。あなた、＜改＞何か隠していない？",
+                                         "魔法使いどうし、＜改＞腕比べといきましょう。" } },
+                { "winVs:031", new[] { "人形の研究も、＜改＞まだまだね。" } },
+                { "loseVs:031", new[] { "……あなたの方が、＜改＞一枚上手だったわね。" } },
+                { "startVs:037", new[] { "……暗いわ。＜改＞本が読めないじゃない。" } },
+                { "winVs:037", new[] { "闇の妖怪の生態、＜改＞記録しておくわ。" } },
+                { "loseVs:037", new[] { "暗すぎて、＜改＞本が読めなかったわ……" } },
+                { "startVs:039", new[] { "図書館で＜改＞騒がないでちょうだい。" } },
+                { "winVs:039", new[] { "静かにしてもらえるかしら。" } },
+                { "loseVs:039", new[] { "……本が、＜改＞湿気てしまったわ。" } },
+                { "startVs:040", new[] { "美鈴、＜改＞また門を空けているの？" } },
+                { "winVs:040", new[] { "門に戻りなさい。" } },
+                { "loseVs:040", new[] { "……体術の研究も、＜改＞必要かしら。" } },
+                { "startVs:043", new[] { "咲夜、紅茶は＜改＞勝負の後にお願い。" } },
+                { "winVs:043", new[] { "紅茶を淹れてちょうだい。" } },
+                { "loseVs:043", new[] { "……時間を止められては、＜改＞計算が狂うわ。" } },
+                { "startVs:044", new[] { "レミィ、図書館では＜改＞静かにしてくれる？" } },
+                { "winVs:044", new[] { "運命より、＜改＞理論が勝ったわね。" } },
+                { "loseVs:044", new[] { "……さすがね、レミィ。" } },
+                { "startVs:045", new[] { "妹様、＜改＞本は壊さないでね。" } },
+                { "winVs:045", new[] { "……本は、無事ね。" } },
+                { "loseVs:045", new[] { "……図書館が、＜改＞ひどいことに……" } },
+                { "startVs:058", new[] { "古道具屋。＜改＞珍しい本はあるかしら。" } },
+                { "winVs:058", new[] { "その本、＜改＞いただいていくわ。" } },
+                { "loseVs:058", new[] { "……道具の知識、＜改＞侮れないわね。" } },
+            },
+            ["045"] = new Dictionary<string, string[]>   // フランドール
+            {
+                { "start", new[] { "ねぇ、遊びましょ？＜改＞すぐに壊れちゃ、嫌よ？",
+                                   "ようこそ！＜改＞お客様なんて、久しぶり！",
+                                   "スペブレで遊ぶの、＜改＞楽しみにしてたの！" } },
+                { "turn", new[] { "私の番ね！", "次は何して遊ぼうかな。", "ふふっ、どれを壊そうかな。" } },
+                { "summon", new[] { "おいで！", "いっしょに遊ぼ！", "行っておいで！" } },
+                { "summonSelf", new[] { "私の番だよ！", "フランが遊んであげる！" } },
+                { "spell", new[] { "きゅっとして……！", "これ、楽しいでしょ？", "レーヴァテイン！" } },
+                { "attack", new[] { "それっ！", "壊れちゃえ！", "あそぼ、あそぼ！" } },
+                { "bigattack", new[] { "きゅっとして、どかーん！", "ぜーんぶ、＜改＞壊してあげる！",
+                                       "もっと遊ぼうよ！" } },
+                { "damage", new[] { "きゃっ！", "あはは、やるじゃない！", "もっと、もっと！" } },
+                { "bigdamage", new[] { "えっ……！？", "なにそれ、すごーい！", "痛いけど……楽しい！" } },
+                { "directHit", new[] { "きゃあっ！＜改＞……ふふ、楽しくなってきた！", "私に当てたの？＜改＞すごいすごい！" } },
+                { "hit", new[] { "壊れちゃった？", "まだ壊れないの？＜改＞すごいね！", "次はどこにしようかな。" } },
+                { "killOpp", new[] { "あーあ、壊れちゃった。", "どかーん！", "次のおもちゃは？" } },
+                { "lostMine", new[] { "あれ、壊れちゃった。", "……つまんないの。" } },
+                { "counterMe", new[] { "ずるーい！", "なにそれ、＜改＞もう一回見せて！" } },
+                { "counterOpp", new[] { "ばれてたよ！", "ふふっ、残念でした！" } },
+                { "heal", new[] { "ふぅ、＜改＞まだまだ遊べるね！", "休憩おしまい！" } },
+                { "pinch", new[] { "……まだ終わらないで。＜改＞もっと遊ぼうよ……！",
+                                   "壊れたくないの……？＜改＞私もよ！" } },
+                { "oppPinch", new[] { "もうすぐ壊れちゃうね？", "最後まで、＜改＞遊んでくれるよね？" } },
+                { "win", new[] { "あーあ、壊れちゃった。＜改＞また遊ぼうね！", "楽しかったぁ！",
+                                 "次は、もっと長く＜改＞遊んでね？" } },
+                { "finish", new[] { "きゅっとして、どかーん！", "おしまいっ！", "壊れちゃえ！" } },
+                { "lose", new[] { "……負けちゃった。＜改＞すごい、壊れなかったの！",
+                               "ねぇ、＜改＞また来てくれる？" } },
+                { "startVs:001", new[] { "あなたが巫女？＜改＞壊れないで遊んでくれる？" } },
+                { "winVs:001", new[] { "巫女も、壊れちゃった。" } },
+                { "loseVs:001", new[] { "……巫女って、＜改＞すごいのね。" } },
+                { "startVs:002", new[] { "魔理沙！＜改＞約束、守ってくれたのね！",
+                                         "壊れなかったの、＜改＞あなたが初めてよ！" } },
+                { "winVs:002", new[] { "また壊れなかったね！＜改＞……あれ、私の勝ち？" } },
+                { "loseVs:002", new[] { "すごいわ魔理沙！＜改＞もう一回遊ぼ！" } },
+                { "startVs:031", new[] { "人形さんがいっぱい！＜改＞遊んでいい？" } },
+                { "winVs:031", new[] { "人形、壊れちゃった。＜改＞ごめんね？" } },
+                { "loseVs:031", new[] { "人形さん、＜改＞強いのね……" } },
+                { "startVs:037", new[] { "暗いの？＜改＞地下と同じだね！" } },
+                { "winVs:037", new[] { "暗いのは慣れてるの。" } },
+                { "loseVs:037", new[] { "……真っ暗、＜改＞ちょっと怖い……" } },
+                { "startVs:039", new[] { "冷たい妖精さん！＜改＞遊んでくれるの？" } },
+                { "winVs:039", new[] { "氷、どかーん！" } },
+                { "loseVs:039", new[] { "……冷たくて、＜改＞手が動かない……" } },
+                { "startVs:040", new[] { "美鈴！＜改＞いっしょに遊ぼ！" } },
+                { "winVs:040", new[] { "美鈴、また寝ちゃった？" } },
+                { "loseVs:040", new[] { "美鈴、強ーい！" } },
+                { "startVs:042", new[] { "パチュリー、＜改＞本は壊さないから！" } },
+                { "winVs:042", new[] { "本、ちょっと＜改＞燃えちゃった……" } },
+                { "loseVs:042", new[] { "……魔法って、ずるい。" } },
+                { "startVs:043", new[] { "咲夜！＜改＞時間止めるの、なしよ？" } },
+                { "winVs:043", new[] { "咲夜、＜改＞お片付けよろしくね！" } },
+                { "loseVs:043", new[] { "……いつの間に＜改＞負けたの？" } },
+                { "startVs:044", new[] { "お姉さま！＜改＞今日は手加減なしよ！" } },
+                { "winVs:044", new[] { "お姉さまに勝った！" } },
+                { "loseVs:044", new[] { "……お姉さまの、いじわる。" } },
+                { "startVs:058", new[] { "お店の人？＜改＞おもちゃ、ある？" } },
+                { "winVs:058", new[] { "お店のもの、＜改＞壊れちゃった……" } },
+                { "loseVs:058", new[] { "道具って、＜改＞おもしろいのね！" } },
+            },
+            ["058"] = new Dictionary<string, string[]>   // 霖之助（香霖堂）
+            {
+                { "start", new[] { "やれやれ、＜改＞店番の合間に一勝負か。",
+                                   "道具の使い方を見極めるのは、＜改＞僕の得意分野でね。",
+                                   "勝負となれば、＜改＞僕も本気でやらせてもらうよ。" } },
+                { "turn", new[] { "僕の番だね。", "さて、どの品を使おうか。", "焦りは禁物だよ。" } },
+                { "summon", new[] { "この品の出番だ。", "使い方さえわかれば、＜改＞道具は応えてくれる。", "さあ、頼むよ。" } },
+                { "summonSelf", new[] { "店主自ら、＜改＞お相手しよう。", "やれやれ、＜改＞僕が出るしかないか。" } },
+                { "spell", new[] { "こういう使い方も＜改＞あるのさ。", "外の世界の道具だよ。", "とっておきを出そう。" } },
+                { "attack", new[] { "行っておいで。", "ここは攻め時だね。", "失礼するよ。" } },
+                { "bigattack", new[] { "これが、この品の＜改＞本当の使い方さ。", "まとめて＜改＞片付けさせてもらうよ。" } },
+                { "damage", new[] { "……おっと。", "やれやれ、＜改＞油断したかな。", "なかなか、いい目利きだ。" } },
+                { "bigdamage", new[] { "……これは、＜改＞手痛い出費だね。", "店の品が＜改＞散らかってしまうよ。" } },
+                { "directHit", new[] { "っ……＜改＞客に殴られる店主か。", "直接は、＜改＞さすがに堪えるね。" } },
+                { "hit", new[] { "ふむ、効いたようだね。", "まだ続けるよ。", "お代は、＜改＞シールドで払ってもらおう。" } },
+                { "killOpp", new[] { "使い方を間違えたね。", "その品は、＜改＞引き取らせてもらうよ。", "一つ片付いた。" } },
+                { "lostMine", new[] { "……修理が必要だね。", "大事な品だったんだが。" } },
+                { "counterMe", new[] { "……そんな使い方が＜改＞あったのか。", "やれやれ、＜改＞一本取られたね。" } },
+                { "counterOpp", new[] { "その手は、＜改＞見えていたよ。", "道具は、＜改＞備えてこそさ。" } },
+                { "heal", new[] { "少し、店を＜改＞片付けさせてもらうよ。", "ふう、一息だ。" } },
+                { "pinch", new[] { "……これは、＜改＞店じまいも近いかな。",
+                                   "まだだよ。＜改＞在庫は残っている。" } },
+                { "oppPinch", new[] { "そろそろ、お会計だね。", "あと一押しかな。" } },
+                { "win", new[] { "やれやれ。＜改＞賞金は、また今度だね。",
+                                 "道具の使い方が＜改＞まだまだだね。", "毎度どうも。" } },
+                { "finish", new[] { "これで、お会計だ。", "とっておきの一撃だよ。", "悪いね、店じまいだ。" } },
+                { "lose", new[] { "やれやれ……＜改＞約束だ、賞金を出そう。",
+                               "キミの勝負強さは、＜改＞相変わらずだね。" } },
+                { "startVs:001", new[] { "霊夢、＜改＞ツケを払いに来たのかい？" } },
+                { "winVs:001", new[] { "勝ったから、＜改＞ツケは払ってもらうよ。" } },
+                { "loseVs:001", new[] { "……ツケが、＜改＞また増えそうだね。" } },
+                { "startVs:002", new[] { "魔理沙、ツケの分も＜改＞取り返させてもらうよ。",
+                                         "賞金勝負だ。＜改＞……今回だけだよ。" } },
+                { "winVs:002", new[] { "ツケは帳消しには＜改＞ならないよ、魔理沙。" } },
+                { "loseVs:002", new[] { "やれやれ……＜改＞キミには甘いのかな、僕は。" } },
+                { "startVs:031", new[] { "アリス、人形の部品なら＜改＞奥の棚だよ。" } },
+                { "winVs:031", new[] { "部品の代金は、＜改＞きっちりいただくよ。" } },
+                { "loseVs:031", new[] { "……人形の糸さばき、＜改＞見事なものだね。" } },
+                { "startVs:037", new[] { "……キミ、＜改＞店の明かりは消さないでくれよ。" } },
+                { "winVs:037", new[] { "暗がりでも、＜改＞品物の場所はわかるのさ。" } },
+                { "loseVs:037", new[] { "……暗くて、＜改＞値札も見えないよ。" } },
+                { "startVs:039", new[] { "店の品を＜改＞凍らせないでくれるかい？" } },
+                { "winVs:039", new[] { "これで、＜改＞店の温度も戻るね。" } },
+                { "loseVs:039", new[] { "……店の品が、＜改＞カチコチだ。" } },
+                { "startVs:040", new[] { "紅魔館の門番が、＜改＞門を離れていいのかい？" } },
+                { "winVs:040", new[] { "早く戻らないと、＜改＞叱られるんじゃないかい？" } },
+                { "loseVs:040", new[] { "……体術も、＜改＞道具の一つというわけか。" } },
+                { "startVs:042", new[] { "七曜の魔女とはね。＜改＞珍しいお客だ。" } },
+                { "winVs:042", new[] { "本の値打ちなら、＜改＞僕も少しはわかるよ。" } },
+                { "loseVs:042", new[] { "……知識の量では、＜改＞敵わないね。" } },
+                { "startVs:043", new[] { "メイドさんか。＜改＞館の買い出しかい？" } },
+                { "winVs:043", new[] { "お代は、きっちりいただくよ。" } },
+                { "loseVs:043", new[] { "……まけておくよ。" } },
+                { "startVs:044", new[] { "吸血鬼のお嬢様が、＜改＞うちの店に何の用だい？" } },
+                { "winVs:044", new[] { "とっておきは、＜改＞まだ売れないね。" } },
+                { "loseVs:044", new[] { "……ご贔屓に、頼むよ。" } },
+                { "startVs:045", new[] { "……店の品は、＜改＞壊さないでくれるかい？" } },
+                { "winVs:045", new[] { "やれやれ、＜改＞店の品は無事だね。" } },
+                { "loseVs:045", new[] { "……店が、＜改＞半分なくなったね。" } },
+            },
         };
 
-        static Dictionary<string, Setting> data;
-        // 読み込みに失敗したらファイルを書き戻さない。
-        static bool loadFailed;
-
-        // 自動テスト中は別の場所のファイルを使い、通常データを汚さない。
-        static string Dir => App.I != null && App.I.AutoTest && App.I.AutoTestDir != null ? App.I.AutoTestDir : Plat.JsonDir;
-        static string FilePath => System.IO.Path.Combine(Dir, "chara_special.json");
-
-        static void Load()
+        /// <summary>
+        /// These are priority overrides for built-in lines, keyed by the avatar id with "_tut"
+        /// removed plus the full key. Only the listed pairs get 4. Every other pair falls back to 3
+        /// in BuiltinPriority, including the reverse pairing such as ("002", "startVs:001"). An
+        /// editor slot's Priority replaces these values entirely in PickLine.
+        /// </summary>
+        static readonly Dictionary<(string avatar, string key), int> builtinPriority = new()
         {
-            if (data != null) return;
-            data = new Dictionary<string, Setting>();
-            try
-            {
-                if (!System.IO.File.Exists(FilePath)) return;
-                var root = Json.Parse(System.IO.File.ReadAllText(FilePath)) as Dictionary<string, object>;
-                if (root == null) { loadFailed = true; return; }
-                foreach (var kv in root)
-                {
-                    if (!(kv.Value is Dictionary<string, object> m)) continue;
-                    data[kv.Key] = new Setting {
-                        Effect = m.TryGetValue("effect", out var ef) ? ef?.ToString() ?? "" : "",
-                        Bgm = m.TryGetValue("bgm", out var bg) ? bg?.ToString() ?? "" : "" };
-                }
-            }
-            catch (System.Exception ex) { loadFailed = true; Debug.LogWarning("chara_special.json: " + ex.Message); }
-        }
+            [("001", "startVs:002")] = 4,
+            [("001", "startVs:031")] = 4,
+            [("001", "startVs:039")] = 4,
+            [("001", "startVs:040")] = 4,
+            [("001", "startVs:042")] = 4,
+            [("001", "startVs:043")] = 4,
+            [("001", "startVs:044")] = 4,
+            [("001", "startVs:045")] = 4,
+            [("001", "startVs:058")] = 4,
+            [("002", "startVs:043")] = 4,
+            [("031", "startVs:039")] = 4,
+            [("031", "startVs:040")] = 4,
+            [("031", "startVs:042")] = 4,
+            [("031", "startVs:043")] = 4,
+            [("031", "startVs:044")] = 4,
+            [("031", "startVs:045")] = 4,
+            [("031", "startVs:058")] = 4,
+            [("039", "startVs:040")] = 4,
+            [("039", "startVs:042")] = 4,
+            [("039", "startVs:043")] = 4,
+            [("039", "startVs:044")] = 4,
+            [("039", "startVs:045")] = 4,
+            [("039", "startVs:058")] = 4,
+            [("040", "startVs:042")] = 4,
+            [("040", "startVs:043")] = 4,
+            [("040", "startVs:044")] = 4,
+            [("040", "startVs:045")] = 4,
+            [("040", "startVs:058")] = 4,
+            [("042", "startVs:043")] = 4,
+            [("042", "startVs:044")] = 4,
+            [("042", "startVs:045")] = 4,
+            [("042", "startVs:058")] = 4,
+            [("043", "startVs:044")] = 4,
+            [("043", "startVs:045")] = 4,
+            [("043", "startVs:058")] = 4,
+            [("044", "startVs:045")] = 4,
+            [("044", "startVs:058")] = 4,
+            [("045", "startVs:058")] = 4,
+        };
 
-        static void Save()
+        /// <summary>
+        /// This is the marker an editor list uses to mean "say nothing". Pick returns null when it
+        /// appears anywhere in the list. Finish instead skips that editor list and keeps searching.
+        /// </summary>
+        public const string Silent = "（なし）";
+        /// <summary>
+        /// This id's table holds only menu keys: menuEnter, menuClick and their ":chapter"
+        /// variants. Battle keys looked up under this id find nothing, and "002" itself has no menu
+        /// keys.
+        /// </summary>
+        public const string MenuMarisa = "menu_002";
+
+        /// <summary>
+        /// This is one chosen line together with the attributes PickLine attaches to it.
+        /// </summary>
+        public class Line
         {
-            if (loadFailed) { Debug.LogWarning("chara_special.json: not saved because it could not be read"); return; }
-            try
-            {
-                // Saving rewrites the whole file from data, unless loading failed.
-                System.IO.File.WriteAllText(FilePath,
-                    Json.Write(data.ToDictionary(kv => kv.Key, kv => (object)new Dictionary<string, object> { { "effect", kv.Value.Effect }, { "bgm", kv.Value.Bgm } })));
-            }
-            catch (System.Exception ex) { Debug.LogWarning(ex); }
+            /// <summary>
+            /// ＜改＞ markers have already been turned into newlines by Tags.
+            /// </summary>
+            public string Text;
+            public bool Tension;        // 緊張セリフ
+            public bool CutIn;          // カットイン
+            /// <summary>
+            /// The default of 3 matches the fallback in BuiltinPriority, so a Line built without
+            /// setting Priority ranks like an unlisted built-in line.
+            /// </summary>
+            public int Priority = 3;
         }
 
         /// <summary>
-        /// The tutorial variant shares its base character's settings, e.g. "001_tut" becomes "001".
+        /// Example: ("031_tut", "startVs:039") is looked up as ("031", "startVs:039") and gives 4.
+        /// ("002", "start") gives 3, and a null id gives 3 without a lookup.
         /// </summary>
-        static string Id(string avatarId) => avatarId?.Replace("_tut", "");
-
-        public static Setting Get(string avatarId)
+        public static int BuiltinPriority(string avatarId, string key)
         {
-            Load();
-            var k = Id(avatarId);
-            // A null id gets a fresh empty Setting rather than any shared entry.
-            if (k == null) return new Setting();
-            // A file entry replaces the built-in one completely, even when its fields are empty.
-            // The stored instance is returned, not a copy.
-            if (data.TryGetValue(k, out var s)) return s;
-            return builtin.TryGetValue(k, out var b) ? b : new Setting();
+            // The tutorial id shares the built-in priorities of its base id.
+            string id = avatarId?.Replace("_tut", "");
+            return avatarId != null && builtinPriority.TryGetValue((id, key), out var p) ? p : 3;
         }
 
-        // 設定線にそのキャラの行があるか（設定画面で実効値と違う印を付ける）。
-        public static bool Edited(string avatarId) { Load(); return avatarId != null && data.ContainsKey(Id(avatarId)); }
+        /// <summary>カードがアバター自身か（判定は立ち絵）。</summary>
+        public static bool IsSelf(string avatarId, Melranex.CardDef def)
+            => def != null && def.Portrait == avatarId;
 
-        // 組み込み値と同じなら線に書かない＝未編集に戻す。
-        public static void Set(string avatarId, string effect, string bgm)
+        /// <summary>
+        /// ContainsKey throws on a null key, so the null check comes first. "031_tut" and
+        /// "menu_002" are ids of their own in lines, so Has is true for them without any stripping.
+        /// </summary>
+        public static bool Has(string avatarId) => avatarId != null && lines.ContainsKey(avatarId);
+
+        /// <summary>
+        /// This returns built-in lines only; editor text and tutorial bubbles are not consulted. An
+        /// unknown id, a null id or a missing key gives an empty array, never null. When found, the
+        /// stored array itself is returned, so writing into it changes the table for every later
+        /// pick.
+        /// </summary>
+        public static string[] Lines(string avatarId, string key)
         {
-            Load();
-            var k = Id(avatarId);
-            var def = builtin.TryGetValue(k, out var b) ? b : new Setting();
-            // Matching the built-in value removes the entry, so Edited reports false again.
-            if (effect == def.Effect && bgm == def.Bgm) data.Remove(k);
-            else data[k] = new Setting { Effect = effect ?? "", Bgm = bgm ?? "" };
-            Save();
+            if (!Has(avatarId) || !lines[avatarId].TryGetValue(key, out var ls)) return new string[0];
+            return ls;
         }
 
-        public static void Reset(string avatarId) { Load(); data.Remove(Id(avatarId)); Save(); }
+        /// <summary>表示用：＜改＞を改行に置き換える。</summary>
+        public static string Tags(string s) => s?.Replace("＜改＞", "\n").Replace("<改>", "\n");
 
-        public class Setting { public string Effect = ""; public string Bgm = ""; }
+        /// <summary>セリフを1つ選ぶ。エディタのスロット設定があればその属性を使う。</summary>
+        public static Line PickLine(string avatarId, string key)
+        {
+            // The slot only supplies Tension, CutIn and Priority below. The text comes from Pick,
+            // which is a separate lookup. When there is no slot and no built-in lines for a colon
+            // key ending in "_tut", the last four characters are cut off and the whole pick runs
+            // again, slot lookup included. For example, "startVs:039_tut" is retried as
+            // "startVs:039".
+            DialogueTexts.Slot slot = avatarId != null ? DialogueTexts.GetSlot(avatarId, key) : null;
+            // 体験版は<id>_tut。未登録時は本編キーへ
+            if (slot == null && key.Contains(":") && key.EndsWith("_tut") && Lines(avatarId, key).Length == 0)
+                return PickLine(avatarId, key.Substring(0, key.Length - 4));
+            // With no editor slot, a keyed variant such as "startVs:039" or "menuEnter:ch1_marisa"
+            // that has no built-in lines returns null here without calling Pick. The editor text
+            // list and the tutorial bubbles are then not consulted for that key. Plain keys
+            // without a colon always go on to Pick.
+            if (slot == null && key.Contains(":") && Lines(avatarId, key).Length == 0) return null;
+            // Pick gets the unchanged avatarId and key, so "031_tut" reads its own editor list,
+            // tutorial bubbles and table entry.
+            string raw = Pick(avatarId, key);
+            // Null covers both an editor list marked Silent and a key with no lines anywhere.
+            // Either way, no Line is returned.
+            if (raw == null) return null;   // 無言
+            // Without a slot, Tension and CutIn are false and Priority comes from the built-in
+            // table (4 or 3).
+            return new Line
+            {
+                Text = Tags(raw),
+                Tension = slot != null && slot.Tension,
+                CutIn = slot != null && slot.CutIn,
+                Priority = slot != null ? slot.Priority : BuiltinPriority(avatarId, key),
+            };
+        }
+
+        /// <summary>
+        /// This holds the parsed finish_lines.json. FinishFile fills it once and nothing clears it,
+        /// so changes to the file on disk are not seen for the rest of the run.
+        /// </summary>
+        static Dictionary<string, List<string>> finishFile;
+
+        /// <summary>とどめセリフの編集初期値。</summary>
+        public static List<string> FinishDefaults(string avatarId)
+        {
+            // This lookup uses the id exactly as given, unlike Finish, which strips "_tut". For
+            // "031_tut", only a file entry named "031_tut" is used here; otherwise the built-in
+            // "031_tut" finish lines are returned.
+            var f = FinishFile();
+            // ToList returns a copy, so edits to the returned list leave the cached file data
+            // untouched.
+            if (avatarId != null && f.TryGetValue(avatarId, out var line) && line.Count > 0)
+                return line.ToList();
+            // A missing id or key yields an empty list, not null, because Lines returns an empty
+            // array in that case.
+            return Lines(avatarId, "finish").ToList();
+        }
+
+        /// <summary>とどめセリフ。エディタ → finish_lines.json → 内蔵セリフ → default の順に探す。</summary>
+        public static string Finish(string avatarId)
+        {
+            // Editor finish lines are looked up under the base id, so "031_tut" uses the "031"
+            // editor list.
+            List<string> ed = DialogueTexts.Get(avatarId?.Replace("_tut", ""), "finish");
+            // An editor list that contains Silent is passed over here instead of silencing the
+            // line, so the search goes on to the file and built-in lines. A Silent marker
+            // therefore never makes Finish return null, unlike Pick.
+            if (ed != null && !ed.Contains(Silent)) return ed[UnityEngine.Random.Range(0, ed.Count)];
+            var f = FinishFile();
+            string fid = avatarId?.Replace("_tut", "");
+            // File lookup order is the base id first, then the exact "_tut" id below. For
+            // "031_tut", a "031" entry wins over a "031_tut" entry. An entry whose strings were
+            // all empty is stored as an empty list and counts as absent here.
+            if (avatarId != null && f.TryGetValue(fid, out var file) && file.Count > 0)
+                return file[UnityEngine.Random.Range(0, file.Count)];
+
+            // This step is reached only when the base id has no usable file entry.
+            if (avatarId != null && avatarId.EndsWith("_tut") && f.TryGetValue(avatarId, out var tut) && tut.Count > 0)
+                return tut[UnityEngine.Random.Range(0, tut.Count)];
+
+            // Pick gets the unstripped id, so "031_tut" looks in order at its own editor list, the
+            // tutorial bubbles for "finish", and its built-in finish lines. A Silent marker at
+            // that step yields null and moves on to the "default" entry.
+            string pick = Pick(avatarId, "finish");
+            if (pick != null) return pick;
+            // The "default" file entry is the last source before the fixed line. It applies to any
+            // avatar that found nothing earlier, including a null id.
+            if (f.TryGetValue("default", out var def) && def.Count > 0) return def[UnityEngine.Random.Range(0, def.Count)];
+            // 最後の固定セリフ
+            return "これでとどめよ！";
+        }
+
+        /// <summary>StreamingAssets/finish_lines.json（{"001":["行1", ...], ...}）を一度だけ読む。空の行は無視。</summary>
+        static Dictionary<string, List<string>> FinishFile()
+        {
+            // The file is read once; every later call returns the same dictionary instance.
+            if (finishFile != null) return finishFile;
+            finishFile = new Dictionary<string, List<string>>();
+            // 読み損じでも空の辞書を保持して毎回再読みしない
+            try
+            {
+                string p = System.IO.Path.Combine(Plat.StreamingDir, "finish_lines.json");
+                // Only a JSON object at the root with array values is used. Other root types and
+                // non-array values are skipped without a warning. Elements become their ToString
+                // text, and null or empty ones are dropped: ["", "X", null] stores ["X"], while
+                // ["", ""] stores an empty list that every caller treats as no entry.
+                // Whitespace-only strings are kept.
+                if (System.IO.File.Exists(p)
+                    && Json.Parse(System.IO.File.ReadAllText(p)) is Dictionary<string, object> d)
+                    foreach (var e in d)
+                        if (e.Value is List<object> l)
+                            finishFile[e.Key] = l.Select(o => o?.ToString()).Where(x => !string.IsNullOrEmpty(x)).ToList();
+            }
+            catch (Exception e) { Debug.LogWarning("finish_lines.json: " + e.Message); }
+            // After an exception, the entries already copied stay in the cache, so it can hold
+            // part of the file for the rest of the run.
+            return finishFile;
+        }
+
+        /// <summary>セリフを1つ選ぶ。エディタ設定が（なし）なら null。</summary>
+        public static string Pick(string avatarId, string key)
+        {
+            // When an editor list exists, it ends the search, even for ids that have no table in
+            // lines.
+            if (avatarId != null)
+            {
+                // This lookup uses the id as given, "_tut" included.
+                var ed = DialogueTexts.Get(avatarId, key);
+                // Silent anywhere in the list wins over the other entries, so ["よし", Silent] gives
+                // null every time. When a list exists at all, the search stops here, and the
+                // tutorial bubbles and built-in lines for that key are not used.
+                if (ed != null) return ed.Contains(Silent) ? null : ed[UnityEngine.Random.Range(0, ed.Count)];
+            }
+            // Only the exact id "031_tut" reads TutorialTexts, and only after the editor list, so
+            // an editor entry for "031_tut" overrides the tutorial bubbles. A result that is not a
+            // List<string> falls through to the built-in table.
+            if (avatarId == "031_tut" && TutorialTexts.Bubble(key) is List<string> tut)
+                return tut[UnityEngine.Random.Range(0, tut.Count)];
+            // Has rejects null and unknown ids before lines is indexed. The Length check is needed
+            // because Random.Range(0, 0) returns 0, and ls[0] would throw on an empty array.
+            if (!Has(avatarId) || !lines[avatarId].TryGetValue(key, out var ls) || ls.Length == 0) return null;
+            // The int overload of Random.Range excludes the upper bound, so three lines give index
+            // 0, 1 or 2 with equal chance.
+            return ls[UnityEngine.Random.Range(0, ls.Length)];
+        }
     }
 }

@@ -72,7 +72,7 @@ namespace EvlaRix
             return t;
         }
 
-        /// <summary>揃えを anchor の名で渡す呼び方（GameScreen3D.11.cs）。</summary>
+        /// <summary>揃えを anchor の名で渡す呼び方（GameScreen3D.Modals.cs）。</summary>
         public static Text Label(this Transform parent, string text, int size, Color color, TextAnchor anchor)
         {
             return Label(parent, text, size, color, anchor, false, 8);

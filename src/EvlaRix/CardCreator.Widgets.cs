@@ -17,7 +17,7 @@ namespace EvlaRix
         // 引数のない部品（P1・NP・HdrFit・Hdr）が行を足す先。Popup で入れ物の中、BuildForm で右の欄になる。
         RectTransform rowsIn;
 
-        // 永続能力の編集欄（CardCreator.5.cs）を、編集中の値で作り直す。
+        // 永続能力の編集欄（CardCreator.StaticEditorFull.cs）を、編集中の値で作り直す。
         Action ReToggle;
 
         // ---------------- 見出し ----------------
