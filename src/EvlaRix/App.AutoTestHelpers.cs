@@ -12,7 +12,7 @@ namespace EvlaRix
     public partial class App : MonoBehaviour
     {
         /// <summary>カード定義を作って登録（「確認用」カスタムカード）</summary>
-        internal static CardDef atc(int id, CardType type, string main, Action<CardDef> setup)
+        internal static CardDef MakeFireCard(int id, CardType type, string main, Action<CardDef> setup)
         {
             // The defaults are set before setup so that setup can override them. Refresh runs
             // after setup so it sees the final values.
@@ -33,49 +33,49 @@ namespace EvlaRix
             return d;
         }
 
-        static Card atd(CardDef d, Player p, Zone z, ref dv a)
+        static Card PlaceManaCard(CardDef d, Player p, Zone z, ref ManaPayState a)
         {
             // The card starts in Zone.None so that MoveTo places it as a new card, not one moving
             // out of a real zone.
             var c = new Card(d, p) { Zone = Zone.None };
-            a.hg.MoveTo(c, z);
+            a.game.MoveTo(c, z);
             return c;
         }
 
         /// <summary>文明の読み：マルチは「火水」のように2つ続ける</summary>
-        internal static string ate(CardDef d)
+        internal static string CivLabel(CardDef d)
         {
             // IsMulti must imply that Civ2 is set, because .Value is read without a check.
             return d.IsMulti ? Names.Civ(d.Civ) + Names.Civ(d.Civ2.Value) : Names.Civ(d.Civ);
         }
 
         /// <summary>ColorOrder の昇順に並んでいるか</summary>
-        internal static bool atf(List<CardDef> l)
+        internal static bool IsColorOrdered(List<CardDef> l)
         {
             // Equal neighbours count as ordered, and an empty or one-item list returns true.
             for (var i = 1; i < l.Count; i++) if (l[i].ColorOrder < l[i - 1].ColorOrder) return false;
             return true;
         }
 
-        void atg(string s) { File.AppendAllText(Path.Combine(autoTestDir, "result.txt"), s + "\n"); }
+        void AppendResult(string s) { File.AppendAllText(Path.Combine(autoTestDir, "result.txt"), s + "\n"); }
 
-        bool ath(string l)
+        bool ClickButton(string l)
         {
             // Only the first Text under each button is compared, and the match must be exact. A
             // missing button is logged and reported as false.
             var b = FindObjectsOfType<Button>().FirstOrDefault(x => x.GetComponentInChildren<Text>()?.text == l);
-            if (b == null) { atg("NO_BUTTON " + l); return false; }
+            if (b == null) { AppendResult("NO_BUTTON " + l); return false; }
             b.onClick.Invoke();
             return true;
         }
 
-        internal static bool ati(GameEvent ev)
+        internal static bool IsCardOwnerEvent(GameEvent ev)
         {
             // True when the event has no card, is a "multi" event, or comes from the card's owner.
             return ev.C == null || ev.Text == "multi" || (ev.P != null && ev.P == ev.C.Owner);
         }
 
-        IEnumerator atj(string name, float[] at)
+        IEnumerator ShotsAtTimes(string name, float[] at)
         {
             var prev = 0f;
             for (var i = 0; i < at.Length; i++)
@@ -90,7 +90,7 @@ namespace EvlaRix
             }
         }
 
-        internal static string atl(List<float> d)
+        internal static string FrameTimeSummary(List<float> d)
         {
             // The list is sorted first so that Last() is the maximum. An empty list gives "なし".
             var s = d.OrderBy(x => x).ToList();
@@ -99,12 +99,12 @@ namespace EvlaRix
                 s.Count, s.Average() * 1000f, s.Last() * 1000f, s.Count(x => x > 0.034f));
         }
 
-        internal static List<AudioSource> atm()
+        internal static List<AudioSource> PlayingAudioSources()
         {
             return FindObjectsOfType<AudioSource>().Where(a => a.isPlaying && a.clip != null).ToList();
         }
 
-        internal static double atn(Texture2D a, Texture2D b)
+        internal static double TextureDiff(Texture2D a, Texture2D b)
         {
             // 999 is above any real result, since a channel can differ by at most 255. A null
             // texture or a size mismatch therefore always reads as very different.
@@ -119,7 +119,7 @@ namespace EvlaRix
             return d / (p.Length / 7.0) / 4.0;
         }
 
-        internal static string ato(string label, List<float> dts)
+        internal static string FrameTimeReport(string label, List<float> dts)
         {
             var s = dts.OrderBy(x => x).ToList();
             if (s.Count == 0) return label + " none";
@@ -129,20 +129,20 @@ namespace EvlaRix
                 string.Join(",", s.AsEnumerable().Reverse().Take(8).Select(x => (x * 1000f).ToString("F0"))));
         }
 
-        static void atp(bool c, string label, ref em a)
+        static void RecordRulesCheck(bool c, string label, ref RulesState a)
         {
-            System.IO.File.AppendAllText(a.faOut, (c ? "OK " : "NG ") + label + "\n");
-            // Once any check fails, faOk stays false for the rest of the run.
-            a.faOk &= c;
+            System.IO.File.AppendAllText(a.rulesReport, (c ? "OK " : "NG ") + label + "\n");
+            // Once any check fails, rulesPassed stays false for the rest of the run.
+            a.rulesPassed &= c;
         }
 
-        internal static bool atq(CardDef d)
+        internal static bool HasNoAbilities(CardDef d)
         {
             // True for a card with no custom part, or one with neither auto nor static abilities.
             return d.Custom == null || (d.Custom.Autos.Count == 0 && d.Custom.Statics.Count == 0);
         }
 
-        static Game atr(ref em a)
+        static Game NewFullAttackGame(ref RulesState a)
         {
             // Both sides play the same 40-card deck of a.one. The game starts at turn 5 in the
             // attack phase with player A active.
@@ -153,7 +153,7 @@ namespace EvlaRix
             return g;
         }
 
-        internal static Card ats(Game fg, Player fp, CardDef fd, Zone fz)
+        internal static Card PlaceReadyCard(Game fg, Player fp, CardDef fd, Zone fz)
         {
             var c = new Card(fd, fp) { Zone = Zone.None };
             fg.MoveTo(c, fz);
@@ -163,12 +163,12 @@ namespace EvlaRix
             return c;
         }
 
-        static void atu(Game fg, Player fp, int n, ref em a)
+        static void AddTestShields(Game fg, Player fp, int n, ref RulesState a)
         {
-            for (var i = 0; i < n; i++) ats(fg, fp, a.one, Zone.Shield);
+            for (var i = 0; i < n; i++) PlaceReadyCard(fg, fp, a.one, Zone.Shield);
         }
 
-        internal static Request atv(Game fg, Player fp)
+        internal static Request FullAttackRequest(Game fg, Player fp)
         {
             return new Request
             {
@@ -179,77 +179,77 @@ namespace EvlaRix
             };
         }
 
-        static bool atw(string wtLabel, ref eq a)
+        static bool ClickStartButton(string label, ref StartState a)
         {
-            var b = FindObjectsOfType<Button>().FirstOrDefault(x => x.GetComponentInChildren<Text>()?.text == wtLabel);
-            File.AppendAllText(a.wtOut, (b != null ? "CLICK " : "NO_BUTTON ") + wtLabel + "\n");
+            var b = FindObjectsOfType<Button>().FirstOrDefault(x => x.GetComponentInChildren<Text>()?.text == label);
+            File.AppendAllText(a.startReport, (b != null ? "CLICK " : "NO_BUTTON ") + label + "\n");
             if (b == null) return false;
             b.onClick.Invoke();
             return true;
         }
 
-        static bool atx(string gzLabel, ref es a)
+        static bool ClickVersusButton(string label, ref VersusState a)
         {
-            var b = FindObjectsOfType<Button>().FirstOrDefault(x => x.GetComponentInChildren<Text>()?.text == gzLabel);
-            File.AppendAllText(a.gzOut, (b != null ? "CLICK " : "NO_BUTTON ") + gzLabel + "\n");
+            var b = FindObjectsOfType<Button>().FirstOrDefault(x => x.GetComponentInChildren<Text>()?.text == label);
+            File.AppendAllText(a.versusReport, (b != null ? "CLICK " : "NO_BUTTON ") + label + "\n");
             if (b == null) return false;
             b.onClick.Invoke();
             return true;
         }
 
-        bool aty(string fgLabel)
+        bool ClickDuelButton(string label)
         {
-            var b = FindObjectsOfType<Button>().FirstOrDefault(x => x.GetComponentInChildren<Text>()?.text == fgLabel);
-            if (b == null) { File.AppendAllText(Path.Combine(autoTestDir, "result.txt"), "NO_BUTTON " + fgLabel + "\n"); return false; }
+            var b = FindObjectsOfType<Button>().FirstOrDefault(x => x.GetComponentInChildren<Text>()?.text == label);
+            if (b == null) { File.AppendAllText(Path.Combine(autoTestDir, "result.txt"), "NO_BUTTON " + label + "\n"); return false; }
             b.onClick.Invoke();
             return true;
         }
 
-        IEnumerator atz(string fgName, float[] fgWaits)
+        IEnumerator ShotsAfterWaits(string name, float[] waits)
         {
-            for (int fgI = 0; fgI < fgWaits.Length; fgI++)
+            for (int i = 0; i < waits.Length; i++)
             {
-                // Unlike atj, each entry is a separate wait. For example, {0.5, 1.2} waits 0.5s
+                // Unlike ShotsAtTimes, each entry is a separate wait. For example, {0.5, 1.2} waits 0.5s
                 // and then another 1.2s.
-                yield return new WaitForSeconds(fgWaits[fgI]);
-                yield return Shot(string.Format("26_{0}_{1}", fgName, (char)('a' + fgI)));
+                yield return new WaitForSeconds(waits[i]);
+                yield return Shot(string.Format("26_{0}_{1}", name, (char)('a' + i)));
             }
         }
 
         /// <summary>最初の2フレームを落とし、残りの平均・95%・最大</summary>
-        internal static string aua(string suLabel, List<float> suDt)
+        internal static string SteadyFrameStats(string label, List<float> frameTimes)
         {
             // The first two frames are dropped before sorting, so they are the earliest recorded,
             // not the slowest. With fewer than three samples the result is "none".
-            var s = suDt.Skip(2).OrderBy(x => x).ToList();
-            if (s.Count == 0) return suLabel + " none\n";
+            var s = frameTimes.Skip(2).OrderBy(x => x).ToList();
+            if (s.Count == 0) return label + " none\n";
             return string.Format("{0} frames={1} avg={2:F1}ms p95={3:F1}ms max={4:F1}ms\n",
-                suLabel, s.Count, s.Average() * 1000f, s[(int)(s.Count * 0.95f)] * 1000f, s.Last() * 1000f);
+                label, s.Count, s.Average() * 1000f, s[(int)(s.Count * 0.95f)] * 1000f, s.Last() * 1000f);
         }
 
-        static void aub(bool ok, string label, ref ew a)
+        static void RecordDecksCheck(bool ok, string label, ref DecksState a)
         {
-            // This only writes the line. Unlike atp, no pass flag is changed.
-            File.AppendAllText(a.ddOut, (ok ? "OK " : "NG ") + label + "\n");
+            // This only writes the line. Unlike RecordRulesCheck, no pass flag is changed.
+            File.AppendAllText(a.decksReport, (ok ? "OK " : "NG ") + label + "\n");
         }
 
-        static void auc(bool ok, string label, ref ey a)
+        static void RecordShopCheck(bool ok, string label, ref ShopState a)
         {
-            File.AppendAllText(a.swOut, (ok ? "OK " : "NG ") + label + "\n");
+            File.AppendAllText(a.shopReport, (ok ? "OK " : "NG ") + label + "\n");
         }
 
-        static void aud(bool ok, string label, ref ez a)
+        static void RecordSaveCheck(bool ok, string label, ref SaveCheckState a)
         {
-            File.AppendAllText(a.sdOut, (ok ? "OK " : "NG ") + label + "\n");
+            File.AppendAllText(a.saveReport, (ok ? "OK " : "NG ") + label + "\n");
         }
 
-        static void aue(bool ok, string label, ref fc a)
+        static void RecordOptionsCheck(bool ok, string label, ref OptionsState a)
         {
-            File.AppendAllText(a.osOut, (ok ? "OK " : "NG ") + label + "\n");
+            File.AppendAllText(a.optionsReport, (ok ? "OK " : "NG ") + label + "\n");
         }
 
         /// <summary>同じ文言のボタンのうち上から n 番目</summary>
-        internal static Button auf(string label, int nth)
+        internal static Button NthButtonWithText(string label, int nth)
         {
             // Any child Text may match here. Sorting by descending world y makes nth 0 the topmost
             // button.
@@ -259,29 +259,29 @@ namespace EvlaRix
                    .Skip(nth).FirstOrDefault();
         }
 
-        bool aug(Button b)
+        bool IsSpeedButton(Button b)
         {
             return b.GetComponentsInChildren<Text>().Any(t => t.text == SpeedName());
         }
 
-        static bool aui(string av, bool trial, string[] clearedIds, ref fk a)
+        static bool IsAvatarOpen(string av, bool trial, string[] clearedIds, ref StoryState a)
         {
             return OpenRule(av, trial, _ => false, a.chs, c => clearedIds.Contains(c.Id));
         }
 
-        static void auj(bool ok, string label, ref fk a)
+        static void RecordStoryCheck(bool ok, string label, ref StoryState a)
         {
-            File.AppendAllText(a.tuOut, (ok ? "OK " : "NG ") + label + "\n");
+            File.AppendAllText(a.storyReport, (ok ? "OK " : "NG ") + label + "\n");
         }
 
-        static Card auk(CardDef d, ref fm a)
+        static Card PlaceAttacker(CardDef d, ref FullAttackState a)
         {
             var c = new Card(d, a.me) { Zone = Zone.None };
-            a.hg.MoveTo(c, Zone.Battle);
+            a.game.MoveTo(c, Zone.Battle);
             return c;
         }
 
-        internal static int aul()
+        internal static int CountCharismaLabels()
         {
             // Only active Texts that start with カリスマ and sit directly under an object named
             // "charisma" are counted.
@@ -290,7 +290,7 @@ namespace EvlaRix
                 && t.gameObject.activeInHierarchy);
         }
 
-        internal static Rect aum(RectTransform rt)
+        internal static Rect WorldCornerRect(RectTransform rt)
         {
             var c = new Vector3[4];
             rt.GetWorldCorners(c);
@@ -299,19 +299,19 @@ namespace EvlaRix
             return new Rect(c[0].x, c[0].y, c[2].x - c[0].x, c[2].y - c[0].y);
         }
 
-        static void aun(bool c, string what, ref fv a)
+        static void RecordCardTextCheck(bool c, string what, ref CardTextState a)
         {
             a.log.AppendLine((c ? "OK " : "NG ") + what);
             // a.ok only ever goes from true to false here.
             if (!c) a.ok = false;
         }
 
-        static void auo(string s, ref fw a)
+        static void WriteCreatorLog(string s, ref CreatorState a)
         {
             File.AppendAllText(a.outTxt, s + "\n");
         }
 
-        internal static CardDef aup(int id, CardType type, string main, int power, int cost, Action<CardDef> setup)
+        internal static CardDef MakeWaterCard(int id, CardType type, string main, int power, int cost, Action<CardDef> setup)
         {
             var d = CustomCards.NewDef(id);
             d.Type = type;
@@ -328,25 +328,25 @@ namespace EvlaRix
             return d;
         }
 
-        static Card auq(CardDef d, Player p, Zone z, ref fy a)
+        static Card PlaceAiTestCard(CardDef d, Player p, Zone z, ref AiValueState a)
         {
             var c = new Card(d, p) { Zone = Zone.None };
-            a.hg.MoveTo(c, z);
+            a.game.MoveTo(c, z);
             c.SummonTurn = -5;
             return c;
         }
 
-        static double aur(Card sp, ref fy a)
+        static double EvalAiValue(Card sp, ref AiValueState a)
         {
-            return sp.Script.Ai.Invoke(new Ctx(a.hg, a.me, sp));
+            return sp.Script.Ai.Invoke(new Ctx(a.game, a.me, sp));
         }
 
-        static void aus(string s, ref ga a)
+        static void WriteMakerLog(string s, ref MakerState a)
         {
             File.AppendAllText(a.outTxt, s + "\n");
         }
 
-        internal static CardDef aut(int id, CardType type, string main, Action<CardDef> setup)
+        internal static CardDef MakeLightCardCost7(int id, CardType type, string main, Action<CardDef> setup)
         {
             var d = CustomCards.NewDef(id);
             d.Type = type;
@@ -363,7 +363,7 @@ namespace EvlaRix
             return d;
         }
 
-        internal static CardDef auu(int id, CardType type, Civ civ, string main, Action<CardDef> setup)
+        internal static CardDef MakeCheapCardA(int id, CardType type, Civ civ, string main, Action<CardDef> setup)
         {
             var d = CustomCards.NewDef(id);
             d.Type = type;
@@ -378,19 +378,19 @@ namespace EvlaRix
             return d;
         }
 
-        static Card auv(CardDef d, Zone z, ref gd a)
+        static Card PlaceMyCard(CardDef d, Zone z, ref HandCardState a)
         {
             var c = new Card(d, a.me) { Zone = Zone.None };
-            a.hg.MoveTo(c, z);
+            a.game.MoveTo(c, z);
             return c;
         }
 
-        static void auw(string s, ref ge a)
+        static void WriteRulesLog(string s, ref RulesLogState a)
         {
             File.AppendAllText(a.outTxt, s + "\n");
         }
 
-        internal static CardDef aux(int id, CardType type, Civ civ, string main, Action<CardDef> setup)
+        internal static CardDef MakeCheapCardB(int id, CardType type, Civ civ, string main, Action<CardDef> setup)
         {
             var d = CustomCards.NewDef(id);
             d.Type = type;
@@ -405,22 +405,22 @@ namespace EvlaRix
             return d;
         }
 
-        static Card auy(CardDef d, Player p, Zone z, ref gf a)
+        static Card PlaceBarrierCard(CardDef d, Player p, Zone z, ref BarrierState a)
         {
             var c = new Card(d, p) { Zone = Zone.None };
-            a.hg.MoveTo(c, z);
+            a.game.MoveTo(c, z);
             return c;
         }
 
-        static Card auz(CardDef d, Player p, Zone z, ref gh a)
+        static Card PlaceGraveCard(CardDef d, Player p, Zone z, ref GraveState a)
         {
             var c = new Card(d, p) { Zone = Zone.None };
-            a.pg.MoveTo(c, z);
+            a.game.MoveTo(c, z);
             return c;
         }
 
         /// <summary>2桁固定の連番</summary>
-        static string ava(ref gk a)
+        static string NextPvNumber(ref PvState a)
         {
             // The post-increment returns the current number and then advances it, so 3 gives "03".
             // From 100 on, the result has three digits.
@@ -428,7 +428,7 @@ namespace EvlaRix
         }
 
         /// <summary>レアリティの強さ</summary>
-        internal static int avb(CardDef c)
+        internal static int RarityStrength(CardDef c)
         {
             // A null rarity is treated as empty and scores 0, the same as an unknown one.
             switch (c.Rarity ?? "")

@@ -11,14 +11,14 @@ namespace EvlaRix
     public partial class App : MonoBehaviour
     {
         [System.Serializable]
-        private sealed partial class an
+        private sealed partial class LambdaCache
         {
             /// <summary>
             /// Created once when the type is initialized. The static delegate fields below stay
             /// null until something assigns them, so callers must check or set them before
             /// invoking.
             /// </summary>
-            public static readonly an bfo = new an();
+            public static readonly LambdaCache Instance = new LambdaCache();
             public static Func<CardDef, bool> bfp;
             public static Func<string> bfq;
             public static Action bfr;
@@ -401,241 +401,241 @@ namespace EvlaRix
             public static Func<DeckList, bool> bul;
             public static Predicate<StoryStep> bum;
 
-            internal bool buw(bool x) { return x; }
+            internal bool IsTrue(bool x) { return x; }
             /// <summary>
             /// This is an exact, case-sensitive comparison with "duel".
             /// </summary>
-            internal bool bux(StoryStep x) { return x.Type == "duel"; }
-            internal int buy(int x) { return x; }
+            internal bool IsDuelStep(StoryStep x) { return x.Type == "duel"; }
+            internal int IntIdentityA(int x) { return x; }
             /// <summary>
             /// The group key is read as a card id, and the result is that card's Cost. It does not
             /// depend on how many elements the group holds.
             /// </summary>
-            internal int buz(IGrouping<int,int> gp) { return CardDB.Get(gp.Key).Cost; }
+            internal int CostOfCardIdGroup(IGrouping<int,int> gp) { return CardDB.Get(gp.Key).Cost; }
 
             /// <summary>
             /// True only when the deck has an owner from Avatars.OfDeck and FreeDuelOpen accepts
             /// that owner. A null owner short-circuits to false before FreeDuelOpen is called.
             /// </summary>
-            internal bool bve(DeckList d) { return Avatars.OfDeck(d) != null && FreeDuelOpen(Avatars.OfDeck(d)); }
-            internal string bvf(DeckList d) { return Avatars.OfDeck(d); }
-            internal int bvg(Card c) { return c.Def.Id; }
-            internal bool bvl(CardDef d) { return !Edition.PlayerCanUse(d); }
-            internal string bvm(PackDef p) { return p.Name; }
+            internal bool IsDeckOwnerFreeDuelOpen(DeckList d) { return Avatars.OfDeck(d) != null && FreeDuelOpen(Avatars.OfDeck(d)); }
+            internal string DeckOwnerOf(DeckList d) { return Avatars.OfDeck(d); }
+            internal int DefIdOfCard(Card c) { return c.Def.Id; }
+            internal bool IsUnusableByPlayerA(CardDef d) { return !Edition.PlayerCanUse(d); }
+            internal string PackNameForShopTest(PackDef p) { return p.Name; }
             /// <summary>
-            /// Requires an owned count strictly above zero. bxk repeats the same test.
+            /// Requires an owned count strictly above zero. IsOwnedB repeats the same test.
             /// </summary>
-            internal bool bvn(CardDef d) { return Collection.Owned(d) > 0; }
+            internal bool IsOwnedA(CardDef d) { return Collection.Owned(d) > 0; }
             /// <summary>
             /// Ids missing from CardDB.All are skipped rather than counted as unusable, so a deck
             /// holding only unknown ids returns false. An empty deck also returns false.
             /// </summary>
-            internal bool bvo(DeckList dk) { return dk.Cards.Any(i => CardDB.All.TryGetValue(i, out var cx) && !Edition.PlayerCanUse(cx)); }
-            internal string bvq(DeckList dk) { return dk.Name; }
+            internal bool HasUnusableCard(DeckList dk) { return dk.Cards.Any(i => CardDB.All.TryGetValue(i, out var cx) && !Edition.PlayerCanUse(cx)); }
+            internal string NameOfDeck(DeckList dk) { return dk.Name; }
             /// <summary>
             /// Builds a one-line summary of name, owner and open state. A deck with no owner prints
             /// an empty owner value.
             /// </summary>
-            internal string bvr(DeckList d) { return $"{d.Name} owner={Avatars.OfDeck(d)} open={FreeDuelOpen(Avatars.OfDeck(d))}"; }
+            internal string DescribeDeckOwnerAndOpen(DeckList d) { return $"{d.Name} owner={Avatars.OfDeck(d)} open={FreeDuelOpen(Avatars.OfDeck(d))}"; }
             /// <summary>
             /// A card must be custom, a creature by IsCreature, and of the Light civilization.
             /// Failing any one of these excludes it.
             /// </summary>
-            internal bool bvs(CardDef d) { return d.Custom != null && d.IsCreature && d.Civ == Civ.Light; }
-            internal int bvt(CardDef d) { return d.Id; }
-            internal bool bvu(CardDef d) { return d.Rarity == "SSR"; }
-            internal bool bvv(CardDef d) { return d.Rarity == "BR"; }
-            internal bool bvw(CardDef d) { return d.Rarity == "BR"; }
-            internal bool bvx(CardDef d) { return d.Rarity == "BR"; }
+            internal bool IsCustomLightCreatureA(CardDef d) { return d.Custom != null && d.IsCreature && d.Civ == Civ.Light; }
+            internal int CardIdA(CardDef d) { return d.Id; }
+            internal bool IsRaritySsr(CardDef d) { return d.Rarity == "SSR"; }
+            internal bool IsRarityBrA(CardDef d) { return d.Rarity == "BR"; }
+            internal bool IsRarityBrB(CardDef d) { return d.Rarity == "BR"; }
+            internal bool IsRarityBrC(CardDef d) { return d.Rarity == "BR"; }
             /// <summary>
-            /// Unlike bvs, this compares Type directly against Creature instead of using
+            /// Unlike IsCustomLightCreatureA, this compares Type directly against Creature instead of using
             /// IsCreature. Cards without Custom data are excluded.
             /// </summary>
-            internal bool bvy(CardDef d) { return d.Custom != null && d.Type == CardType.Creature; }
-            internal int bvz(CardDef d) { return d.Id; }
-            internal bool bwa(CardDef d) { return d.Custom != null && d.Type == CardType.Spell; }
-            internal int bwb(CardDef d) { return d.Id; }
-            internal bool bwc(CardDef d) { return d.Custom != null && d.IsCreature && d.Civ == Civ.Light; }
-            internal int bwd(CardDef d) { return d.Id; }
-            internal bool bwe(CardDef d) { return d.Custom != null; }
-            internal int bwf(CardDef d) { return d.Id; }
-            internal bool bwg(CardDef d) { return d.Type == CardType.Creature; }
-            internal bool bwh(CardDef d) { return d.Type == CardType.Spell; }
-            internal bool bwi(CardDef d) { return d.Type == CardType.Evolution; }
-            internal bool bwj(CardDef d) { return d.Custom != null && d.IsMulti; }
-            internal int bwk(CardDef d) { return d.Id; }
-            internal bool bwl(CardDef d) { return d.Custom != null && d.IsCreature; }
-            internal int bwm(CardDef d) { return d.Id; }
-            internal int bwo(CardDef d) { return d.Id; }
+            internal bool IsCustomCreatureByType(CardDef d) { return d.Custom != null && d.Type == CardType.Creature; }
+            internal int CardIdB(CardDef d) { return d.Id; }
+            internal bool IsCustomSpell(CardDef d) { return d.Custom != null && d.Type == CardType.Spell; }
+            internal int CardIdC(CardDef d) { return d.Id; }
+            internal bool IsCustomLightCreatureB(CardDef d) { return d.Custom != null && d.IsCreature && d.Civ == Civ.Light; }
+            internal int CardIdD(CardDef d) { return d.Id; }
+            internal bool HasCustomData(CardDef d) { return d.Custom != null; }
+            internal int CardIdE(CardDef d) { return d.Id; }
+            internal bool IsCreatureType(CardDef d) { return d.Type == CardType.Creature; }
+            internal bool IsSpellType(CardDef d) { return d.Type == CardType.Spell; }
+            internal bool IsEvolutionType(CardDef d) { return d.Type == CardType.Evolution; }
+            internal bool IsCustomMulti(CardDef d) { return d.Custom != null && d.IsMulti; }
+            internal int CardIdF(CardDef d) { return d.Id; }
+            internal bool IsCustomCreature(CardDef d) { return d.Custom != null && d.IsCreature; }
+            internal int CardIdG(CardDef d) { return d.Id; }
+            internal int CardIdH(CardDef d) { return d.Id; }
             /// <summary>
             /// Joins the id and the rarity with a colon. For example, id 512 gives "512:" followed
             /// by whatever CustomCards.LookRarity returns.
             /// </summary>
-            internal string bwp(CardDef d) { return d.Id + ":" + CustomCards.LookRarity(d); }
-            internal int bwq(int dlX) { return dlX; }
-            internal void bwr() { }
+            internal string IdAndLookRarity(CardDef d) { return d.Id + ":" + CustomCards.LookRarity(d); }
+            internal int IntIdentityB(int dlX) { return dlX; }
+            internal void DoNothing() { }
             /// <summary>
             /// Needs a strictly positive PowerAttacker value. Creatures with zero are excluded.
             /// </summary>
-            internal bool bws(CardDef x) => x.IsCreature && x.PowerAttacker > 0;
-            internal int bwt(CardDef x) => x.Id;
-            internal bool bwv(CardDef d) { return CardArt.IllustPath(d.Id) != null; }
+            internal bool IsPowerAttackerCreature(CardDef x) => x.IsCreature && x.PowerAttacker > 0;
+            internal int CardIdI(CardDef x) => x.Id;
+            internal bool HasIllustPath(CardDef d) { return CardArt.IllustPath(d.Id) != null; }
             /// <summary>
             /// Selects cards with illustration art but no full card image. A card that has both is
             /// excluded.
             /// </summary>
-            internal bool bww(CardDef d) { return !CardArt.HasCardImage(d.Id) && CardArt.IllustPath(d.Id) != null; }
+            internal bool HasIllustWithoutCardImage(CardDef d) { return !CardArt.HasCardImage(d.Id) && CardArt.IllustPath(d.Id) != null; }
             /// <summary>
             /// Both conditions must hold: foil mode is exactly 3 and no erase mask is found for the
             /// id. Any other foil mode is excluded.
             /// </summary>
-            internal bool bwx(CardDef d) { return Assets3D.FoilMode(d) == 3 && CardArt.EraseMask(d.Id, false) == null; }
-            internal string bwy(CardDef x) => x.Name;
+            internal bool IsFoilMode3WithoutEraseMask(CardDef d) { return Assets3D.FoilMode(d) == 3 && CardArt.EraseMask(d.Id, false) == null; }
+            internal string NameOfCard(CardDef x) => x.Name;
             /// <summary>
             /// Matches when any Text under the button contains the label, not only its own Text.
             /// GetComponentsInChildren with no argument skips inactive objects, so a hidden label
             /// does not count.
             /// </summary>
-            internal bool bwz(Button b) { return b.GetComponentsInChildren<Text>().Any(t => t.text.Contains("つづきから")); }
+            internal bool IsContinueButton(Button b) { return b.GetComponentsInChildren<Text>().Any(t => t.text.Contains("つづきから")); }
             /// <summary>
             /// A card without Custom data is treated as series 1, so it never matches. A series-2
             /// card is still excluded when its rarity is "PR".
             /// </summary>
-            internal bool bxb(CardDef d) => (d.Custom?.Series ?? 1) == 2 && d.Rarity != "PR";
-            internal string bxc(PackDef p) => p.Name;
-            internal bool bxd(CardDef d) => !Edition.PlayerCanUse(d);
-            internal IEnumerable<StoryStep> bxe(StoryChapter c) => c.Steps;
+            internal bool IsSecondSeriesNonPr(CardDef d) => (d.Custom?.Series ?? 1) == 2 && d.Rarity != "PR";
+            internal string PackName(PackDef p) => p.Name;
+            internal bool IsUnusableByPlayerB(CardDef d) => !Edition.PlayerCanUse(d);
+            internal IEnumerable<StoryStep> StepsOfChapter(StoryChapter c) => c.Steps;
             /// <summary>
             /// Both checks are needed: the type must be exactly "card" and Value must parse as an
-            /// int. This is the guard that lets bxg call int.Parse without throwing.
+            /// int. This is the guard that lets CardDefOfStep call int.Parse without throwing.
             /// </summary>
-            internal bool bxf(StoryStep s) => s.Type == "card" && int.TryParse(s.Value, out _);
+            internal bool IsCardIdStep(StoryStep s) => s.Type == "card" && int.TryParse(s.Value, out _);
             /// <summary>
             /// Returns null when the parsed id has no entry in CardDB.All, so results need a null
-            /// filter such as bxh. int.Parse throws on a non-numeric Value, so call this only on
-            /// steps that already passed bxf.
+            /// filter such as IsNonNullCardDef. int.Parse throws on a non-numeric Value, so call this only on
+            /// steps that already passed IsCardIdStep.
             /// </summary>
-            internal CardDef bxg(StoryStep s) => CardDB.All.TryGetValue(int.Parse(s.Value), out var dd) ? dd : null;
-            internal bool bxh(CardDef d) => d != null;
+            internal CardDef CardDefOfStep(StoryStep s) => CardDB.All.TryGetValue(int.Parse(s.Value), out var dd) ? dd : null;
+            internal bool IsNonNullCardDef(CardDef d) => d != null;
             /// <summary>
             /// Non-usable cards get a suffix appended to their name. Usable cards keep the bare
             /// name, with an empty string added.
             /// </summary>
-            internal string bxi(CardDef d) => d.Name + (Edition.PlayerCanUse(d) ? "" : "（第2弾：もらえない）");
+            internal string NameWithUnobtainableNote(CardDef d) => d.Name + (Edition.PlayerCanUse(d) ? "" : "（第2弾：もらえない）");
             /// <summary>
             /// An id with no CardDB entry returns false. Only a known card that
             /// Edition.PlayerCanUse rejects returns true.
             /// </summary>
-            internal bool bxj(int id) => CardDB.All.TryGetValue(id, out var d) && !Edition.PlayerCanUse(d);
-            internal bool bxk(CardDef d) => Collection.Owned(d) > 0;
+            internal bool IsKnownUnusableId(int id) => CardDB.All.TryGetValue(id, out var d) && !Edition.PlayerCanUse(d);
+            internal bool IsOwnedB(CardDef d) => Collection.Owned(d) > 0;
             /// <summary>
             /// The minimum is inclusive: a deck of exactly 30 cards passes and one of 29 does not.
             /// </summary>
-            internal bool bxl(DeckList d) => d.Cards.Count >= 30;
-            internal int bxm(DeckList d) => d.Cards.Count;
+            internal bool HasAtLeast30Cards(DeckList d) => d.Cards.Count >= 30;
+            internal int DeckCardCount(DeckList d) => d.Cards.Count;
             /// <summary>
             /// Only the exact string "002" is excluded. Other ids, including near matches, pass.
             /// </summary>
-            internal bool bxp(string a) => a != "002";
-            internal string bxq(StoryChapter c) => c.Id;
+            internal bool IsNotMarisaId(string a) => a != "002";
+            internal string IdOfChapter(StoryChapter c) => c.Id;
             /// <summary>
             /// Excludes ids beginning with "ex". A null id throws instead of returning false.
             /// </summary>
-            internal bool bxr(string id) => !id.StartsWith("ex");
+            internal bool IsNotExChapterId(string id) => !id.StartsWith("ex");
             /// <summary>
             /// Zero counts as a valid index. Only negative values are filtered out.
             /// </summary>
-            internal bool bxs(CardObj x) => x.OpenIdx >= 0;
-            internal bool bxt(Card c) => c.Def.Type == CardType.Creature;
-            internal bool bxu(Card c) => c.Def.Type == CardType.Creature;
+            internal bool HasOpenIndex(CardObj x) => x.OpenIdx >= 0;
+            internal bool HasCreatureDefA(Card c) => c.Def.Type == CardType.Creature;
+            internal bool HasCreatureDefB(Card c) => c.Def.Type == CardType.Creature;
 
             /// <summary>
             /// Requires d.Custom and its Autos list to be non-null. Each call appends another
             /// ability and does not check for an existing one, so a second call leaves two
             /// freeze-on-enter entries.
             /// </summary>
-            internal void bxv(CardDef d) => d.Custom.Autos.Add(new AutoAbility { Who = "self", Event = "enter", Effect = "freeze", X = 1 });
+            internal void AddFreezeOnEnter(CardDef d) => d.Custom.Autos.Add(new AutoAbility { Who = "self", Event = "enter", Effect = "freeze", X = 1 });
             /// <summary>
             /// Requires d.Custom and its Autos list to be non-null. Each call appends without
             /// checking for duplicates.
             /// </summary>
-            internal void bxw(CardDef d) => d.Custom.Autos.Add(new AutoAbility { Who = "self", Event = "enter", Effect = "untap" });
+            internal void AddUntapOnEnter(CardDef d) => d.Custom.Autos.Add(new AutoAbility { Who = "self", Event = "enter", Effect = "untap" });
             /// <summary>
             /// Requires d.Custom and its Statics list to be non-null. A second call adds a second
             /// blocker entry.
             /// </summary>
-            internal void bxx(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = true, Effect = "blocker" });
-            internal string bxy((string, string) n) => n.Item1;
-            internal string bxz((string, string) n) => n.Item2;
+            internal void AddSelfBlockerStatic(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = true, Effect = "blocker" });
+            internal string FirstOfPair((string, string) n) => n.Item1;
+            internal string SecondOfPair((string, string) n) => n.Item2;
             /// <summary>
             /// This is a substring match on the whole multi-line rule text, newlines included. Any
             /// change to one character, a line break or the order of the four entries in the card
             /// data makes it stop matching.
             /// </summary>
-            internal bool bya(string l) => l.Contains("ランダムにお面が変わり、そのお面によって以下の効果を得る。\n・翁：「速攻」\n・般若：「パワーアタッカー＋6000」\n・姥：「死への誘い」\n・火男：「防御結界」");
+            internal bool IsMaskEffectText(string l) => l.Contains("ランダムにお面が変わり、そのお面によって以下の効果を得る。\n・翁：「速攻」\n・般若：「パワーアタッカー＋6000」\n・姥：「死への誘い」\n・火男：「防御結界」");
             /// <summary>
             /// Both fragments may appear anywhere in the line, in either order. The first fragment
             /// does not have to come before the second.
             /// </summary>
-            internal bool byb(string l) => l.Contains("のお面が") && l.Contains("に変わった");
+            internal bool IsMaskChangedLog(string l) => l.Contains("のお面が") && l.Contains("に変わった");
             /// <summary>
             /// Three rules must all hold. The card is custom, its Id is below 99000 (so 98999
             /// qualifies and 99000 does not), and at least one text line that does not start with
             /// "&lt;i&gt;" contains a full-width opening parenthesis.
             /// </summary>
-            internal bool byc(CardDef d) => d.Custom != null && d.Id < 99000 && d.Text.Any(l => !l.StartsWith("<i>") && l.Contains("（"));
+            internal bool HasParenthesizedRuleText(CardDef d) => d.Custom != null && d.Id < 99000 && d.Text.Any(l => !l.StartsWith("<i>") && l.Contains("（"));
             /// <summary>
-            /// Lines starting with the "&lt;i&gt;" tag are excluded. This is the same test byc
+            /// Lines starting with the "&lt;i&gt;" tag are excluded. This is the same test HasParenthesizedRuleText
             /// applies inside its Any.
             /// </summary>
-            internal bool bye(string l) => !l.StartsWith("<i>");
+            internal bool IsNotItalicLine(string l) => !l.StartsWith("<i>");
             /// <summary>
             /// The ability applies to both sides (MyAll and OppAll) and not to the card itself.
             /// Requires d.Custom.Statics to be non-null, and each call appends another entry.
             /// </summary>
-            internal void byf(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = false, MyAll = true, OppAll = true, Effect = "powerUpDouble" });
+            internal void AddPowerUpDoubleAll(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = false, MyAll = true, OppAll = true, Effect = "powerUpDouble" });
             /// <summary>
-            /// This is the self-only counterpart of byf. Requires d.Custom.Statics to be non-null.
+            /// This is the self-only counterpart of AddPowerUpDoubleAll. Requires d.Custom.Statics to be non-null.
             /// </summary>
-            internal void byg(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = true, Effect = "powerUpDouble" });
+            internal void AddPowerUpDoubleSelf(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = true, Effect = "powerUpDouble" });
             /// <summary>
             /// Adds a flat N = 1000 to the owner's whole side, and not to the card itself because
             /// Self is false. Repeated calls stack further entries.
             /// </summary>
-            internal void byh(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = false, MyAll = true, Effect = "power", N = 1000 });
-            internal void byi(CardDef d) { }
+            internal void AddOwnSidePower1000(CardDef d) => d.Custom.Statics.Add(new StaticAbility { Self = false, MyAll = true, Effect = "power", N = 1000 });
+            internal void EmptyPatchForTestCreature(CardDef d) { }
             /// <summary>
-            /// This prefix does not match the lines byk looks for, because those begin with a
+            /// This prefix does not match the lines IsPowerUpDoubleSelfLine looks for, because those begin with a
             /// different leading phrase. The two checks never pick up the same line.
             /// </summary>
-            internal bool byj(string l) => l.StartsWith("カード効果によるパワー上昇の効果は２倍になる。");
+            internal bool IsPowerUpDoubleAllLine(string l) => l.StartsWith("カード効果によるパワー上昇の効果は２倍になる。");
             /// <summary>
             /// This is a prefix test, so anything that follows the sentence on the same line is
             /// still accepted.
             /// </summary>
-            internal bool byk(string l) => l.StartsWith("このブレイカーの、カード効果によるパワー上昇の効果は２倍になる。");
+            internal bool IsPowerUpDoubleSelfLine(string l) => l.StartsWith("このブレイカーの、カード効果によるパワー上昇の効果は２倍になる。");
             /// <summary>
             /// This is exact equality, not a prefix or substring test. Trailing spaces or an extra
             /// clause make it fail.
             /// </summary>
-            internal bool byl(string l) => l == "自分の霊力ゾーンのカードを1枚選び、シールドにする。";
+            internal bool IsManaToShieldLine(string l) => l == "自分の霊力ゾーンのカードを1枚選び、シールドにする。";
             /// <summary>
-            /// This is exact equality, like byl. The whole line must be this sentence and nothing
+            /// This is exact equality, like IsManaToShieldLine. The whole line must be this sentence and nothing
             /// else.
             /// </summary>
-            internal bool bym(string l) => l == "自分の手札を1枚、シールドにする。";
+            internal bool IsHandToShieldLine(string l) => l == "自分の手札を1枚、シールドにする。";
             /// <summary>
             /// Key and Group must both match. The same key under another group is not selected.
             /// </summary>
-            internal bool byn(AutoEffectInfo e) => e.Key == "manaToShield" && e.Group == "緑";
+            internal bool IsGreenManaToShieldEffect(AutoEffectInfo e) => e.Key == "manaToShield" && e.Group == "緑";
             /// <summary>
-            /// This pairs a different key and group than byn. Each of the two only matches its own
+            /// This pairs a different key and group than IsGreenManaToShieldEffect. Each of the two only matches its own
             /// combination.
             /// </summary>
-            internal bool byo(AutoEffectInfo e) => e.Key == "handToShield" && e.Group == "青";
-            internal void byp(CardDef d) { }
-            internal void byq(CardDef d) { }
-            internal void byr(CardDef d)
+            internal bool IsBlueHandToShieldEffect(AutoEffectInfo e) => e.Key == "handToShield" && e.Group == "青";
+            internal void EmptyCardPatchA(CardDef d) { }
+            internal void EmptyCardPatchB(CardDef d) { }
+            internal void AddEnterDrawIfReimu(CardDef d)
             {
                 // The draw only happens under the mineHas condition: some card owned by "me" whose
                 // name contains the given text. Requires d.Custom.Autos to be non-null.

@@ -182,7 +182,7 @@ namespace EvlaRix
 
             internal string IdWithSuffix(Melranex.CardDef d)
             {
-                return d.Id.ToString() + App.ate(d);
+                return d.Id.ToString() + App.CivLabel(d);
             }
 
             internal bool IsMultiB(Melranex.CardDef d)
@@ -288,12 +288,12 @@ namespace EvlaRix
 
             internal bool IsOtherEventA(Melranex.GameEvent x)
             {
-                return !App.ati(x);
+                return !App.IsCardOwnerEvent(x);
             }
 
             internal bool IsOtherEventB(Melranex.GameEvent x)
             {
-                return !App.ati(x);
+                return !App.IsCardOwnerEvent(x);
             }
 
             internal bool IsDestroyEventB(Melranex.GameEvent x)
@@ -621,9 +621,9 @@ namespace EvlaRix
 
             internal int FlagOrderA(Melranex.CardDef d)
             {
-                // The result works as an ascending sort key. Cards for which atq is true get 0 and
+                // The result works as an ascending sort key. Cards for which HasNoAbilities is true get 0 and
                 // sort before the rest, which get 1.
-                if (!App.atq(d))
+                if (!App.HasNoAbilities(d))
                     return 1;
                 return 0;
             }
@@ -642,7 +642,7 @@ namespace EvlaRix
 
             internal int FlagOrderB(Melranex.CardDef d)
             {
-                if (!App.atq(d))
+                if (!App.HasNoAbilities(d))
                     return 1;
                 return 0;
             }
