@@ -137,7 +137,6 @@ public partial class GameScreen3D : MonoBehaviour
 	/// <summary>盤面に並べる魔力。入った順を保ち、使えない魔導変換は末尾へ回す。</summary>
 	System.Collections.Generic.List<Card> PlateMana(Player p, System.Collections.Generic.HashSet<Card> held)
 	{
-		lock (recoverLock) _ = masterFlying.Contains(p);
 		List<Card> now = p.Mana.Where(m => !held.Contains(m)).ToList();
 		if (!orbOrder.TryGetValue(p, out var order)) orbOrder[p] = order = new();
 		// Dropping the cards that left before adding the new ones keeps the earlier cards in the
