@@ -37,7 +37,6 @@ public class AiAgent:IAgent{
         }
         switch(r.Kind){
         case ReqKind.Main:
-            bool wasAttacked=finisherAttacked;
             var heur=new Response{Action=g.Phase==Phase.Attack?ChooseAttack(g,r):ChooseMain(g,r)};
             var res=st.Search>0&&!searchBroken&&r.Actions.Count>0?Search(g,r,heur):heur;
             // search would pass instead of the heuristic attack: keep attacking when committed or the opponent has no creatures
@@ -50,8 +49,9 @@ public class AiAgent:IAgent{
             if (res!=heur&&res.Action!=null&&g.Phase==Phase.Attack
                 &&(PointlessAttack(g,res.Action)||(!IsLethal(g,r)&&WastedByBlocker(g,res.Action))))
                 res=heur;
-            // the finisher counts as having attacked only when the final action is its attack
-            finisherAttacked=wasAttacked||(res.Action!=null&&res.Action.Kind==ActionKind.Attack&&res.Action.Card!=null
+            // the finisher counts as having attacked only when the final action is its attack;
+            // from then on Guarding stays false for the rest of this agent's life
+            finisherAttacked|=(res.Action!=null&&res.Action.Kind==ActionKind.Attack&&res.Action.Card!=null
                 &&st.FinisherId!=0&&res.Action.Card.Def.Id==st.FinisherId);
             if (Track&&res.Action!=null&&res.Action.Kind==ActionKind.Charge) CountCharge(g,r.Player,res.Action.Card);
             return res;
@@ -410,8 +410,6 @@ public class AiAgent:IAgent{
             if (Guarding&&isFinisher) v+=2;
             if (v>bv){bv=v;best=a;}
         }
-        // Once the finisher attacks, Guarding stays false for the rest of this agent's life.
-        if (best!=null&&best.Card.Def.Id==st.FinisherId&&st.FinisherId!=0) finisherAttacked=true;
         return best??GameAction.Pass;
     }
 
