@@ -146,7 +146,7 @@ namespace EvlaRix
             bool valid = w.Self || w.AnyAll || w.IsPlayer;
             U.LE(U.Label(body, valid ? Melranex.CustomCards.StaticText(w) : "<color=#ff8060>対象を1つ以上選んでください</color>", 21, Color.white, TextAnchor.MiddleLeft, true, 13).gameObject, -1f, 64);
             var done = P1();
-            U.Btn(done, idx >= 0 ? "決定" : "追加する", () => ClosePopup(), new Color(0.60f, 0.40f, 0.12f), 22, 220, 54);
+            U.Btn(done, idx >= 0 ? "決定" : "追加する", () => { if (!valid) return; if (idx >= 0) cur.Custom.Statics[idx] = w; else cur.Custom.Statics.Add(w); ClosePopup(); Changed(true); }, new Color(0.60f, 0.40f, 0.12f), 22, 220, 54);
             U.Btn(done, "キャンセル", () => ClosePopup(), null, 20, 180, 54);
         }
 
